@@ -1,0 +1,7 @@
+namespace SeeFight3D.Combat
+{
+    /// <summary>
+    /// Design sources; Admin sits beside Elite and Event.
+    /// </summary>
+    public enum DesignKind { Elite, Event, Admin }
+}
