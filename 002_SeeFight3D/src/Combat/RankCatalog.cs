@@ -63,8 +63,8 @@ namespace SeeFight3D.Combat
         /// level term = level + elite level + this week's events + renown grade/5,
         /// boosters = 3, bad-karma = max(0, 1 − 0.05·scars),
         /// sailorhood = login streak/10 (streak capped at 30) (computed for display).</summary>
-        public static (float i, float level, float boosters, float badKarma, float sailorhood,
-            long estimate) PirateFormula(ProfileData p, string weekKey)
+        public static (float a, float b, float c, float d, float e,
+            long p) PirateFormula(ProfileData p, string weekKey)
         {
             if (p == null) return (0, 0, 0, 0, 0, 0);
             float i = ((p.xp + p.elitePoints) / 1000f + p.renown / 10f) / 2f;
@@ -134,8 +134,8 @@ namespace SeeFight3D.Combat
             try { File.WriteAllText(RulesPath, JsonUtility.ToJson(Rules, true)); }
             catch (Exception e) { Debug.LogWarning($"[SeeFight3D] ranking.json not written: {e.Message}"); }
         }
-        /// <summary>Renown-hall categories with their archived flag.</summary>
-        public static readonly (string id, string label, bool archived)[] HallCategories =
+        /// <summary>Renown-hall categories with their available flag.</summary>
+        public static readonly (string id, string name, bool available)[] HallCategories =
         {
             ("xp", "User experience", true), ("npc_sinks", "NPC kills", true),
             ("player_sinks", "Player kills", true), ("monster_sinks", "Monster kills", true),

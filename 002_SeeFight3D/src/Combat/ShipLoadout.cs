@@ -1922,7 +1922,7 @@ namespace SeeFight3D.Combat
         }
 
         // A server-side message to this ship's captain.
-        public void ServerNotice(string msg, bool good) => Notice(msg, good);
+        public void ServerNotice(string msg, bool good = false) => Notice(msg, good);
 
         // Local entry point for things this client owns outright. Same banner as
         // every server notice.

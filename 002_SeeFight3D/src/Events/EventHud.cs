@@ -338,7 +338,7 @@ namespace SeeFight3D.Events
                 // The server went down on schedule: start the reconnect.
                 s_RestartAt = 0f;
                 warning = false;
-                World.Maps.SeaReconnect.Begin(true);
+                SeeFight3D.Net.SeaReconnect.Begin(true);
             }
             if (warning)
             {

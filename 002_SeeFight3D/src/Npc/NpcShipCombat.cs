@@ -285,7 +285,7 @@ namespace SeeFight3D.Npc
                         targetHull.LastHitByName = name; // "Sunk by <name>"
                         // ApplyDamage's return value replaces dmg, so the effects and the log show
                         // the amount the hull actually took rather than the rolled amount.
-                        dmg = targetHull.ApplyDamage(dmg);
+                        dmg = targetHull.ApplyDamage(dmg, ulong.MaxValue);
                     }
                     _cd = bossShot ? AdmiralInterval : FireCooldown;
                     // The admiral's shot counter falls by one per fired shot. AdmiralAcquire

@@ -20,7 +20,7 @@ namespace SeeFight3D.Ships
         /// Resources lookup.
         /// </summary>
         [SerializeField]
-        private GameObject[] classPrefabs = new GameObject[6];
+        private GameObject[] classPrefabs = new GameObject[7];
 
         [SerializeField]
         private GameObject shipPrefab;

@@ -153,6 +153,7 @@ namespace SeeFight3D.UI
         /// <summary>Plan your trip: this season's event ammunition, what may be running low in the hold, and recommendations for your ship.</summary>
         void ShopFeatured(ProfileData p, List<ShopItem> items)
         {
+            ShopItem ByKey(string key) => items.Find(x => x.Key == key);
             var lo = ShipLoadout.Local;
             var left = Panel(_content, new Vector2(560, 560), new Vector2(-295, ShipX));
             Label(left, "This season", _heading, 22, GoldHi, new Vector2(0, 256), 440);

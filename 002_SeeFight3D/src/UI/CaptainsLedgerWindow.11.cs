@@ -274,7 +274,7 @@ namespace SeeFight3D.UI
             _lastGroupL = _lastGroupR = null;
             var inCat = new List<int>();
             // Six passes fix the order: plain cannons, elite cannons, items, buffs, materials,
-            // then everything else. The last pass leaves out Ammo, so ammo rows never appear here.
+            // then everything else. Cannon is Ammo, so the last pass leaves the ammo rows out.
             for (int ord = 0; ord < 6; ord++)
                 for (int i = 0; i < LoadoutCatalog.All.Length; i++)
                 {
@@ -377,7 +377,7 @@ namespace SeeFight3D.UI
                     if (n > max) { Status(string.Format("You can afford at most {0:N0} {1}", max, e.Name), Bad); _shake = .35f; return; }
                     // The cast to int holds because n is at most 1,000 here.
                     Order(CaptainProfile.ShopOp.BuyItem, id, amount: (int)n);
-                }, size: 14);
+                }, fontSize: 14);
             if (n > max) Tint(b, ActRed);
             Tip((RectTransform)b.transform, string.Format("<b>{0}</b>\n{1:N0} for {2:N0} {3}\nYou can afford up to {4:N0} (1,000 per order).", e.Name, n, total, Cur(e.PriceCurrency), max));
         }
@@ -400,7 +400,7 @@ namespace SeeFight3D.UI
                     // The (int) cast holds because n never exceeds 1,000,000, either as typed or
                     // as the Max value.
                     Order(CaptainProfile.ShopOp.BuyAmmoShots, id, amount: (int)n);
-                }, size: 14);
+                }, fontSize: 14);
             if (over) Tint(b, ActRed);
             Tip((RectTransform)b.transform, string.Format("<b>{0}</b>\n{1:N0} shots for {2:N0} {3}\nYou can afford up to {4:N0}.",
                 e.Name, n, cost, Cur(e.PriceCurrency), max));

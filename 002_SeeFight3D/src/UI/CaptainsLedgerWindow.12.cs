@@ -215,11 +215,11 @@ namespace SeeFight3D.UI
             // catalogue order is named, which need not be the lowest level unless the catalogue is
             // sorted.
             foreach (var d in Combat.DesignCatalog.All)
-                if (d.Kind == Combat.DesignClass.UserDefined && d.EliteLevel == level)
+                if (d.Kind == Combat.DesignKind.Elite && d.EliteLevel == level)
                     return $"New design unlocked in the shipyard: {d.Name}" +
                            (MobileControls.Active ? "" : "  (press H)");
             foreach (var d in Combat.DesignCatalog.All)
-                if (d.Kind == Combat.DesignClass.UserDefined && d.EliteLevel > level)
+                if (d.Kind == Combat.DesignKind.Elite && d.EliteLevel > level)
                     return $"Next design: {d.Name} at elite {d.EliteLevel}";
             return "Every elite design is open to you";
         }
@@ -250,7 +250,7 @@ namespace SeeFight3D.UI
         }
 
         // Confetti and a soft flash bursting from the anchor, drawn over everything else.
-        void Burst(RectTransform at, Color c, int count)
+        void Burst(RectTransform at, Color c, int count = 18)
         {
             if (at == null || _spark == null) return;
             // The anchor's world-space centre is turned into `_fx` local space, so sparks start on
@@ -413,7 +413,7 @@ namespace SeeFight3D.UI
         }
 
         Button Btn(RectTransform parent, string label, Vector2 box, Vector2 pos, System.Action onClick,
-            bool selected, int fontSize)
+            bool selected = false, int fontSize = 16)
         {
             label = L10n.T(label);
             var img = Img(parent, null, Color.white, box);
@@ -522,7 +522,7 @@ namespace SeeFight3D.UI
         Sprite Bar(string name) => string.IsNullOrEmpty(name) ? null : S("HudV2/Bar/" + name, 0f);
         Sprite DesignSprite(string id) => S("HudV2/Designs/design_" + id, 0f);
 
-        Sprite S(string path, float border)
+        Sprite S(string path, float border = 0f)
         {
             if (_sprites.TryGetValue(path, out var s)) return s;
             s = Resources.Load<Sprite>(path);

@@ -21,6 +21,7 @@ namespace SeeFight3D.UI
         /// both show "Ship Equipment".
         /// </summary>
         enum Tab { Captain, Ships, Foundry, Decks, Chandlery, Crew, Rank, Equipment }
+        public enum EquipSub { Items, Depot, Booster, Sails }
 
         enum CrewGroup { Serving, Ashore, ForHire, Later }
 
@@ -40,7 +41,7 @@ namespace SeeFight3D.UI
         static readonly string[] PageTitles = { "Captain", "Shipyard", "Shop", "Decks", "Ship Equipment", "Crew", "Rank", "Ship Equipment" };
 
         // ---- The Hall of Fame tab ---------------------------------------------------------------
-        static readonly (string, string)[] HallPeriods = {
+        static readonly (string mode, string name)[] HallPeriods = {
             ("day", "Day"), ("week", "Week"), ("month", "Month"), ("all", "All time") };
         string _hallCat = "xp";
         string _hallPeriod = "all";
@@ -63,7 +64,7 @@ namespace SeeFight3D.UI
         static readonly Color ActGreen = new Color(0.17f, 0.5f, 0.22f);
 
         readonly Dictionary<string, Sprite> _sprites = new Dictionary<string, Sprite>();
-        readonly Dictionary<Tab, (Image img, Text label)> _tabs = new Dictionary<Tab, (Image, Text)>();
+        readonly Dictionary<Tab, (Image frame, Text label)> _tabs = new Dictionary<Tab, (Image, Text)>();
         float _rebuildAt = -1f;
         string _selectedDesign = "elite_1";
         float _dockRailX = -1f;
@@ -91,7 +92,7 @@ namespace SeeFight3D.UI
         bool _fGold = true, _fPearls = true;
         string _shopSearch = "";
         int _shopView = 3;   // 0 big, 1 small, 2 list, 3 condensed
-        readonly List<(string key, long units)> _cart = new List<(string, long)>();
+        readonly List<(string Key, long Amount)> _cart = new List<(string, long)>();
         // ---- Ship Equipment: drag-to-move with a quantity dialog ------------------------------
         float _orderAt = -100f;
         readonly HashSet<string> _equipClosed = new HashSet<string>();
@@ -101,7 +102,7 @@ namespace SeeFight3D.UI
         int _moveAmount = 100;
         long _buyAmount = 100;
         readonly Queue<Action> _celebrations = new Queue<Action>();
-        readonly List<(string, ScrollRect)> _scrolls = new List<(string, ScrollRect)>();
+        readonly List<(string key, ScrollRect rect)> _scrolls = new List<(string, ScrollRect)>();
         readonly Dictionary<string, float> _savedScroll = new Dictionary<string, float>();
 
         sealed class MoveDialog
@@ -217,7 +218,7 @@ namespace SeeFight3D.UI
             /// </summary>
             public long UnitPrice(long units) => Cannon != null ? Cannon.Price * units
                                                : Sail != null ? Sail.Price * units
-                                               : Good.Category == GoodCategory.Ammo
+                                               : Good.Category == LoadoutCategory.Ammo
                                                    ? CaptainProfile.AmmoPrice(Good, units)
                                                    : Good.PriceEach * units;
         }

@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using SeeFight3D.Combat;
-using SeeFight3D.Core;
-using SeeFight3D.Core.Cannonballs;
 using SeeFight3D.Net.Profiles;
 using SeeFight3D.UI.Login;
 using SeeFight3D.UI.Settings;
@@ -111,6 +109,8 @@ namespace SeeFight3D.UI
             if (_open && _tab == t) { _open = false; return; }
             Open(t);
         }
+
+        void Toggle(Tab t) => Toggle((int)t);
 
         public void Open(int tab) => Open((Tab)Mathf.Clamp(tab, 0, 7));
 
@@ -281,7 +281,7 @@ namespace SeeFight3D.UI
             t.color = shown < value - 0.5 ? Good : shown > value + 0.5 ? Bad : Foam;
         }
 
-        void Status(string msg, Color c, float secs)
+        void Status(string msg, Color c, float secs = 3f)
         {
             if (_resultText == null) return;
             _resultText.text = msg;

@@ -386,7 +386,7 @@ namespace SeeFight3D.UI {
         }
 
         // Tiny scale-up on pointer hover.
-        private static void Hover(RectTransform target, float scale) {
+        private static void Hover(RectTransform target, float scale = 1.05f) {
             (target.gameObject.GetComponent<LedgerHover>() ?? target.gameObject.AddComponent<LedgerHover>()).Scale = scale;
         }
 

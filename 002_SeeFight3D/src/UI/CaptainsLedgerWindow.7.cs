@@ -9,7 +9,7 @@ namespace SeeFight3D.UI
 {
     public sealed partial class CaptainsLedgerWindow : MonoBehaviour
     {
-        void Order(CaptainProfile.ShopOp op, string id, int level, int amount)
+        void Order(CaptainProfile.ShopOp op, string id, int level = 0, int amount = 1)
         {
             // The tab and time of the order are kept so a later profile update can be matched to
             // this purchase.

@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using SeeFight3D.Combat;
-using SeeFight3D.Input;
 using SeeFight3D.Net;
-using SeeFight3D.Net.Messages;
 using SeeFight3D.Net.Profiles;
 
 namespace SeeFight3D.UI

@@ -6,7 +6,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 using SeeFight3D.Combat;
-using SeeFight3D.Leisure;
+using ItemCategory = SeeFight3D.Combat.LoadoutCategory;
 using SeeFight3D.Net.Profiles;
 using Profile = SeeFight3D.Net.Profiles.CaptainProfile;
 

@@ -134,7 +134,7 @@ namespace SeeFight3D.UI
                 keyArtOn ? 0.35f : 1f);
 
             // The logo badge; a text title stands in when the sprite is missing.
-            var logoSprite = LoginChrome.Sprite("T_LoginLogo", minWide: 0f);
+            var logoSprite = LoginChrome.Sprite("T_LoginLogo", 0f);
             if (logoSprite != null)
             {
                 var logoGo = new GameObject("Logo", typeof(RectTransform), typeof(UnityEngine.UI.Image));
@@ -242,7 +242,7 @@ namespace SeeFight3D.UI
             text.color = UiStyle.ButtonText;
             Shadowed(text);
             var button = go.GetComponent<Button>();
-            UiStyle.Button(image, teal ? UiStyle.Kind.Join : UiStyle.Kind.SetSail, cornerPx: 14);
+            UiStyle.Button(image, teal ? UiStyle.Kind.Join : UiStyle.Kind.SetSail, radius: 14);
             button.onClick.AddListener(onClick);
         }
 

@@ -31,10 +31,10 @@ namespace SeeFight3D.UI
         // Sprites under HudV3/.
         public static bool Has(string name) => Resources.Load<Texture2D>("HudV3/" + name) != null;
 
-        public static Sprite Get(string name, float border)
+        public static Sprite Get(string name, float border = 0f)
             => Load("HudV3/" + name, border);
 
-        public static Sprite Legacy(string path, float border)
+        public static Sprite Legacy(string path, float border = 0f)
             => Load(path, border);
 
         static Sprite Load(string path, float border)

@@ -117,8 +117,8 @@ namespace SeeFight3D.UI
                     var c4 = new Vector3[4];
                     tm.Tiles[0].GetWorldCorners(c4);
                     float wPx = c4[2].x - c4[0].x, hPx = c4[2].y - c4[0].y;
-                    // 4 is the Logbook tile.
-                    tm.DebugTap(4);
+                    // 5 is the Logbook tile.
+                    tm.DebugTap(5);
                     yield return new WaitForSecondsRealtime(1f);
                     // The tile must be at least 12% of the screen height, so on a 1080-pixel
                     // screen that is about 130 pixels.

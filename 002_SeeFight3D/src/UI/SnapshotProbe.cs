@@ -45,7 +45,7 @@ namespace SeeFight3D.UI
             CaptainProfile.SnapshotReceived += on;
             var ledger = CaptainsLedgerWindow.Instance;
             if (ledger == null) { Write(false, "no ledger"); yield break; }
-            ledger.Open(4);                                  // SHOP
+            ledger.Open(2);                                  // SHOP
             float w = 0f;
             while (w < 10f && got == null) { yield return new WaitForSecondsRealtime(0.25f); w += 0.25f; }
             yield return new WaitForSecondsRealtime(1f);     // one more beat so the requipped ship + canvas repaint

@@ -9,7 +9,7 @@ namespace SeeFight3D.UI
     /// through RoundedBar.
     public static class UiStyle
     {
-        public enum Kind { Normal, Primary, Danger, Selected }
+        public enum Kind { Normal, Primary, Danger, Selected, Ok, Join, Reward = Ok, Secondary = Normal, Neutral = Normal, Active = Selected, Highlight = Selected, Bronze = Primary, SetSail = Primary }
 
         public static readonly Color ButtonText = new Color(1.00f, 0.88f, 0.58f);
         public static readonly Color WindowFill = new Color(0.075f, 0.09f, 0.105f, 0.96f);
@@ -22,6 +22,8 @@ namespace SeeFight3D.UI
                 case Kind.Primary: return new Color(0.42f, 0.29f, 0.08f, 0.88f);
                 case Kind.Danger:  return new Color(0.38f, 0.06f, 0.05f, 0.86f);
                 case Kind.Selected: return new Color(0.55f, 0.38f, 0.1f, 0.9f);
+                case Kind.Ok:       return new Color(0.12f, 0.34f, 0.14f, 0.88f);
+                case Kind.Join:     return new Color(0.05f, 0.32f, 0.34f, 0.88f);
                 default:            return new Color(0f, 0f, 0f, 0.66f);
             }
         }

@@ -225,8 +225,8 @@ namespace SeeFight3D.World
 
         void Update()
         {
-            bool on = Settings.GameSettings.Birds;
-            if (_voice != null) _voice.volume = on ? 0.32f * Settings.GameSettings.AmbienceGain : 0f;
+            bool on = UI.Settings.GameSettings.Birds;
+            if (_voice != null) _voice.volume = on ? 0.32f * UI.Settings.GameSettings.AmbienceGain : 0f;
             // Every child is a gull root, so toggling children hides all birds when the setting is
             // off; followers re-activate themselves below only while a ship exists.
             for (int i = 0; i < transform.childCount; i++)

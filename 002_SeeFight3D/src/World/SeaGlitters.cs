@@ -286,7 +286,7 @@ namespace SeeFight3D.World
                         }
                         // The key is spent only once hasKey holds. A captain with unlimited keys
                         // still goes through ServerConsume.
-                        key.ServerConsume(keyIdx);
+                        key.ServerConsume(keyIdx, 1);
                     }
                     // The spot is removed before the reward is granted. A captain later in the
                     // loop, still inside the radius, can then no longer find it, so each spot pays

@@ -6,47 +6,25 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
-
-    [Serializable]
-    public abstract class UnityEventBase
-    {
-        public abstract void RemoveAllListeners();
-        public abstract int GetPersistentEventCount();
-    }
 
     /// <summary>Listeners run in the order added; a listener added during Invoke runs next time.</summary>
     [Serializable]
-    public class UnityEvent : UnityEventBase
+    public class UnityEvent
     {
         readonly List<UnityAction> _calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { if (call != null) _calls.Add(call); }
         public void RemoveListener(UnityAction call) { _calls.Remove(call); }
-        public override void RemoveAllListeners() => _calls.Clear();
-        public override int GetPersistentEventCount() => 0;
+        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
 
     [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
+    public class UnityEvent<T0>
     {
         readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { if (call != null) _calls.Add(call); }
         public void RemoveListener(UnityAction<T0> call) { _calls.Remove(call); }
-        public override void RemoveAllListeners() => _calls.Clear();
-        public override int GetPersistentEventCount() => 0;
+        public void RemoveAllListeners() => _calls.Clear();
         public void Invoke(T0 arg0) { foreach (var c in _calls.ToArray()) c(arg0); }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0, T1> : UnityEventBase
-    {
-        readonly List<UnityAction<T0, T1>> _calls = new List<UnityAction<T0, T1>>();
-        public void AddListener(UnityAction<T0, T1> call) { if (call != null) _calls.Add(call); }
-        public void RemoveListener(UnityAction<T0, T1> call) { _calls.Remove(call); }
-        public override void RemoveAllListeners() => _calls.Clear();
-        public override int GetPersistentEventCount() => 0;
-        public void Invoke(T0 arg0, T1 arg1) { foreach (var c in _calls.ToArray()) c(arg0, arg1); }
     }
 }

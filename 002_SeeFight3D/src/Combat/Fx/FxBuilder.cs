@@ -12,7 +12,7 @@ namespace SeeFight3D.Combat.Fx
         /// Builds a stopped, non-looping, non-emitting system; callers add bursts or a rate and
         /// call Play themselves. A null localRot keeps the identity rotation.
         /// </summary>
-        public static ParticleSystem Make(Transform parent, string name, Material mat, bool simWorld,
+        public static ParticleSystem Make(Transform parent, string name, Material mat, bool simulateInWorldSpace = false,
                                           Quaternion? localRot = null)
         {
             var go = new GameObject(name);
@@ -26,7 +26,7 @@ namespace SeeFight3D.Combat.Fx
             main.playOnAwake     = false;
             main.loop            = false;
             main.duration        = 1f;
-            main.simulationSpace = simWorld ? ParticleSystemSimulationSpace.World
+            main.simulationSpace = simulateInWorldSpace ? ParticleSystemSimulationSpace.World
                                             : ParticleSystemSimulationSpace.Local;
             // Hierarchy scaling lets a scaled parent, such as a ship model, scale the effect with
             // it.

@@ -83,7 +83,7 @@ namespace SeeFight3D.Combat.Fx
         /// delay and only some of them hit.
         /// </summary>
         public void FireBroadside(Transform firer, Transform target,
-            float dealt, bool impactFx, float speed = -1f, VolleyStyle style = null)
+            float dealt, bool impactFx = true, float speed = -1f, VolleyStyle style = null)
         {
             if (firer == null || target == null) return;
             var ports = GunPorts.Resolve(firer, target.position,
@@ -404,7 +404,7 @@ namespace SeeFight3D.Combat.Fx
             if (_lib != null)
             {
                 // A burning fuse along the flight: a flare reads at a glance.
-                burn = FxBuilder.Make(ball.transform, "InFlight", _lib.sparks, parent: true);
+                burn = FxBuilder.Make(ball.transform, "InFlight", _lib.sparks, true);
                 var main = burn.main;
                 main.loop = true;
                 main.duration = 1f;
@@ -567,13 +567,13 @@ namespace SeeFight3D.Combat.Fx
         private void BuildMuzzle(FxRig rig)
         {
             // Bright flash.
-            var flash = FxBuilder.Make(rig.Root.transform, "Flash", _lib.flash, parent: false);
+            var flash = FxBuilder.Make(rig.Root.transform, "Flash", _lib.flash, false);
             FxBuilder.Burst(flash, 2, (0.05f, 0.09f), (0f, 0f), (3.6f, 5.2f), Color.white);
             FxBuilder.Shape(flash, ParticleSystemShapeType.Sphere, 25f, 0.2f);
             rig.Systems.Add(flash);
 
             // Orange flame.
-            var fire = FxBuilder.Make(rig.Root.transform, "Flame", _lib.fire, parent: true);
+            var fire = FxBuilder.Make(rig.Root.transform, "Flame", _lib.fire, true);
             FxBuilder.Burst(fire, 7, (0.12f, 0.22f), (14f, 26f), (1.4f, 2.6f), new Color(1f, 0.62f, 0.22f));
             FxBuilder.Shape(fire, ParticleSystemShapeType.Cone, 9f, 0.25f);
             FxBuilder.SizeOverLife(fire, 0.6f, 1.6f);
@@ -582,7 +582,7 @@ namespace SeeFight3D.Combat.Fx
             rig.Systems.Add(fire);
 
             // Sparks shooting out along the barrel.
-            var sparks = FxBuilder.Make(rig.Root.transform, "Sparks", _lib.sparks, parent: true);
+            var sparks = FxBuilder.Make(rig.Root.transform, "Sparks", _lib.sparks, true);
             FxBuilder.Burst(sparks, 18, (0.25f, 0.7f), (18f, 40f), (0.12f, 0.3f), new Color(1f, 0.72f, 0.3f));
             FxBuilder.Shape(sparks, ParticleSystemShapeType.Cone, 14f, 0.2f);
             FxBuilder.Stretch(sparks, 0.05f, 2f);
@@ -591,7 +591,7 @@ namespace SeeFight3D.Combat.Fx
             rig.Systems.Add(sparks);
 
             // White smoke.
-            var smoke = FxBuilder.Make(rig.Root.transform, "Smoke", _lib.smoke, parent: true);
+            var smoke = FxBuilder.Make(rig.Root.transform, "Smoke", _lib.smoke, true);
             FxBuilder.Burst(smoke, 26, (3.5f, 6.5f), (4f, 18f), (1.8f, 3.2f),
                 new Color(0.9f, 0.89f, 0.86f, 0.5f));
             FxBuilder.Shape(smoke, ParticleSystemShapeType.Cone, 20f, 0.6f);
@@ -612,7 +612,7 @@ namespace SeeFight3D.Combat.Fx
         private void BuildImpact(FxRig rig)
         {
             // Heavy wood splinters.
-            var deb = FxBuilder.Make(rig.Root.transform, "Splinters", _lib.debris, parent: true);
+            var deb = FxBuilder.Make(rig.Root.transform, "Splinters", _lib.debris, true);
             FxBuilder.Burst(deb, 26, (0.9f, 1.8f), (8f, 20f), (0.18f, 0.45f), new Color(0.32f, 0.2f, 0.1f));
             FxBuilder.Shape(deb, ParticleSystemShapeType.Cone, 55f, 0.4f);
             FxBuilder.Stretch(deb, 0.03f, 3.2f);
@@ -621,7 +621,7 @@ namespace SeeFight3D.Combat.Fx
             rig.Systems.Add(deb);
 
             // Small sparks, a little ember glow on timber.
-            var emb = FxBuilder.Make(rig.Root.transform, "Embers", _lib.sparks, parent: true);
+            var emb = FxBuilder.Make(rig.Root.transform, "Embers", _lib.sparks, true);
             FxBuilder.Burst(emb, 22, (0.8f, 2f), (3f, 11f), (0.1f, 0.25f), new Color(1f, 0.6f, 0.2f));
             FxBuilder.Shape(emb, ParticleSystemShapeType.Sphere, 25f, 0.8f);
             FxBuilder.Gravity(emb, -0.08f);
@@ -630,7 +630,7 @@ namespace SeeFight3D.Combat.Fx
             rig.Systems.Add(emb);
 
             // Smoke bubbling out of the hole.
-            var smoke = FxBuilder.Make(rig.Root.transform, "Smoke", _lib.smoke, parent: true);
+            var smoke = FxBuilder.Make(rig.Root.transform, "Smoke", _lib.smoke, true);
             FxBuilder.Burst(smoke, 14, (3f, 5.5f), (1.5f, 5f), (1.8f, 3f),
                 new Color(0.36f, 0.34f, 0.33f, 0.55f));
             FxBuilder.Shape(smoke, ParticleSystemShapeType.Sphere, 25f, 0.8f);
@@ -654,7 +654,7 @@ namespace SeeFight3D.Combat.Fx
             var up = Quaternion.Euler(-90f, 0f, 0f);
 
             // The column shooting up.
-            var col = FxBuilder.Make(rig.Root.transform, "Column", _lib.spray, parent: true, up);
+            var col = FxBuilder.Make(rig.Root.transform, "Column", _lib.spray, true, up);
             // Particle counts and column speed scale with big. At 1.8 the column gets 47 particles
             // instead of 26, and speeds of 25–43 instead of 14–24.
             FxBuilder.Burst(col, Mathf.RoundToInt(26 * big), (1.1f, 1.9f),
@@ -667,7 +667,7 @@ namespace SeeFight3D.Combat.Fx
             rig.Systems.Add(col);
 
             // Droplets that land back around.
-            var crown = FxBuilder.Make(rig.Root.transform, "Crown", _lib.droplets, parent: true, up);
+            var crown = FxBuilder.Make(rig.Root.transform, "Crown", _lib.droplets, true, up);
             FxBuilder.Burst(crown, Mathf.RoundToInt(46 * big), (0.7f, 1.4f),
                 (7f, 15f * big), (0.16f, 0.4f), new Color(1f, 1f, 1f, 0.9f));
             FxBuilder.Shape(crown, ParticleSystemShapeType.Cone, 38f, 0.8f);
@@ -676,7 +676,7 @@ namespace SeeFight3D.Combat.Fx
             rig.Systems.Add(crown);
 
             // Misty halo.
-            var mist = FxBuilder.Make(rig.Root.transform, "Mist", _lib.smoke, parent: true, up);
+            var mist = FxBuilder.Make(rig.Root.transform, "Mist", _lib.smoke, true, up);
             FxBuilder.Burst(mist, Mathf.RoundToInt(6 * big), (1.8f, 3f), (1.5f, 5f),
                 (2.6f, 4.4f), new Color(0.95f, 0.97f, 1f, 0.28f));
             FxBuilder.Shape(mist, ParticleSystemShapeType.Cone, 30f, 1.2f);
@@ -687,7 +687,7 @@ namespace SeeFight3D.Combat.Fx
             rig.Systems.Add(mist);
 
             // White ring spreading over the water.
-            var ring = FxBuilder.Make(rig.Root.transform, "FoamRing", _lib.foam, parent: true);
+            var ring = FxBuilder.Make(rig.Root.transform, "FoamRing", _lib.foam, true);
             FxBuilder.Burst(ring, 2, (2.4f, 3.4f), (0f, 0f), (3f * big, 4f * big),
                 new Color(1f, 1f, 1f, 0.85f));
             // Horizontal on the surface.

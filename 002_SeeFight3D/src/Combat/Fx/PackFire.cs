@@ -13,7 +13,7 @@ namespace SeeFight3D.Combat.Fx
         /// <summary>Instantiate one layered burst under <paramref name="parent"/>. Returns the
         /// instance (caller owns the lifetime); null if the prefab is unavailable.</summary>
         public static GameObject Spawn(Size size, Transform parent, Vector3 localPos,
-                                       float scale, bool withSmoke = true)
+                                       float scale, bool withSmoke = true, bool loop = false)
         {
             if (Application.isBatchMode) return null;
             // The prefab path is built from the enum name, for example
@@ -38,6 +38,7 @@ namespace SeeFight3D.Combat.Fx
                 var main = particles.main;
                 // Without Hierarchy mode the particles would ignore the transform scale set above.
                 main.scalingMode = ParticleSystemScalingMode.Hierarchy;
+                if (loop) main.loop = true; // the burst repeats, so the fire keeps burning
                 // The pack's heat-haze layers read as a white panel; switch them off.
                 var r = particles.GetComponent<ParticleSystemRenderer>();
                 if (r != null && r.sharedMaterial != null && r.sharedMaterial.name.Contains("Heat_Haze"))

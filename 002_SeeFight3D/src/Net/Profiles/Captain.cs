@@ -31,7 +31,7 @@ namespace SeeFight3D.Net.Profiles
             Dirty = true;
         }
 
-        public void Hall(string stat, long delta)
+        public void Hall(string stat, long delta = 1)
         {
             // Only positive increments count toward hall-of-fame totals; zero or negative deltas
             // are ignored.

@@ -184,7 +184,7 @@ namespace SeeFight3D.Net.Profiles
             // Every pickup grants the fixed treasure renown, whatever its xp, gold or pearls.
             ServerGrantRenown(RankCatalog.Rules.treasure);
             Grant(xp, 0, gold, "glitter");
-            ServerQuestEvent("glitter");
+            ServerQuestEvent("glitter", "", 1);
             var loadout = GetComponent<ShipLoadout>();
             if (loadout != null) loadout.ServerNotice(notice, true);
         }

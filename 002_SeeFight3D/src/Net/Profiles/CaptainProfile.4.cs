@@ -1,11 +1,8 @@
 using Unity.Netcode;
 using UnityEngine;
 using SeeFight3D.Combat;
-using SeeFight3D.Combat.Ai;
 using SeeFight3D.Combat.Fx;
-using SeeFight3D.Net.Persist;
 using SeeFight3D.Net.Security;
-using SeeFight3D.Core;
 
 namespace SeeFight3D.Net.Profiles
 {

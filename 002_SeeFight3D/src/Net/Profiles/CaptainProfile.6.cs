@@ -26,7 +26,7 @@ namespace SeeFight3D.Net.Profiles
             _crewTick = Math.Max(0, seconds) + 1f;
         }
 
-        public void DevGrant(long xp, long elp, long gold, long pearls, long crystals)
+        public void DevGrant(long xp, long elp, long gold, long pearls, long crystals = 0)
         {
             // Only the spawned owner may send the request; the server checks again before applying
             // it.

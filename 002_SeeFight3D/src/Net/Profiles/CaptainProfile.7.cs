@@ -35,7 +35,10 @@ namespace SeeFight3D.Net.Profiles
             PresetDelete = 18,
             BuySail = 19,
             EquipSail = 20,
-            UnequipSail = 21
+            UnequipSail = 21,
+            RepairShip = 22,
+            Max = BuyAmmoShots,
+            BuyShip = BuyDesign
         }
 
         /// <summary>

@@ -433,7 +433,7 @@ namespace SeeFight3D.Net.Profiles
 
         public static event Action<CaptainProfile> GuildChanged; // a captain's guild arrived
 
-        bool Guard(string key, float perSecond, float burst)
+        bool Guard(string key, float perSecond = 1f, float burst = 3f)
             => Net.Security.PacketGuard.Allow(OwnerClientId, key, perSecond, burst);
 
         public CrewStats CrewStatsNow => Crew;

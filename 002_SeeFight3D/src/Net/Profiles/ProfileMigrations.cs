@@ -37,7 +37,7 @@ namespace SeeFight3D.Net.Profiles
                 // Grants start stock only for limited cannon entries from index 23 on that the
                 // player holds none of, so existing counts are never overwritten.
                 foreach (LoadoutEntry e in LoadoutCatalog.All)
-                    if (e.Category == EntryCategory.Cannon && !e.Unlimited && e.StartCount > 0
+                    if (e.Category == LoadoutCategory.Cannon && !e.Unlimited && e.StartCount > 0
                         && p.Count(e.Id) == 0 && e.Index >= 23)
                         p.SetCount(e.Id, e.StartCount);
                 // A profile with no cannons gets one starter stack of 20, all equipped.
@@ -101,7 +101,7 @@ namespace SeeFight3D.Net.Profiles
                 // Same grant as version 2 but for any cannon not retired, regardless of index;
                 // held counts above zero are kept.
                 foreach (LoadoutEntry e in LoadoutCatalog.All)
-                    if (e.Category == EntryCategory.Cannon && !e.Retired && e.StartCount > 0
+                    if (e.Category == LoadoutCategory.Cannon && !e.Retired && e.StartCount > 0
                         && p.Count(e.Id) == 0) p.SetCount(e.Id, e.StartCount);
                 p.version = 6;
             }

@@ -20,7 +20,7 @@ namespace SeeFight3D.UI.Settings
     public static class KeyBindings
     {
         // Defaults — what a fresh install uses.
-        public static readonly (Bind, string, Key)[] Defaults = {
+        public static readonly (Bind target, string label, Key key)[] Defaults = {
             (Bind.PanUp,"Pan camera up",Key.W),             (Bind.PanDown,"Pan camera down",Key.S),
             (Bind.PanLeft,"Pan camera left",Key.A),         (Bind.PanRight,"Pan camera right",Key.D),
             (Bind.ToTheShip,"To the ship (centre camera)",Key.Space),

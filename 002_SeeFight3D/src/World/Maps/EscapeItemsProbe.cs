@@ -546,7 +546,7 @@ namespace SeeFight3D.World.Maps
                 int i1 = lo.Count(53);
                 int unlimitedAmmo = 0, ammo = 0;
                 foreach (var e in LoadoutCatalog.All)
-                    if (e.Category == ItemCategory.Ammo && !e.Retired) { ammo++;
+                    if (e.Category == LoadoutCategory.Ammo && !e.Retired) { ammo++;
                                                                           if (lo.IsUnlimited(e.Index)) unlimitedAmmo++; }
                 bool hall = lo.AdminStock;
                 // Admin: count unchanged, stealth on, all ammo unlimited. Guest: exactly one

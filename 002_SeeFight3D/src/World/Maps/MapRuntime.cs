@@ -349,7 +349,7 @@ namespace SeeFight3D.World.Maps
             var water = FindAnyObjectByType<OceanWaterSetup>();
             if (water != null)
                 water.ConfigureMesh(Application.isBatchMode ? 64 : 256, 3200f,
-                    keepWhenGenerated: !Application.isBatchMode);
+                    graded: !Application.isBatchMode);
         }
 
         internal static void ApplyWater(MapDefinition def)

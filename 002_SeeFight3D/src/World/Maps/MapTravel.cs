@@ -54,7 +54,7 @@ namespace SeeFight3D.World.Maps
                 while (t < 1f) { _group.alpha = t; yield return null; t += Time.unscaledDeltaTime / 0.7f; }
                 _group.alpha = 1f;
                 // Record the destination and join the next session locally.
-                MapSession.TravelTo(target.id);
+                MapSession.TravelTo(target.id, null);
                 SettingsStore.SetInt("SeeFight3D.JoinLocal", 1);
                 SettingsStore.Save();
 

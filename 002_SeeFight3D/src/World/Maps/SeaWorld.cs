@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SeeFight3D.Core.Models;
 using UnityEngine;
 
 namespace SeeFight3D.World.Maps

@@ -1,5 +1,4 @@
 using System.Collections;
-using SeeFight3D.Core.Models;
 using SeeFight3D.UI.Login;
 using SeeFight3D.UI;
 using UnityEngine;

@@ -1,0 +1,53 @@
+// Stand-in for the Unity engine: UnityEngine.Profiling and Unity.Profiling (markers do nothing; memory figures come from the .NET heap).
+using System;
+
+namespace UnityEngine.Profiling
+{
+    public static class Profiler
+    {
+        public static void BeginSample(string name) { }
+        public static void BeginSample(string name, Object targetObject) { }
+        public static void EndSample() { }
+        public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
+        public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().TotalCommittedBytes;
+    }
+}
+
+namespace Unity.Profiling
+{
+    public readonly struct ProfilerCategory
+    {
+        readonly string _name;
+        public ProfilerCategory(string categoryName) { _name = categoryName; }
+        public string Name => _name;
+        public static ProfilerCategory Render => new ProfilerCategory("Render");
+        public static ProfilerCategory Scripts => new ProfilerCategory("Scripts");
+        public static ProfilerCategory Gui => new ProfilerCategory("GUI");
+        public static ProfilerCategory Physics => new ProfilerCategory("Physics");
+        public static ProfilerCategory Particles => new ProfilerCategory("Particles");
+        public static ProfilerCategory Memory => new ProfilerCategory("Memory");
+        public static ProfilerCategory Internal => new ProfilerCategory("Internal");
+    }
+
+    [Flags]
+    public enum ProfilerRecorderOptions { None = 0, StartImmediately = 1, KeepAliveDuringDomainReload = 2, CollectOnlyOnCurrentThread = 4, WrapAroundWhenCapacityReached = 8, SumAllSamplesInFrame = 16, GpuRecorder = 64, Default = 24 }
+
+    /// No profiler runs in the stand-in: a recorder is never valid.
+    public struct ProfilerRecorder : IDisposable
+    {
+        public static ProfilerRecorder StartNew(ProfilerCategory category, string statName, int capacity = 1, ProfilerRecorderOptions options = ProfilerRecorderOptions.Default) => default;
+        public bool Valid => false;
+        public long LastValue => 0;
+        public void Dispose() { }
+    }
+
+    public readonly struct ProfilerMarker
+    {
+        public ProfilerMarker(string name) { }
+        public ProfilerMarker(ProfilerCategory category, string name) { }
+        public void Begin() { }
+        public void End() { }
+        public AutoScope Auto() => default;
+        public readonly struct AutoScope : IDisposable { public void Dispose() { } }
+    }
+}
