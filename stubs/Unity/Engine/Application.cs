@@ -31,11 +31,18 @@ namespace UnityEngine
         public static event LowMemoryCallback lowMemory;
         public static event Action<string> deepLinkActivated;
 
+        [ThreadStatic] static bool s_InLogCallback;
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            try { logMessageReceivedThreaded?.Invoke(condition, stackTrace, type); } catch (Exception) { }
-            if (UnityStandIn.Player.IsMainThread) { try { logMessageReceived?.Invoke(condition, stackTrace, type); } catch (Exception) { } }
-            else UnityStandIn.Player.Post(() => logMessageReceived?.Invoke(condition, stackTrace, type));
+            if (s_InLogCallback) return;
+            s_InLogCallback = true;
+            try
+            {
+                try { logMessageReceivedThreaded?.Invoke(condition, stackTrace, type); } catch (Exception) { }
+                if (UnityStandIn.Player.IsMainThread) { try { logMessageReceived?.Invoke(condition, stackTrace, type); } catch (Exception) { } }
+                else UnityStandIn.Player.Post(() => logMessageReceived?.Invoke(condition, stackTrace, type));
+            }
+            finally { s_InLogCallback = false; }
         }
         internal static bool AskToQuit()
         {

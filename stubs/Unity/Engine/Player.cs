@@ -144,6 +144,7 @@ namespace UnityStandIn
             Coroutines.Resume(2);
             Lifecycle.ProcessDestroyQueue();
             Lifecycle.Compact();
+            PlayerPrefs.FlushIfDue();
         }
 
         static void Safe(Action a)

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: PlayerPrefs kept in a JSON file under Application.persistentDataPath.
+// Stand-in for the Unity engine: PlayerPrefs kept in a JSON file under Application.persistentDataPath (written by Save, each second from the loop, and at quit).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,7 +31,7 @@ namespace UnityEngine
                 return s_Values;
             }
         }
-        static void Set(string key, JToken value) { lock (s_Lock) { Values[key] = value; s_Dirty = true; Save(); } }
+        static void Set(string key, JToken value) { lock (s_Lock) { Values[key] = value; s_Dirty = true; } }
         static JToken Get(string key) { lock (s_Lock) return Values.TryGetValue(key, out var v) ? v : null; }
 
         public static void SetInt(string key, int value) => Set(key, new JValue(value));
@@ -44,8 +44,16 @@ namespace UnityEngine
         public static string GetString(string key, string defaultValue) { var v = Get(key); return v != null && v.Type == JTokenType.String ? (string)v : defaultValue; }
         public static string GetString(string key) => GetString(key, "");
         public static bool HasKey(string key) { lock (s_Lock) return Values.ContainsKey(key); }
-        public static void DeleteKey(string key) { lock (s_Lock) { if (Values.Remove(key)) { s_Dirty = true; Save(); } } }
-        public static void DeleteAll() { lock (s_Lock) { Values.Clear(); s_Dirty = true; Save(); } }
+        public static void DeleteKey(string key) { lock (s_Lock) { if (Values.Remove(key)) s_Dirty = true; } }
+        public static void DeleteAll() { lock (s_Lock) { Values.Clear(); s_Dirty = true; } }
+        static float s_LastFlush;
+        /// <summary>The player loop writes changes out at most once a second (and at quit).</summary>
+        internal static void FlushIfDue()
+        {
+            if (!s_Dirty || Time.realtimeSinceStartup - s_LastFlush < 1f) return;
+            s_LastFlush = Time.realtimeSinceStartup;
+            Save();
+        }
         public static void Save()
         {
             lock (s_Lock)

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Screen (a fixed 1920x1080 display), Display, SystemInfo, Gizmos (no-ops), LayerMask, Cursor.
+// Stand-in for the Unity engine: Screen (a fixed 1920x1080 display), Display, SystemInfo, Gizmos (no-ops), LayerMask, Cursor, SleepTimeout, GUIUtility (in-memory clipboard).
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -62,6 +62,20 @@ namespace UnityEngine
         public bool active => true;
         public void Activate() { }
         public void SetRenderingResolution(int w, int h) { }
+    }
+
+    public static class SleepTimeout
+    {
+        public const int NeverSleep = -1;
+        public const int SystemSetting = -2;
+    }
+
+    public static class GUIUtility
+    {
+        /// <summary>The clipboard: kept in memory.</summary>
+        public static string systemCopyBuffer { get; set; } = "";
+        public static int hotControl { get; set; }
+        public static int keyboardControl { get; set; }
     }
 
     public static class Cursor

@@ -52,7 +52,6 @@ namespace UnityEngine.UI
         public Navigation navigation { get; set; } = new Navigation { mode = Navigation.Mode.Automatic };
         Graphic m_TargetGraphic;
         public Graphic targetGraphic { get => m_TargetGraphic; set => m_TargetGraphic = value; }
-        public Image image { get => m_TargetGraphic as Image; set => m_TargetGraphic = value; }
 
         protected virtual void Awake() { if (m_TargetGraphic == null) m_TargetGraphic = GetComponent<Graphic>(); }
 
