@@ -17,6 +17,9 @@ namespace UnityEngine
 
     public abstract class Collider : Component
     {
+        // Every collider made, so queries need not walk the whole scene.
+        internal static readonly List<Collider> s_All = new List<Collider>();
+        protected Collider() { s_All.Add(this); }
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         /// The world box around the shape.
@@ -89,12 +92,25 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
-        static List<Collider> Live(int layerMask, QueryTriggerInteraction q)
+        // The live colliders and their world boxes, taken once a frame (or when colliders are
+        // added), as Unity's queries see the transforms of the last physics sync.
+        static int s_Frame = -1, s_Count = -1;
+        static readonly List<(Collider c, Bounds b)> s_Live = new List<(Collider, Bounds)>();
+
+        static List<(Collider c, Bounds b)> Live(int layerMask, QueryTriggerInteraction q)
         {
+            if (s_Frame != Time.frameCount || s_Count != Collider.s_All.Count)
+            {
+                Collider.s_All.RemoveAll(c => c == null);
+                s_Live.Clear();
+                foreach (var c in Collider.s_All)
+                    if (!c.gameObject.m_IsAsset && c.gameObject.activeInHierarchy) s_Live.Add((c, c.bounds));
+                s_Frame = Time.frameCount; s_Count = Collider.s_All.Count;
+            }
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            var l = new List<Collider>();
-            foreach (var c in Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
-                if (c != null && c.enabled && (triggers || !c.isTrigger) && (layerMask & (1 << c.gameObject.layer)) != 0) l.Add(c);
+            var l = new List<(Collider c, Bounds b)>();
+            foreach (var e in s_Live)
+                if (e.c != null && e.c.enabled && (triggers || !e.c.isTrigger) && (layerMask & (1 << e.c.gameObject.layer)) != 0) l.Add(e);
             return l;
         }
 
@@ -102,8 +118,8 @@ namespace UnityEngine
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var l = new List<Collider>();
-            foreach (var c in Live(layerMask, queryTriggerInteraction))
-                if ((c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) l.Add(c);
+            foreach (var (c, b) in Live(layerMask, queryTriggerInteraction))
+                if (b.SqrDistance(position) <= radius * radius && (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius) l.Add(c);
             return l.ToArray();
         }
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
@@ -135,7 +151,11 @@ namespace UnityEngine
             var l = new List<RaycastHit>();
             if (dir.sqrMagnitude < 1e-12f) return l;
             dir = dir.normalized;
-            foreach (var c in Live(layerMask, q)) if (Cast(c, origin, dir, radius, maxDistance, out var h)) l.Add(h);
+            foreach (var (c, b) in Live(layerMask, q))
+            {
+                var box = b; box.Expand(radius * 2f);
+                if (box.IntersectRay(new Ray(origin, dir), out float near) && near <= maxDistance && Cast(c, origin, dir, radius, maxDistance, out var h)) l.Add(h);
+            }
             l.Sort((a, b) => a.distance.CompareTo(b.distance));
             return l;
         }
