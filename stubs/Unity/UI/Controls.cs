@@ -238,7 +238,6 @@ namespace UnityEngine.UI
             {
                 DeactivateInputField();
             }
-            eventData.Use();
         }
     }
 
@@ -357,16 +356,9 @@ namespace UnityEngine.UI
     public class Scrollbar : Selectable
     {
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
-        [Serializable] public class ScrollEvent : UnityEvent<float> { }
 
-        float m_Value;
         public RectTransform handleRect { get; set; }
         public Direction direction { get; set; }
-        public float size { get; set; } = 0.2f;
-        public float value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
-        void Set(float v, bool notify) { v = Mathf.Clamp01(v); if (v == m_Value) return; m_Value = v; if (notify) onValueChanged.Invoke(v); }
     }
 
     public class Slider : Selectable
@@ -379,15 +371,7 @@ namespace UnityEngine.UI
         public Direction direction { get; set; }
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1;
-        public float value { get => m_Value; set => Set(value, true); }
-        public void SetValueWithoutNotify(float input) => Set(input, false);
         public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-        void Set(float v, bool notify)
-        {
-            v = Mathf.Clamp(v, minValue, maxValue);
-            if (v == m_Value) return;
-            m_Value = v;
-            if (notify) onValueChanged.Invoke(v);
-        }
+        public void SetValueWithoutNotify(float input) => m_Value = Mathf.Clamp(input, minValue, maxValue);
     }
 }

@@ -30,8 +30,6 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public class PointerEventData : BaseEventData

@@ -116,7 +116,6 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
         public Vector2Int softness { get; set; }
     }
 

@@ -20,7 +20,6 @@ namespace UnityEngine.InputSystem
     public abstract class InputControl
     {
         public string name { get; internal set; }
-        public override string ToString() => name;
     }
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct

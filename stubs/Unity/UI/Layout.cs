@@ -9,7 +9,6 @@ namespace UnityEngine
     public class RectOffset
     {
         public int left, right, top, bottom;
-        public RectOffset() { }
         public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
@@ -20,16 +19,14 @@ namespace UnityEngine.UI
 {
     public class LayoutElement : UIBehaviour
     {
-        public float minWidth { get; set; } = -1;
         public float minHeight { get; set; } = -1;
-        public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
     }
 
     [RequireComponent(typeof(RectTransform))]
     public abstract class LayoutGroup : UIBehaviour
     {
-        public RectOffset padding { get; set; } = new RectOffset();
+        public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
         internal abstract void Arrange();
         internal abstract float Preferred(int axis);
         internal RectTransform Rt => transform as RectTransform;
@@ -173,7 +170,7 @@ namespace UnityEngine.UI
         public static float Preferred(RectTransform rt, int axis)
         {
             var le = Element(rt);
-            float v = le != null ? (axis == 0 ? le.preferredWidth : le.preferredHeight) : -1;
+            float v = le != null && axis == 1 ? le.preferredHeight : -1;
             if (v >= 0) return Mathf.Max(v, Min(rt, axis));
             float p = 0;
             var text = rt.GetComponent<Text>();
@@ -186,7 +183,7 @@ namespace UnityEngine.UI
         public static float Min(RectTransform rt, int axis)
         {
             var le = Element(rt);
-            return le != null ? Mathf.Max(0, axis == 0 ? le.minWidth : le.minHeight) : 0;
+            return le != null && axis == 1 ? Mathf.Max(0, le.minHeight) : 0;
         }
     }
 

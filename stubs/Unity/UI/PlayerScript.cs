@@ -19,7 +19,7 @@ namespace UnityStandIn
     /// <summary>
     /// Before each frame: moves the input devices on a frame, lays out the UI, and runs the script given by
     /// <c>--script FILE</c> (or <c>-</c> for standard input), one command a line, one command a frame:
-    /// <c>wait SECONDS</c>, <c>click TEXT</c>, <c>type FIELD TEXT</c>, <c>key KEY</c>, <c>screen</c>, <c>quit</c>.
+    /// <c>wait SECONDS</c>, <c>click TEXT</c> (or <c>click @X,Y</c> at a screen point), <c>type FIELD TEXT</c>, <c>key KEY</c>, <c>screen</c>, <c>quit</c>.
     /// Blank lines and lines starting with # are skipped.
     /// </summary>
     internal static class PlayerScript
@@ -80,7 +80,10 @@ namespace UnityStandIn
                 case "wait":
                     s_WaitUntil = Time.unscaledTime + float.Parse(rest, CultureInfo.InvariantCulture);
                     break;
-                case "click": Click(Unquote(rest)); break;
+                case "click":
+                    if (rest.StartsWith("@")) { var xy = rest.Substring(1).Split(','); Press(new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture))); }
+                    else Click(Unquote(rest));
+                    break;
                 case "type":
                     string field, text;
                     if (rest.StartsWith("\"")) { int q = rest.IndexOf('"', 1); field = rest.Substring(1, q < 0 ? rest.Length - 1 : q - 1); text = q < 0 ? "" : rest.Substring(q + 1).Trim(); }
@@ -158,8 +161,14 @@ namespace UnityStandIn
                 point = r.center;
                 Say("click: \"" + label + "\" is covered; clicking what is on top");
             }
+            Press(point.Value);
+        }
+
+        // Moves the pointer to a screen point and presses and releases the left button there.
+        static void Press(Vector2 point)
+        {
             var mouse = Mouse.current;
-            mouse.MoveTo(point.Value);
+            mouse.MoveTo(point);
             s_Steps.Enqueue(() => mouse.SetLeft(true));
             s_Steps.Enqueue(() => mouse.SetLeft(false));
         }

@@ -19,8 +19,6 @@ namespace UnityEngine
         Vector2 m_SizeDelta = new Vector2(100, 100), m_AnchoredPosition;
         Vector3 m_Synced;
 
-        public RectTransform() { }
-
         public Vector2 anchorMin { get => m_AnchorMin; set { if (value == m_AnchorMin) return; Pull(); m_AnchorMin = value; Push(); } }
         public Vector2 anchorMax { get => m_AnchorMax; set { if (value == m_AnchorMax) return; Pull(); m_AnchorMax = value; Push(); } }
         public Vector2 pivot { get => m_Pivot; set { if (value == m_Pivot) return; Pull(); m_Pivot = value; Push(); } }
