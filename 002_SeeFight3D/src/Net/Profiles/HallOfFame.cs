@@ -186,6 +186,42 @@ namespace SeeFight3D.Net.Profiles
 			return long.TryParse(delta.Substring(i, e - i), out var v) ? v : 0;
 		}
 
+		/// <summary>The period delta one ledger line carries ("cat:n,…"), or null when it carries none.</summary>
+		public static string PeriodDelta(LedgerEntry l)
+		{
+			if (l == null || string.IsNullOrEmpty(l.uid) || string.IsNullOrEmpty(l.reason) || l.delta == null) return null;
+			var parts = new List<string>();
+			if (l.reason == "hall")
+			{
+				foreach (var cat in new[] { "damage", "monster_sinks", "boss_sinks" })
+				{
+					var n = Num(l.delta, cat + ":");
+					if (n > 0) parts.Add($"{cat}:{n}");
+				}
+			}
+			else
+			{
+				var xp = Num(l.delta, "xp:+");
+				if (xp > 0) parts.Add($"xp:{xp}");
+				if (l.reason == "renown")
+				{
+					var r = Num(l.delta, "renown:+");
+					if (r > 0) parts.Add($"renown:{r}");
+				}
+				var earned = l.delta.Contains("xp:+");
+				// A sink, boarding or admiral line counts as a sinking only when it also
+				// earned xp, matching how the snapshot counters feed "npc_sinks" and
+				// "sinkings".
+				if ((l.reason == "sink" || l.reason == "board" || l.reason == "admiral") && earned) { parts.Add("npc_sinks:1"); parts.Add("sinkings:1"); }
+				if (l.reason == "board" && earned) parts.Add("boardings:1");
+				if (l.reason == "pvp_sink") { parts.Add("player_sinks:1"); parts.Add("sinkings:1"); }
+				if (l.reason == "quest" && l.delta.Contains(":turn_in")) parts.Add("quests:1");
+				if (l.reason == "event" && l.delta.Contains("pearls:")) parts.Add("events:1");
+				if (l.reason == "glitter" && earned) parts.Add("treasures:1");
+			}
+			return parts.Count > 0 ? string.Join(",", parts) : null;
+		}
+
 		// Period-only stream (never touches "all" buckets): replay every
 		// ledger delta line into the period table. Re-running this clears
 		// the period buckets first, so it is idempotent.
@@ -200,37 +236,8 @@ namespace SeeFight3D.Net.Profiles
 				// change, which drives tie order in Query.
 				foreach (var l in lines.OrderBy(x => x.atUnixMs))
 				{
-					if (l == null || string.IsNullOrEmpty(l.uid) || string.IsNullOrEmpty(l.reason) || l.delta == null) continue;
-					var parts = new List<string>();
-					if (l.reason == "hall")
-					{
-						foreach (var cat in new[] { "damage", "monster_sinks", "boss_sinks" })
-						{
-							var n = Num(l.delta, cat + ":");
-							if (n > 0) parts.Add($"{cat}:{n}");
-						}
-					}
-					else
-					{
-						var xp = Num(l.delta, "xp:+");
-						if (xp > 0) parts.Add($"xp:{xp}");
-						if (l.reason == "renown")
-						{
-							var r = Num(l.delta, "renown:+");
-							if (r > 0) parts.Add($"renown:{r}");
-						}
-						var earned = l.delta.Contains("xp:+");
-						// A sink, boarding or admiral line counts as a sinking only when it also
-						// earned xp, matching how the snapshot counters feed "npc_sinks" and
-						// "sinkings".
-						if ((l.reason == "sink" || l.reason == "board" || l.reason == "admiral") && earned) { parts.Add("npc_sinks:1"); parts.Add("sinkings:1"); }
-						if (l.reason == "board" && earned) parts.Add("boardings:1");
-						if (l.reason == "pvp_sink") { parts.Add("player_sinks:1"); parts.Add("sinkings:1"); }
-						if (l.reason == "quest" && l.delta.Contains(":turn_in")) parts.Add("quests:1");
-						if (l.reason == "event" && l.delta.Contains("pearls:")) parts.Add("events:1");
-						if (l.reason == "glitter" && earned) parts.Add("treasures:1");
-					}
-					if (parts.Count > 0) ApplyPeriods(l.uid, string.Join(",", parts), l.atUnixMs);
+					var d = PeriodDelta(l);
+					if (d != null) ApplyPeriods(l.uid, d, l.atUnixMs);
 				}
 				_rebuilt = version;
 				_dirty = true;

@@ -70,47 +70,9 @@ namespace SeeFight3D.Net.Profiles
             foreach (var k in _store.AppendLedger(lines)) _ledgerKeys[k] = DateTime.UtcNow;
             foreach (var e in fresh)
             {
-                var d = PeriodDelta(e);
+                var d = HallOfFame.PeriodDelta(e);
                 if (d != null) _hall.Apply(e.uid, d, e.atUnixMs);
             }
-        }
-
-        /// <summary>The Hall period delta one ledger line carries, the same way HallOfFame.RebuildPeriods reads it.</summary>
-        static string PeriodDelta(LedgerEntry l)
-        {
-            if (string.IsNullOrEmpty(l.uid) || string.IsNullOrEmpty(l.reason) || l.delta == null) return null;
-            var parts = new List<string>();
-            if (l.reason == "hall")
-            {
-                foreach (var cat in new[] { "damage", "monster_sinks", "boss_sinks" })
-                {
-                    var n = Num(l.delta, cat + ":");
-                    if (n > 0) parts.Add($"{cat}:{n}");
-                }
-                return parts.Count > 0 ? string.Join(",", parts) : null;
-            }
-            var xp = Num(l.delta, "xp:+");
-            if (xp > 0) parts.Add($"xp:{xp}");
-            var rn = l.reason == "renown" ? Num(l.delta, "renown:+") : 0;
-            if (rn > 0) parts.Add($"renown:{rn}");
-            var earned = l.delta.Contains("xp:+");
-            if ((l.reason == "sink" || l.reason == "board" || l.reason == "admiral") && earned) { parts.Add("npc_sinks:1"); parts.Add("sinkings:1"); }
-            if (l.reason == "board" && earned) parts.Add("boardings:1");
-            if (l.reason == "pvp_sink") { parts.Add("player_sinks:1"); parts.Add("sinkings:1"); }
-            if (l.reason == "quest" && l.delta.Contains(":turn_in")) parts.Add("quests:1");
-            if (l.reason == "event" && l.delta.Contains("pearls:")) parts.Add("events:1");
-            if (l.reason == "glitter" && earned) parts.Add("treasures:1");
-            return parts.Count > 0 ? string.Join(",", parts) : null;
-        }
-
-        static long Num(string delta, string key)
-        {
-            var i = delta.IndexOf(key, StringComparison.Ordinal);
-            if (i < 0) return 0;
-            i += key.Length;
-            int e = i;
-            while (e < delta.Length && (char.IsDigit(delta[e]) || delta[e] == '-')) e++;
-            return long.TryParse(delta.Substring(i, e - i), out var v) ? v : 0;
         }
 
         ProfileResponse Heartbeat(ProfileRequest r)
