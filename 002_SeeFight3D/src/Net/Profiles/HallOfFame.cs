@@ -215,7 +215,7 @@ namespace SeeFight3D.Net.Profiles
 				if ((l.reason == "sink" || l.reason == "board" || l.reason == "admiral") && earned) { parts.Add("npc_sinks:1"); parts.Add("sinkings:1"); }
 				if (l.reason == "board" && earned) parts.Add("boardings:1");
 				if (l.reason == "pvp_sink") { parts.Add("player_sinks:1"); parts.Add("sinkings:1"); }
-				if (l.reason == "quest" && l.delta.Contains(":turn_in")) parts.Add("quests:1");
+				if (l.reason == "quest" && l.delta.Contains(":done")) parts.Add("quests:1");
 				if (l.reason == "event" && l.delta.Contains("pearls:")) parts.Add("events:1");
 				if (l.reason == "glitter" && earned) parts.Add("treasures:1");
 			}

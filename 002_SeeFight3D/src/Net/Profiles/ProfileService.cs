@@ -97,6 +97,8 @@ namespace SeeFight3D.Net.Profiles
 
         void Load()
         {
+            // The saved Hall first: the profiles' totals and names, newer than its last save, go over it.
+            _hall.Load(ReadFile(HallPath));
             LoadAccounts();
             foreach (var a in _accounts.accounts)
             {
@@ -110,7 +112,6 @@ namespace SeeFight3D.Net.Profiles
                 var g = Parse<Guild>(json, "a guild");
                 if (g != null && !string.IsNullOrEmpty(g.id)) _guilds[g.id] = g;
             }
-            _hall.Load(ReadFile(HallPath));
             _ranking.Load(ReadFile(RankingPath));
             var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // Two months of ledger cover the current and the previous month bucket.
