@@ -200,9 +200,9 @@ namespace SeeFight3D.World.Maps
                     cp.Shop(hire, h.Item1, 0, h.Item2);
                     yield return new WaitForSeconds(1.2f);
                 }
-                // The crown warden goes ashore (0) and the mercenary aboard (1); a gunner moved
-                // ashore with 1 must still be counted as serving.
-                cp.Shop(aboard, "crown_warden_1", 0, 0);
+                // The crown warden and then the mercenary are sent aboard (the server refuses an
+                // amount below 1); a gunner moved ashore with 1 must still be counted as serving.
+                cp.Shop(aboard, "crown_warden_1", 0, 1);
                 yield return new WaitForSeconds(1.2f);
                 cp.Shop(aboard, "crown_mercenary_1", 0, 1);
                 yield return new WaitForSeconds(1.2f);
