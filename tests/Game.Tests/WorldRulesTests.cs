@@ -13,6 +13,10 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
 
+// The stand-in engine, like the game's one main thread, keeps its objects, scriptables and lazily built tables
+// (SeaWorld, the nav grid) unlocked; test classes that touch it at once race, so they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Game.Tests
 {
     /// <summary>The rules the sea, map, quest and shop jobs rest on, over the shipped catalogs
