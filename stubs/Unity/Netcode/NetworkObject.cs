@@ -159,6 +159,11 @@ namespace Unity.Netcode
                     }
         }
 
+        // Called first thing by every [ServerRpc]/[ClientRpc] method, a prologue the post-compile step
+        // (stubs/Unity/Weaver) gives them as Unity's code generation does: true means the call was sent
+        // to the other side (or dropped) and the body must not run here.
+        public bool __RpcIntercept(string method, object[] args) => false;
+
         internal void InternalOnNetworkSpawn()
         {
             m_Spawned = true;
