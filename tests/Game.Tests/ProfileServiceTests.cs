@@ -54,14 +54,14 @@ namespace Game.Tests
         [Fact]
         public void RegisterThenLoginAndResume()
         {
-            var reg = Register("Anne Bonny");
+            var reg = Register("Anne_Bonny");
             Assert.True(reg.ok, reg.error);
             Assert.False(string.IsNullOrEmpty(reg.token));
-            Assert.Equal("Anne Bonny", reg.name);
-            var login = Send(new ProfileRequest { op = "login", user = "anne bonny", pass = "hunter22" });
+            Assert.Equal("Anne_Bonny", reg.name);
+            var login = Send(new ProfileRequest { op = "login", user = "anne_bonny", pass = "hunter22" });
             Assert.True(login.ok, login.error);
             Assert.Equal(reg.uid, login.uid);
-            var resume = Send(new ProfileRequest { op = "resume", user = "Anne Bonny", rememberToken = reg.rememberToken, device = "dev1" });
+            var resume = Send(new ProfileRequest { op = "resume", user = "Anne_Bonny", rememberToken = reg.rememberToken, device = "dev1" });
             Assert.True(resume.ok, resume.error);
             Assert.NotEqual(reg.rememberToken, resume.rememberToken);
             var guest = Send(new ProfileRequest { op = "guest", device = "dev1:default", user = "Guest" });
@@ -72,7 +72,7 @@ namespace Game.Tests
         [Fact]
         public void VerifyLeasesAndSecondServerIsRefused()
         {
-            var reg = Register("Calico Jack");
+            var reg = Register("Calico_Jack");
             var v = Verify(reg.token, "emerald");
             Assert.True(v.ok, v.error);
             Assert.Equal(reg.uid, v.profile.uid);
@@ -86,7 +86,7 @@ namespace Game.Tests
         [Fact]
         public void SaveThenVerifyReturnsSavedProfile()
         {
-            var reg = Register("Mary Read");
+            var reg = Register("Mary_Read");
             var p = Verify(reg.token, "emerald").profile;
             p.gold = 12345;
             p.xp = 500;
@@ -107,7 +107,7 @@ namespace Game.Tests
         public void GuildCreatedJoinedAndLeft()
         {
             var lead = Register("Blackbeard").token;
-            var crew = Register("Israel Hands").token;
+            var crew = Register("Israel_Hands").token;
             var made = Player("guild_create", lead, r => { r.user = "Queen Anne"; r.pass = "QAR"; r.release = true; });
             Assert.True(made.ok, made.error);
             Assert.Equal("leader", State(made).myRole);
@@ -120,13 +120,13 @@ namespace Game.Tests
             Assert.False(State(Player("guild_leave", crew)).InGuild);
             var mine = State(Player("guild_me", lead)).mine;
             Assert.Single(mine.members);
-            Assert.Contains(mine.log, l => l.kind == "member" && l.who == "Israel Hands");
+            Assert.Contains(mine.log, l => l.kind == "member" && l.who == "Israel_Hands");
         }
 
         [Fact]
         public void HallAndRankReplyParse()
         {
-            var reg = Register("Henry Every");
+            var reg = Register("Henry_Every");
             var p = Verify(reg.token, "emerald").profile;
             p.xp = 900;
             Assert.True(Send(new ProfileRequest { op = "save", secret = Secret, server = "emerald", profile = p }).ok);
@@ -153,11 +153,18 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void RegisterRefusesNamesTheLoginScreenRefuses()
+        {
+            foreach (var name in new[] { "Anne Bonny", "Jack-Rackham", "Seventeen_Chars_X" })
+                Assert.False(Register(name).ok, name);
+        }
+
+        [Fact]
         public void ErrorPaths()
         {
-            var reg = Register("Ned Low");
-            Assert.Contains("name", Register("ned low").error);
-            Assert.Contains("password", Send(new ProfileRequest { op = "login", user = "Ned Low", pass = "wrong!" }).error);
+            var reg = Register("Ned_Low");
+            Assert.Contains("name", Register("ned_low").error);
+            Assert.Contains("password", Send(new ProfileRequest { op = "login", user = "Ned_Low", pass = "wrong!" }).error);
             Assert.StartsWith("Sign in first", Verify("no-such-token", "emerald").error);
             Assert.False(Verify(reg.token, "emerald", "bad").ok);
             Assert.False(Send(new ProfileRequest { op = "event_load", realm = "emerald_7777" }).ok);

@@ -90,10 +90,9 @@ namespace SeeFight3D.Net.Profiles
         ProfileResponse Register(ProfileRequest r)
         {
             var user = (r.user ?? "").Trim();
-            if (user.Length < 3 || user.Length > 20 || !ValidName(user) || user.StartsWith("Guest-", StringComparison.OrdinalIgnoreCase))
-                return Fail("A captain's name needs 3 to 20 letters, digits or spaces.");
-            if (string.IsNullOrEmpty(r.pass) || r.pass.Length < 6 || r.pass.Length > 128)
-                return Fail("The password needs at least 6 characters.");
+            // The login screen's own rules, so the service refuses what the client refuses (no '-', so no "Guest-" names).
+            var refused = UI.Login.LocalAccountStore.ValidateName(user) ?? UI.Login.LocalAccountStore.ValidatePassword(r.pass);
+            if (refused != null) return Fail(refused);
             if (_byUser.ContainsKey(user)) return Fail("That name is already on the crew roll.");
             return SignedIn(Create(user, r.pass, r.device), r.remember, r.device);
         }
