@@ -18,7 +18,8 @@ namespace SeaOfMarauders.PatchHost
     ///   launcher/*.exe    -> the manifest's launcher entry
     ///   content/*         -> content2.signed.json (sets) and content.signed.json (bundle), ContentDownloader;
     ///                        without any, one small placeholder set "base"
-    ///   news.json         -> news.json (else a default item)
+    ///   android/*.apk     -> android.signed.json (version, file, sha256, code, size) + android/&lt;apk&gt; (AndroidUpdatePrompt)
+    ///   news.json         -> news.json (else none: the launcher has its own)
     /// Every manifest is {manifest: base64 of its JSON, sig: RSA PKCS#1 v1.5 SHA-256 over those bytes}.
     /// </summary>
     public static class PatchSite
@@ -66,10 +67,11 @@ namespace SeaOfMarauders.PatchHost
                 }
             // The version: game/version.json when the publisher wrote one, else the newest file's
             // time as the stamp after the dash that the game's updater compares; nothing published
-            // gives no version, which every client takes as up to date.
+            // gives no version field, which every client takes as up to date (the launcher then shows
+            // the installed one).
             string vj = Path.Combine(game, "version.json");
             string version = File.Exists(vj) ? JsonDocument.Parse(File.ReadAllText(vj)).RootElement.GetProperty("version").GetString()
-                : newest == DateTime.MinValue ? "" : "1.0-" + newest.ToString("yyyyMMddHHmm");
+                : newest == DateTime.MinValue ? null : "1.0-" + newest.ToString("yyyyMMddHHmm");
 
             object launcher = null;
             string ldir = Path.Combine(dir ?? "", "launcher");
@@ -111,12 +113,25 @@ namespace SeaOfMarauders.PatchHost
             Sign(site, "content2.signed.json", new { version, sets }, key);
             Sign(site, "content.signed.json", new { version, bundles }, key);
 
+            // Android: the first android/*.apk, stamped and coded (minutes since 2026-01-01) by its
+            // write time as the game reads its own version's stamp.
+            string adir = Path.Combine(dir ?? "", "android");
+            if (dir != null && Directory.Exists(adir))
+                foreach (var apk in Directory.GetFiles(adir, "*.apk"))
+                {
+                    var fi = new FileInfo(apk);
+                    Directory.CreateDirectory(Path.Combine(site, "android"));
+                    File.Copy(apk, Path.Combine(site, "android", fi.Name));
+                    Sign(site, "android.signed.json", new
+                    {
+                        version = "1.0-" + fi.LastWriteTimeUtc.ToString("yyyyMMddHHmm"), file = "android/" + fi.Name, sha256 = Sha256(apk),
+                        code = (int)(fi.LastWriteTimeUtc - new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMinutes, size = fi.Length
+                    }, key);
+                    break;
+                }
+
             string news = Path.Combine(dir ?? "", "news.json");
             if (dir != null && File.Exists(news)) File.Copy(news, Path.Combine(site, "news.json"));
-            else File.WriteAllText(Path.Combine(site, "news.json"), JsonSerializer.Serialize(new
-            {
-                items = new[] { new { date = DateTime.UtcNow.ToString("yyyy-MM-dd"), title = "The harbour is open", body = "Served by the local patch host." } }
-            }, Opts));
         }
 
         /// <summary>Serves the site folder on 127.0.0.1; log gets one line per request.</summary>

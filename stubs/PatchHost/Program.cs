@@ -8,8 +8,8 @@ namespace SeaOfMarauders.PatchHost
 {
     /// <summary>
     /// dotnet run --project stubs/PatchHost -- [--dir FOLDER] [--port 8780] [--out SITE] [--key KEY.xml]
-    /// FOLDER is laid out as PatchSite says; without it only the content placeholder and news are
-    /// published, and the game manifest has no files and no version.
+    /// FOLDER is laid out as PatchSite says; without it only the content placeholder is published,
+    /// and the game manifest has no files and no version.
     /// </summary>
     public static class Program
     {

@@ -56,6 +56,8 @@ namespace SeeFight3D.Net
         {
             // The editor and batch runs never update.
             if (Application.isEditor || Application.isBatchMode) return;
+            // Before the next return: --android-update-test ends in "-test", so its run is Ephemeral.
+            AndroidUpdatePrompt.Begin();
             if (UI.Settings.SettingsStore.Ephemeral) return;
             // Any launch argument equal to "--no-update" skips creating the updater for this run.
             foreach (var arg in Environment.GetCommandLineArgs()) if (arg == "--no-update") return;
@@ -73,7 +75,6 @@ namespace SeeFight3D.Net
         private IEnumerator Start()
         {
             // Android has no updater of this kind.
-            AndroidUpdatePrompt.Begin();
             if (Application.platform == RuntimePlatform.Android) yield break;
             var cfg = Resources.Load<TextAsset>("Net/patch");
             var keyAsset = Resources.Load<TextAsset>("Net/patch_key");

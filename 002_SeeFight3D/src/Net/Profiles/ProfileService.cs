@@ -234,6 +234,9 @@ namespace SeeFight3D.Net.Profiles
                 case "realms": return Realms();
                 case "rank_me": return RankMe(r);
                 case "hall": return Hall(r);
+                // An operator's requests carry the ops secret (config/ops.local.json), not the map servers' one.
+                case "ops_state": return _hub.OpsTrusted(r) ? _hub.State() : Fail("Wrong or missing ops secret.");
+                case "ops_queue": return _hub.OpsTrusted(r) ? _hub.Queue(r) : Fail("Wrong or missing ops secret.");
             }
             if (r.op != null && r.op.StartsWith("guild_") && r.op != "guild_claim" && r.op != "guild_deposit" && r.op != "guild_spend")
                 return GuildOp(r);
