@@ -154,7 +154,13 @@ namespace UnityEngine
             if (root == null) return null;
             if (isPrefab && (wantsPrefab || type == typeof(Object)))
             {
-                var go = (GameObject)Cached("prefab:" + path, () => BuildPrefab(root, Path.GetFileNameWithoutExtension(file)));
+                var go = (GameObject)Cached("prefab:" + path, () =>
+                {
+                    var prefab = BuildPrefab(root, Path.GetFileNameWithoutExtension(file));
+                    // Its network objects are named by this path, as Netcode's prefab hash names them between peers.
+                    foreach (var no in prefab.GetComponentsInChildren<Unity.Netcode.NetworkObject>(true)) no.PrefabPath = path;
+                    return prefab;
+                });
                 if (go == null) return null;
                 if (type == typeof(GameObject) || type == typeof(Object)) return go;
                 return go.GetComponent(type);

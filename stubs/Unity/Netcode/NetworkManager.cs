@@ -1,6 +1,8 @@
-// Stand-in for Unity's Netcode package: NetworkManager and its config, spawn manager, named messages and time, all within one process.
+// Stand-in for Unity's Netcode package: NetworkManager and its config, spawn manager, named messages and time. A host or
+// server runs its clients' connections through the transport; what a client sees is made from the same network prefabs.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -98,12 +100,77 @@ namespace Unity.Netcode
             if (o.SpawnWithObservers)
                 foreach (var id in m_Manager.ConnectedClientsIds) Observe(o, id);
             var behaviours = o.ChildNetworkBehaviours;
+            o.m_Behaviours = behaviours;
+            for (int i = 0; i < behaviours.Count; i++) behaviours[i].m_BehaviourId = (ushort)i;
             foreach (var b in behaviours)
             {
                 if (b.gameObject.activeInHierarchy) b.InternalOnNetworkSpawn();
                 else Debug.LogWarning($"{b.gameObject.name} is disabled! Netcode for GameObjects does not support spawning disabled NetworkBehaviours! The {b.GetType().Name} component was skipped during spawn!");
             }
             foreach (var b in behaviours) if (b.IsSpawned) b.InternalOnNetworkPostSpawn();
+            foreach (var id in new List<ulong>(o.Observers)) SendSpawn(o, id);
+        }
+
+        // What a client needs to make the object: its prefab, owner, pose and each behaviour's variables it may read.
+        internal void SendSpawn(NetworkObject o, ulong clientId)
+        {
+            if (clientId == m_Manager.LocalClientId || !o.IsSpawned) return;
+            m_Manager.Send(clientId, Wire.Message(Msg.Spawn, w => WriteObject(w, o, clientId)));
+        }
+
+        internal void WriteObject(BinaryWriter w, NetworkObject o, ulong clientId)
+        {
+            w.Write(o.NetworkObjectId); w.Write(o.PrefabPath ?? ""); w.Write(o.OwnerClientId); w.Write(o.IsPlayerObject);
+            Wire.Write(w, typeof(Vector3), o.transform.position);
+            Wire.Write(w, typeof(Quaternion), o.transform.rotation);
+            w.Write(o.m_Behaviours.Count);
+            foreach (var b in o.m_Behaviours)
+            {
+                w.Write(b.GetType().FullName);
+                var state = Wire.Bytes(bw =>
+                {
+                    foreach (var v in b.Variables()) { bool read = v.CanClientRead(clientId); bw.Write(read); if (read) v.WriteFull(bw); }
+                });
+                w.Write(state.Length); w.Write(state);
+            }
+        }
+
+        // A client makes the server's object from the same prefab and takes its state before its behaviours spawn.
+        internal void ReadObject(BinaryReader r)
+        {
+            ulong id = r.ReadUInt64(); string path = r.ReadString(); ulong owner = r.ReadUInt64(); bool player = r.ReadBoolean();
+            var pos = (Vector3)Wire.Read(r, typeof(Vector3));
+            var rot = (Quaternion)Wire.Read(r, typeof(Quaternion));
+            var states = new List<(string type, byte[] state)>();
+            for (int n = r.ReadInt32(); n > 0; n--) states.Add((r.ReadString(), r.ReadBytes(r.ReadInt32())));
+            if (SpawnedObjects.ContainsKey(id)) return;
+            var prefab = Resources.Load<GameObject>(path);
+            var o = prefab != null ? UnityEngine.Object.Instantiate(prefab, pos, rot).GetComponent<NetworkObject>() : null;
+            if (o == null) { Debug.LogError($"[Netcode] No network prefab '{path}' for object {id}"); return; }
+            o.m_NetworkManager = m_Manager;
+            o.NetworkObjectId = id; o.OwnerClientId = owner; o.IsPlayerObject = player;
+            o.IsSceneObject = false; o.IsSpawned = true;
+            SpawnedObjects[id] = o;
+            SpawnedObjectsList.Add(o);
+            if (owner == m_Manager.LocalClientId)
+            {
+                m_Manager.LocalClient.m_Owned.Add(o);
+                if (player) m_Manager.LocalClient.PlayerObject = o;
+            }
+            var mine = o.ChildNetworkBehaviours;
+            foreach (var b in mine) b.m_BehaviourId = ushort.MaxValue;
+            o.m_Behaviours = new List<NetworkBehaviour>();
+            foreach (var (type, state) in states)
+            {
+                var b = mine.Find(x => x.GetType().FullName == type && x.m_BehaviourId == ushort.MaxValue);
+                o.m_Behaviours.Add(b);
+                if (b == null) continue;
+                b.m_BehaviourId = (ushort)(o.m_Behaviours.Count - 1);
+                var sr = new BinaryReader(new MemoryStream(state));
+                foreach (var v in b.Variables()) if (sr.ReadBoolean()) v.ReadFull(sr);
+            }
+            foreach (var b in mine) if (b.gameObject.activeInHierarchy) b.InternalOnNetworkSpawn();
+            foreach (var b in mine) if (b.IsSpawned) b.InternalOnNetworkPostSpawn();
         }
 
         internal static void Observe(NetworkObject o, ulong clientId)
@@ -114,6 +181,8 @@ namespace Unity.Netcode
         internal void Despawn(NetworkObject o, bool destroy)
         {
             if (!o.IsSpawned) return;
+            if (m_Manager.IsServer)
+                foreach (var id in o.Observers) m_Manager.Send(id, Wire.Message(Msg.Despawn, w => w.Write(o.NetworkObjectId)));
             SpawnedObjects.Remove(o.NetworkObjectId);
             SpawnedObjectsList.Remove(o);
             if (m_Manager.m_Clients.TryGetValue(o.OwnerClientId, out var client))
@@ -135,6 +204,8 @@ namespace Unity.Netcode
             if (m_Manager.m_Clients.TryGetValue(previous, out var old)) old.m_Owned.Remove(o);
             if (m_Manager.m_Clients.TryGetValue(newOwner, out var now)) now.m_Owned.Add(o);
             o.OwnerClientId = newOwner;
+            if (m_Manager.IsServer)
+                foreach (var id in o.Observers) m_Manager.Send(id, Wire.Message(Msg.Owner, w => { w.Write(o.NetworkObjectId); w.Write(newOwner); }));
             foreach (var b in o.ChildNetworkBehaviours)
                 if (b.IsSpawned) b.InternalOwnershipChanged(previous, newOwner, m_Manager.LocalClientId);
         }
@@ -159,22 +230,31 @@ namespace Unity.Netcode
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => m_Handlers[name] = callback;
         public void UnregisterNamedMessageHandler(string name) => m_Handlers.Remove(name);
 
-        // In one process only the host's own client can be reached: a message to it (or to the server,
-        // from it) is handed to the handler at once, through bytes as on the wire.
+        // A host's message to its own client (or from it to the server) is handed to the handler at once; the
+        // others go through the transport.
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            if (!m_Manager.IsHost || clientId != m_Manager.LocalClientId) return;
+            if (clientId != m_Manager.LocalClientId)
+            {
+                if (m_Manager.IsServer || clientId == NetworkManager.ServerClientId)
+                    m_Manager.Send(clientId, Wire.Message(Msg.Named, w => { w.Write(messageName); var b = messageStream.ToArray(); w.Write(b.Length); w.Write(b); }));
+                return;
+            }
+            if (m_Manager.IsHost) Receive(messageName, m_Manager.LocalClientId, messageStream.ToArray());
+        }
+
+        internal void Receive(string messageName, ulong senderClientId, byte[] payload)
+        {
             if (!m_Handlers.TryGetValue(messageName, out var handler) || handler == null) return;
-            using var reader = new FastBufferReader(messageStream, Unity.Collections.Allocator.Temp);
-            handler(m_Manager.LocalClientId, reader);
+            using var reader = new FastBufferReader(payload, Unity.Collections.Allocator.Temp);
+            handler(senderClientId, reader);
         }
 
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             if (!m_Manager.IsServer) throw new NotServerException("Only server can send to multiple clients");
             if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
-            foreach (var id in clientIds)
-                if (id == m_Manager.LocalClientId) SendNamedMessage(messageName, id, messageStream, networkDelivery);
+            foreach (var id in clientIds) SendNamedMessage(messageName, id, messageStream, networkDelivery);
         }
 
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
@@ -239,11 +319,16 @@ namespace Unity.Netcode
         public NetworkSpawnManager SpawnManager => m_SpawnManager ??= new NetworkSpawnManager(this);
         [field: NonSerialized] public CustomMessagingManager CustomMessagingManager { get; private set; }
 
-        // Network time counts from the start of the session on the frame clock, as Netcode's time system advances each frame.
-        [NonSerialized] double m_StartedAt;
-        double Elapsed => IsListening ? Time.unscaledTimeAsDouble - m_StartedAt : 0;
+        // Network time counts from the start of the server's session on the frame clock, as Netcode's time system
+        // advances each frame; a client follows the server's clock by the offset its pings measure.
+        [NonSerialized] double m_StartedAt, m_ServerOffset;
+        double Elapsed => IsListening ? Time.unscaledTimeAsDouble - m_StartedAt + m_ServerOffset : 0;
         public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, Elapsed);
         public NetworkTime LocalTime => new NetworkTime(NetworkConfig.TickRate, Elapsed);
+
+        // The transport that carries this session's remote peers.
+        [NonSerialized] Transports.UTP.UnityTransport m_Wire;
+        [NonSerialized] float m_NextPing, m_NextTick;
 
         // Approvals whose response is still Pending, polled each frame.
         [NonSerialized] readonly List<(ulong id, ConnectionApprovalResponse response)> m_Pending = new List<(ulong, ConnectionApprovalResponse)>();
@@ -280,7 +365,110 @@ namespace Unity.Netcode
             LocalClientId = ServerClientId;
             m_LocalClient = new NetworkClient { ClientId = ServerClientId };
             m_StartedAt = Time.unscaledTimeAsDouble;
+            m_ServerOffset = 0;
             CustomMessagingManager = new CustomMessagingManager(this);
+            m_Wire = NetworkConfig.NetworkTransport as Transports.UTP.UnityTransport;
+            NetworkConfig.NetworkTransport.OnTransportEvent += OnTransportEvent;
+        }
+
+        internal void Send(ulong clientId, byte[] message)
+        {
+            if (m_Wire != null && (IsServer ? clientId != LocalClientId : clientId == ServerClientId)) m_Wire.Send(clientId, new ArraySegment<byte>(message), NetworkDelivery.ReliableSequenced);
+        }
+
+        void OnTransportEvent(NetworkEvent type, ulong clientId, ArraySegment<byte> payload, float receiveTime)
+        {
+            if (!IsListening) return;
+            if (type == NetworkEvent.Connect && !IsServer)
+                Send(ServerClientId, Wire.Message(Msg.Request, w => { w.Write(NetworkConfig.ConnectionData.Length); w.Write(NetworkConfig.ConnectionData); }));
+            else if (type == NetworkEvent.Disconnect && IsServer)
+            {
+                m_Pending.RemoveAll(p => p.id == clientId);
+                if (m_Clients.TryGetValue(clientId, out var client)) { RemoveClient(client); Raise(OnClientDisconnectCallback, clientId); }
+            }
+            else if (type == NetworkEvent.Disconnect)
+            {
+                Raise(OnClientDisconnectCallback, LocalClientId);
+                ShutdownInternal();
+            }
+            else if (type == NetworkEvent.Data)
+            {
+                try { Receive(clientId, new BinaryReader(new MemoryStream(payload.Array, payload.Offset, payload.Count))); }
+                catch (Exception e) { Debug.LogException(e); }
+            }
+        }
+
+        // One message from a peer: a server takes only a connection request from a client it has not approved.
+        void Receive(ulong sender, BinaryReader r)
+        {
+            var type = (Msg)r.ReadByte();
+            if (IsServer && !m_Clients.ContainsKey(sender))
+            {
+                if (type == Msg.Request && !m_Pending.Exists(p => p.id == sender)) RequestApproval(sender, r.ReadBytes(r.ReadInt32()));
+                return;
+            }
+            NetworkObject o;
+            switch (type)
+            {
+                case Msg.Approved:
+                    LocalClientId = r.ReadUInt64();
+                    m_ServerOffset = r.ReadDouble() - Elapsed;
+                    m_LocalClient = new NetworkClient { ClientId = LocalClientId };
+                    m_Clients[LocalClientId] = m_LocalClient; m_ClientList.Add(m_LocalClient); m_ClientIds.Add(LocalClientId);
+                    IsApproved = true; IsConnectedClient = true;
+                    for (int n = r.ReadInt32(); n > 0; n--) SpawnManager.ReadObject(r);
+                    Raise(OnClientConnectedCallback, LocalClientId);
+                    break;
+                case Msg.Disconnect: DisconnectReason = r.ReadString(); break;
+                case Msg.Spawn: SpawnManager.ReadObject(r); break;
+                case Msg.Despawn:
+                    if (SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out o)) SpawnManager.Despawn(o, true);
+                    break;
+                case Msg.Owner:
+                    if (SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out o)) SpawnManager.ChangeOwnership(o, r.ReadUInt64());
+                    break;
+                case Msg.Variable:
+                    if (SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out o) && Behaviour(o, r.ReadUInt16()) is NetworkBehaviour b)
+                    {
+                        int index = r.ReadInt32();
+                        var vars = b.Variables();
+                        if (index < vars.Count) vars[index].ReadDelta(r);
+                    }
+                    break;
+                case Msg.Transform:
+                    if (SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out o) && o.TryGetComponent(out Components.NetworkTransform nt))
+                        nt.Apply((Vector3)Wire.Read(r, typeof(Vector3)), (Quaternion)Wire.Read(r, typeof(Quaternion)));
+                    break;
+                case Msg.Named:
+                    CustomMessagingManager.Receive(r.ReadString(), IsServer ? sender : ServerClientId, r.ReadBytes(r.ReadInt32()));
+                    break;
+                case Msg.Rpc:
+                    if (SpawnManager.SpawnedObjects.TryGetValue(r.ReadUInt64(), out o) && Behaviour(o, r.ReadUInt16()) is NetworkBehaviour rb)
+                        rb.ReceiveRpc(IsServer ? sender : ServerClientId, r);
+                    break;
+                case Msg.Ping:
+                    m_Wire.Rtt[sender] = r.ReadUInt64();
+                    double sent = r.ReadDouble();
+                    Send(sender, Wire.Message(Msg.Pong, w => { w.Write(sent); w.Write(Elapsed); }));
+                    break;
+                case Msg.Pong:
+                    double rtt = Time.unscaledTimeAsDouble - r.ReadDouble();
+                    m_Wire.Rtt[ServerClientId] = (ulong)(rtt * 1000);
+                    m_ServerOffset += r.ReadDouble() + rtt / 2 - Elapsed;
+                    break;
+            }
+        }
+
+        static NetworkBehaviour Behaviour(NetworkObject o, ushort id) => id < o.m_Behaviours.Count ? o.m_Behaviours[id] : null;
+
+        // A write to a spawned object's variable goes to each client that sees the object and may read it.
+        internal void SendVariable(NetworkBehaviour b, NetworkVariableBase v, Action<BinaryWriter> delta)
+        {
+            var o = b.NetworkObject;
+            byte[] message = null;
+            foreach (var id in o.Observers)
+                if (id != LocalClientId && v.CanClientRead(id))
+                    Send(id, message ??= Wire.Message(Msg.Variable, w => { w.Write(o.NetworkObjectId); w.Write(b.m_BehaviourId); w.Write(v.Index); delta(w); }));
         }
 
         public bool StartServer()
@@ -328,6 +516,13 @@ namespace Unity.Netcode
 
         void HandleApproval(ulong clientId, ConnectionApprovalResponse response)
         {
+            if (!response.Approved && clientId != LocalClientId)
+            {
+                // A remote client is told why and let go.
+                Send(clientId, Wire.Message(Msg.Disconnect, w => w.Write(response.Reason ?? "")));
+                m_Wire?.DisconnectRemoteClient(clientId);
+                return;
+            }
             if (!response.Approved)
             {
                 // The host's own client is refused: it is told why and the session ends.
@@ -346,6 +541,15 @@ namespace Unity.Netcode
                 if (o.IsPlayerObject) client.PlayerObject = o;
             }
             if (clientId == LocalClientId) { IsApproved = true; IsConnectedClient = true; m_LocalClient = client; }
+            else
+                Send(clientId, Wire.Message(Msg.Approved, w =>
+                {
+                    w.Write(clientId); w.Write(Elapsed);
+                    var seen = SpawnManager.SpawnedObjectsList; var visible = new List<NetworkObject>();
+                    foreach (var o in seen) if (o.Observers.Contains(clientId)) visible.Add(o);
+                    w.Write(visible.Count);
+                    foreach (var o in visible) SpawnManager.WriteObject(w, o, clientId);
+                }));
             if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
             {
                 var go = Instantiate(NetworkConfig.PlayerPrefab, response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
@@ -363,6 +567,7 @@ namespace Unity.Netcode
             if (clientId == ServerClientId) { Debug.LogWarning("[Netcode] Disconnecting the local server-host client is not allowed. Use NetworkManager.Shutdown instead."); return; }
             m_Pending.RemoveAll(p => p.id == clientId);
             if (!m_Clients.TryGetValue(clientId, out var client)) return;
+            Send(clientId, Wire.Message(Msg.Disconnect, w => w.Write(reason ?? "")));
             NetworkConfig.NetworkTransport?.DisconnectRemoteClient(clientId);
             RemoveClient(client);
             Raise(OnClientDisconnectCallback, clientId);
@@ -388,6 +593,12 @@ namespace Unity.Netcode
 
         void Update()
         {
+            if (IsListening) m_Wire?.Pump();
+            if (IsListening && !IsServer && IsConnectedClient && Time.unscaledTime >= m_NextPing)
+            {
+                m_NextPing = Time.unscaledTime + 1f;
+                Send(ServerClientId, Wire.Message(Msg.Ping, w => { w.Write(m_Wire.GetCurrentRtt(ServerClientId)); w.Write(Time.unscaledTimeAsDouble); }));
+            }
             for (int i = 0; i < m_Pending.Count && IsListening; i++)
             {
                 var (id, response) = m_Pending[i];
@@ -399,12 +610,29 @@ namespace Unity.Netcode
             {
                 m_ConnectGiveUpAt = -1f;
                 NetworkConfig.NetworkTransport?.RaiseTransportEvent(NetworkEvent.Disconnect, ServerClientId, Time.realtimeSinceStartup);
-                Raise(OnClientDisconnectCallback, LocalClientId);
-                ShutdownInternal();
             }
         }
 
-        void LateUpdate() { if (ShutdownInProgress) ShutdownInternal(); }
+        // Each tick a server sends the poses its NetworkTransforms have changed to the clients that see them.
+        void LateUpdate()
+        {
+            if (IsServer && m_Wire != null && Time.unscaledTime >= m_NextTick)
+            {
+                m_NextTick = Time.unscaledTime + 1f / Mathf.Max(1, NetworkConfig.TickRate);
+                foreach (var o in SpawnManager.SpawnedObjectsList)
+                    if (o != null && o.Observers.Count > (IsHost ? 1 : 0) && o.TryGetComponent(out Components.NetworkTransform nt) && nt.Moved())
+                    {
+                        var message = Wire.Message(Msg.Transform, w =>
+                        {
+                            w.Write(o.NetworkObjectId);
+                            Wire.Write(w, typeof(Vector3), o.transform.position);
+                            Wire.Write(w, typeof(Quaternion), o.transform.rotation);
+                        });
+                        foreach (var id in o.Observers) Send(id, message);
+                    }
+            }
+            if (ShutdownInProgress) ShutdownInternal();
+        }
 
         void ShutdownInternal()
         {
@@ -415,6 +643,8 @@ namespace Unity.Netcode
             SpawnManager.DespawnAll();
             m_Clients.Clear(); m_ClientList.Clear(); m_ClientIds.Clear(); m_Pending.Clear();
             NetworkConfig.NetworkTransport?.Shutdown();
+            if (NetworkConfig.NetworkTransport != null) NetworkConfig.NetworkTransport.OnTransportEvent -= OnTransportEvent;
+            m_Wire = null;
             IsServer = IsClient = IsListening = IsConnectedClient = IsApproved = ShutdownInProgress = false;
             LocalClientId = ServerClientId;
             m_LocalClient = new NetworkClient();

@@ -1,6 +1,8 @@
-// Stand-in for Unity's Netcode package: NetworkObject, NetworkBehaviour, NetworkObjectReference and the RPC attributes and params.
+// Stand-in for Unity's Netcode package: NetworkObject, NetworkBehaviour (with the RPC routing its generated code does),
+// NetworkObjectReference and the RPC attributes and params.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
 using UnityEngine;
 
@@ -17,6 +19,9 @@ namespace Unity.Netcode
         public delegate bool VisibilityDelegate(ulong clientId);
         public VisibilityDelegate CheckObjectVisibility;
 
+        // The network prefab this object was made from (its Resources path), as Netcode's GlobalObjectIdHash names it.
+        [SerializeField] internal string PrefabPath;
+
         // Runtime state, not copied by Instantiate.
         [field: NonSerialized] public ulong NetworkObjectId { get; internal set; }
         [field: NonSerialized] public ulong OwnerClientId { get; internal set; }
@@ -26,6 +31,8 @@ namespace Unity.Netcode
         [field: NonSerialized] public bool DestroyWithScene { get; set; }
         [NonSerialized] internal readonly HashSet<ulong> Observers = new HashSet<ulong>();
         [NonSerialized] internal NetworkManager m_NetworkManager;
+        // The behaviours by their NetworkBehaviourId, as the server numbered them.
+        [NonSerialized] internal List<NetworkBehaviour> m_Behaviours = new List<NetworkBehaviour>();
 
         public NetworkManager NetworkManager => m_NetworkManager != null ? m_NetworkManager : NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
@@ -81,6 +88,7 @@ namespace Unity.Netcode
                 return;
             }
             Observers.Add(clientId);
+            NetworkManager.SpawnManager.SendSpawn(this, clientId);
         }
 
         public void NetworkHide(ulong clientId)
@@ -89,6 +97,7 @@ namespace Unity.Netcode
             if (clientId == NetworkManager.ServerClientId) throw new VisibilityChangeException("Cannot hide an object from the server");
             if (!Observers.Contains(clientId)) throw new VisibilityChangeException("The object is already hidden");
             Observers.Remove(clientId);
+            NetworkManager.Send(clientId, Wire.Message(Msg.Despawn, w => w.Write(NetworkObjectId)));
         }
 
         // The behaviours that belong to this object (those whose nearest NetworkObject is this one).
@@ -147,27 +156,101 @@ namespace Unity.Netcode
         public virtual void OnNetworkObjectParentChanged(NetworkObject parentNetworkObject) { }
         public virtual void OnDestroy() { }
 
-        // Hands every NetworkVariable/NetworkList field its behaviour, as Netcode's generated code does at spawn.
-        void InitializeVariables()
+        [NonSerialized] internal ushort m_BehaviourId;
+
+        // Hands every NetworkVariable/NetworkList field its behaviour and number, as Netcode's generated code does at spawn.
+        internal List<NetworkVariableBase> Variables()
         {
+            var list = new List<NetworkVariableBase>();
             for (var t = GetType(); t != null && t != typeof(NetworkBehaviour); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (typeof(NetworkVariableBase).IsAssignableFrom(f.FieldType) && f.GetValue(this) is NetworkVariableBase v)
                     {
                         v.Name = f.Name;
+                        v.Index = list.Count;
                         v.Initialize(this);
+                        list.Add(v);
                     }
+            return list;
+        }
+
+        // The RPC a received call is running, so its prologue lets the body run.
+        [ThreadStatic] static string s_Received;
+        static readonly Dictionary<(Type, string), MethodInfo> s_Rpcs = new Dictionary<(Type, string), MethodInfo>();
+
+        internal static MethodInfo Rpc(Type type, string method)
+        {
+            if (s_Rpcs.TryGetValue((type, method), out var m)) return m;
+            for (var t = type; t != null && m == null; t = t.BaseType)
+                foreach (var c in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (c.Name == method && c.IsDefined(typeof(RpcAttribute), true)) { m = c; break; }
+            return s_Rpcs[(type, method)] = m;
         }
 
         // Called first thing by every [ServerRpc]/[ClientRpc] method, a prologue the post-compile step
         // (stubs/Unity/Weaver) gives them as Unity's code generation does: true means the call was sent
-        // to the other side (or dropped) and the body must not run here.
-        public bool __RpcIntercept(string method, object[] args) => false;
+        // to the other side (or dropped) and the body must not run here. A ServerRpc runs on the server
+        // (a host's own call at once); a ClientRpc runs on the clients that see the object, or its targets.
+        public bool __RpcIntercept(string method, object[] args)
+        {
+            if (s_Received == method) { s_Received = null; return false; }
+            var nm = NetworkManager;
+            if (nm == null || !nm.IsListening) return true;
+            var m = Rpc(GetType(), method);
+            if (m.IsDefined(typeof(ServerRpcAttribute), true))
+            {
+                if (nm.IsServer) return false;
+                nm.Send(NetworkManager.ServerClientId, RpcMessage(m, args));
+                return true;
+            }
+            if (!nm.IsServer) return true;
+            IEnumerable<ulong> targets = NetworkObject.Observers;
+            foreach (var a in args) if (a is ClientRpcParams p && p.Send.TargetClientIds != null) targets = p.Send.TargetClientIds;
+            bool here = false;
+            byte[] message = null;
+            foreach (var id in new List<ulong>(targets))
+            {
+                if (id == nm.LocalClientId) { here = nm.IsClient; continue; }
+                if (NetworkObject.Observers.Contains(id)) nm.Send(id, message ??= RpcMessage(m, args));
+            }
+            return !here;
+        }
+
+        byte[] RpcMessage(MethodInfo m, object[] args) => Wire.Message(Msg.Rpc, w =>
+        {
+            w.Write(NetworkObjectId); w.Write(m_BehaviourId); w.Write(m.Name);
+            var ps = m.GetParameters();
+            for (int i = 0; i < ps.Length; i++) Wire.Write(w, ps[i].ParameterType, args[i]);
+        });
+
+        // A call from the other side: the server checks a ServerRpc's ownership as Netcode does and tells it the sender.
+        internal void ReceiveRpc(ulong sender, BinaryReader r)
+        {
+            var m = Rpc(GetType(), r.ReadString());
+            if (m == null) return;
+            var ps = m.GetParameters();
+            var args = new object[ps.Length];
+            for (int i = 0; i < ps.Length; i++)
+            {
+                args[i] = Wire.Read(r, ps[i].ParameterType);
+                if (args[i] is ServerRpcParams p) { p.Receive.SenderClientId = sender; args[i] = p; }
+            }
+            var server = m.GetCustomAttribute<ServerRpcAttribute>(true);
+            if (server != null && server.RequireOwnership && sender != OwnerClientId)
+            {
+                Debug.LogError("[Netcode] Only the owner can invoke a ServerRpc that requires ownership!");
+                return;
+            }
+            s_Received = m.Name;
+            try { m.Invoke(this, args); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            finally { s_Received = null; }
+        }
 
         internal void InternalOnNetworkSpawn()
         {
             m_Spawned = true;
-            InitializeVariables();
+            Variables();
             try { OnNetworkSpawn(); } catch (Exception e) { Debug.LogException(e); }
         }
 

@@ -1,7 +1,9 @@
-// Stand-in for Unity's Netcode package: NetworkVariable and NetworkList; writes raise their change events at once.
+// Stand-in for Unity's Netcode package: NetworkVariable and NetworkList; writes raise their change events at once and, on a
+// server, go to the clients that see the object, where they raise them again.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -15,6 +17,7 @@ namespace Unity.Netcode
         public readonly NetworkVariableWritePermission WritePerm;
         [field: NonSerialized] public string Name { get; internal set; }
         [NonSerialized] protected NetworkBehaviour m_NetworkBehaviour;
+        [NonSerialized] internal int Index;
 
         protected NetworkVariableBase(NetworkVariableReadPermission readPerm, NetworkVariableWritePermission writePerm)
         { ReadPerm = readPerm; WritePerm = writePerm; }
@@ -38,6 +41,17 @@ namespace Unity.Netcode
             Debug.LogError($"[Netcode] Client {nm.LocalClientId} is not allowed to write to {GetType().Name} {Name} on {m_NetworkBehaviour.GetType().Name}");
             return false;
         }
+
+        // A write on a spawned object's server goes to the clients that may read it.
+        protected void Replicate(Action<BinaryWriter> delta)
+        {
+            var nm = m_NetworkBehaviour != null && m_NetworkBehaviour.IsSpawned ? m_NetworkBehaviour.NetworkManager : null;
+            if (nm != null && nm.IsServer) nm.SendVariable(m_NetworkBehaviour, this, delta);
+        }
+
+        internal abstract void WriteFull(BinaryWriter w);
+        internal abstract void ReadFull(BinaryReader r);
+        internal abstract void ReadDelta(BinaryReader r);
 
         public virtual void Dispose() { }
     }
@@ -63,7 +77,17 @@ namespace Unity.Netcode
                 var previous = m_InternalValue;
                 m_InternalValue = value;
                 OnValueChanged?.Invoke(previous, value);
+                Replicate(w => Wire.Write(w, typeof(T), value));
             }
+        }
+
+        internal override void WriteFull(BinaryWriter w) => Wire.Write(w, typeof(T), m_InternalValue);
+        internal override void ReadFull(BinaryReader r) => m_InternalValue = (T)Wire.Read(r, typeof(T));
+        internal override void ReadDelta(BinaryReader r)
+        {
+            var previous = m_InternalValue;
+            ReadFull(r);
+            OnValueChanged?.Invoke(previous, m_InternalValue);
         }
     }
 
@@ -89,8 +113,42 @@ namespace Unity.Netcode
             NetworkVariableWritePermission writePerm = NetworkVariableWritePermission.Server)
             : base(readPerm, writePerm) { if (values != null) m_List.AddRange(values); }
 
-        void Raise(NetworkListEvent<T>.EventType type, int index, T value, T previous = default) =>
+        void Raise(NetworkListEvent<T>.EventType type, int index, T value, T previous = default)
+        {
             OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Index = index, Value = value, PreviousValue = previous });
+            Replicate(w => { w.Write((byte)type); w.Write(index); Wire.Write(w, typeof(T), value); });
+        }
+
+        internal override void WriteFull(BinaryWriter w)
+        {
+            w.Write(m_List.Count);
+            foreach (var v in m_List) Wire.Write(w, typeof(T), v);
+        }
+
+        internal override void ReadFull(BinaryReader r)
+        {
+            m_List.Clear();
+            for (int n = r.ReadInt32(); n > 0; n--) m_List.Add((T)Wire.Read(r, typeof(T)));
+        }
+
+        // The server's change, applied here and raised as it was raised there.
+        internal override void ReadDelta(BinaryReader r)
+        {
+            var type = (NetworkListEvent<T>.EventType)r.ReadByte();
+            int index = r.ReadInt32();
+            var value = (T)Wire.Read(r, typeof(T));
+            T previous = default;
+            switch (type)
+            {
+                case NetworkListEvent<T>.EventType.Add: m_List.Add(value); break;
+                case NetworkListEvent<T>.EventType.Insert: m_List.Insert(index, value); break;
+                case NetworkListEvent<T>.EventType.Remove:
+                case NetworkListEvent<T>.EventType.RemoveAt: m_List.RemoveAt(index); break;
+                case NetworkListEvent<T>.EventType.Value: previous = m_List[index]; m_List[index] = value; break;
+                case NetworkListEvent<T>.EventType.Clear: m_List.Clear(); break;
+            }
+            OnListChanged?.Invoke(new NetworkListEvent<T> { Type = type, Index = index, Value = value, PreviousValue = previous });
+        }
 
         public int Count => m_List.Count;
         public int LastModifiedTick => 0;

@@ -1,5 +1,12 @@
-// Stand-in for Unity's Netcode package and its Unity Transport: the transport holds its settings; nothing leaves the process.
+// Stand-in for Unity's Netcode package and its Unity Transport: TCP on this machine, one length-prefixed frame a message,
+// so every delivery arrives reliably and in order. Socket threads queue what they read; Pump raises it on the main thread.
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -67,11 +74,124 @@ namespace Unity.Netcode.Transports.UTP
             ClientCaCertificate = caCertificate;
         }
 
-        public override bool StartServer() => true;
-        public override bool StartClient() => true;
-        public override void DisconnectRemoteClient(ulong clientId) { }
-        public override void DisconnectLocalClient() { }
-        public override ulong GetCurrentRtt(ulong clientId) => 0;
-        public override void Shutdown() { }
+        TcpListener m_Listener;
+        readonly ConcurrentDictionary<ulong, TcpClient> m_Connections = new ConcurrentDictionary<ulong, TcpClient>();
+        readonly ConcurrentQueue<(NetworkEvent type, ulong id, byte[] data)> m_Events = new ConcurrentQueue<(NetworkEvent, ulong, byte[])>();
+        long m_NextId;
+        volatile int m_Session;
+        internal readonly Dictionary<ulong, ulong> Rtt = new Dictionary<ulong, ulong>();
+
+        public override bool StartServer()
+        {
+            string bind = string.IsNullOrEmpty(ConnectionData.ServerListenAddress) ? ConnectionData.Address : ConnectionData.ServerListenAddress;
+            try
+            {
+                var ip = IPAddress.TryParse(bind, out var a) ? a : IPAddress.Loopback;
+                m_Listener = new TcpListener(ip, ConnectionData.Port);
+                m_Listener.Start();
+            }
+            catch (Exception e) { Debug.LogError($"[UTP] Listen on {bind}:{ConnectionData.Port} failed: {e.Message}"); m_Listener = null; return false; }
+            int session = ++m_Session;
+            var listener = m_Listener;
+            new Thread(() =>
+            {
+                while (m_Session == session)
+                {
+                    TcpClient c;
+                    try { c = listener.AcceptTcpClient(); } catch { return; }
+                    Open((ulong)Interlocked.Increment(ref m_NextId), c, session);
+                }
+            }) { IsBackground = true, Name = "UTP accept" }.Start();
+            return true;
+        }
+
+        // Tries the server every ConnectTimeoutMS, MaxConnectAttempts times; the connection is the server's id 0.
+        public override bool StartClient()
+        {
+            int session = ++m_Session;
+            string host = ConnectionData.Address; ushort port = ConnectionData.Port;
+            int attempts = Math.Max(1, MaxConnectAttempts), wait = Math.Max(50, ConnectTimeoutMS);
+            new Thread(() =>
+            {
+                for (int i = 0; i < attempts && m_Session == session; i++)
+                {
+                    var c = new TcpClient { NoDelay = true };
+                    try { if (c.ConnectAsync(host, port).Wait(wait) && c.Connected && m_Session == session) { Open(ServerClientId, c, session); return; } }
+                    catch { }
+                    c.Dispose();
+                    Thread.Sleep(wait);
+                }
+                if (m_Session == session) m_Events.Enqueue((NetworkEvent.Disconnect, ServerClientId, null));
+            }) { IsBackground = true, Name = "UTP connect" }.Start();
+            return true;
+        }
+
+        void Open(ulong id, TcpClient c, int session)
+        {
+            c.NoDelay = true;
+            m_Connections[id] = c;
+            m_Events.Enqueue((NetworkEvent.Connect, id, null));
+            new Thread(() =>
+            {
+                var input = new BinaryReader(c.GetStream());
+                try
+                {
+                    while (true)
+                    {
+                        int n = input.ReadInt32();
+                        m_Events.Enqueue((NetworkEvent.Data, id, input.ReadBytes(n)));
+                    }
+                }
+                catch { }
+                if (m_Connections.TryRemove(id, out _)) { c.Dispose(); if (m_Session == session) m_Events.Enqueue((NetworkEvent.Disconnect, id, null)); }
+            }) { IsBackground = true, Name = "UTP read " + id }.Start();
+        }
+
+        public void Send(ulong clientId, ArraySegment<byte> payload, NetworkDelivery networkDelivery)
+        {
+            if (!m_Connections.TryGetValue(clientId, out var c)) return;
+            try
+            {
+                lock (c)
+                {
+                    var stream = c.GetStream();
+                    stream.Write(BitConverter.GetBytes(payload.Count), 0, 4);
+                    stream.Write(payload.Array, payload.Offset, payload.Count);
+                }
+            }
+            catch (Exception) { Close(clientId); m_Events.Enqueue((NetworkEvent.Disconnect, clientId, null)); }
+        }
+
+        // Raises what the socket threads read, in order, on the caller's (main) thread.
+        internal void Pump()
+        {
+            while (m_Events.TryDequeue(out var e))
+                InvokeOnTransportEvent(e.type, e.id, new ArraySegment<byte>(e.data ?? Array.Empty<byte>()), Time.realtimeSinceStartup);
+        }
+
+        bool Close(ulong id)
+        {
+            if (!m_Connections.TryRemove(id, out var c)) return false;
+            try { c.Client.Shutdown(SocketShutdown.Both); } catch { }
+            c.Dispose();
+            return true;
+        }
+
+        public override void DisconnectRemoteClient(ulong clientId)
+        {
+            if (Close(clientId)) m_Events.Enqueue((NetworkEvent.Disconnect, clientId, null));
+        }
+        public override void DisconnectLocalClient() => Close(ServerClientId);
+        public override ulong GetCurrentRtt(ulong clientId) => Rtt.TryGetValue(clientId, out var ms) ? ms : 0;
+
+        public override void Shutdown()
+        {
+            m_Session++;
+            try { m_Listener?.Stop(); } catch { }
+            m_Listener = null;
+            foreach (var id in new List<ulong>(m_Connections.Keys)) Close(id);
+            while (m_Events.TryDequeue(out _)) { }
+            Rtt.Clear();
+        }
     }
 }
