@@ -54,16 +54,17 @@ namespace Game.Tests
                 PatchSite.Publish(null, site, key);
             }
             using var patch = PatchSite.Serve(site, port, null);
-            // Its own port offset keeps the in-process host's event state files apart from the map server's.
+            // The map server's port offset: Set Sail joins it.
             using var c = new Game(_sea.Dir, "client", "--dev-realms", "--profile", "127.0.0.1:" + _sea.Port,
-                "--profile-secret-file", _sea.Secret, "--port-offset", "200", "--patch-url", "http://127.0.0.1:" + port + "/", "--script", "-");
+                "--profile-secret-file", _sea.Secret, "--port-offset", "100", "--patch-url", "http://127.0.0.1:" + port + "/", "--script", "-");
             c.Screen(s => s.Contains("Sign in to take the helm") && s.Contains("[Enlist]"), 90, "key Space");
             c.Send("click Enlist", "type Captain Mary_Read", "type Password Seaworthy#42", "type Confirm Seaworthy#42", "key Enter");
             // The dev realm (port offset 100) is the one the map server runs as.
             c.Screen(s => s.Contains("Welcome aboard, Mary_Read") && s.Contains("0/64 aboard"), 60);
             c.Send("click Set Sail");
-            c.WaitFor("Spawned PlayerShip_", 120);
+            _sea.Map.WaitFor("Spawned PlayerShip_Elite_Mary_Read for client 1", 120);
             c.Screen(s => Knots(s) == 0, 60);
+            // The order goes to the server as a ServerRpc; the speed shown is the server's ship's.
             c.Send("click @1300,300");
             c.Screen(s => Knots(s) > 0, 30);
         }
