@@ -143,7 +143,7 @@ namespace SeeFight3D.Events
             Debug.Log($"[SeeFight3D] Events: {_defs.Count} definitions ({string.Join(", ", _defs.Keys)}), realm {_realm}, state {_statePath}");
         }
 
-        static string ServerDir()
+        internal static string ServerDir()
         {
             var d = new DirectoryInfo(Application.dataPath); // .../Server/Assets
             // Walks up to 6 directories from the Assets folder looking for a Server folder that

@@ -164,10 +164,8 @@ namespace SeeFight3D.Events
 
         static void Inbox(string line)
         {
-            // The inbox is found by walking three folders up from the Assets folder, so this only
-            // reaches the server when the client runs from its project layout next to a Server
-            // folder.
-            string dir = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "..", "..", "Server", "data", "events", "inbox"));
+            // The server's event inbox, the one EventManager reads.
+            string dir = Path.Combine(EventManager.ServerDir(), "data", "events", "inbox");
             Directory.CreateDirectory(dir);
             // The millisecond stamp keeps commands apart; two verbs written within the same
             // millisecond would share a file name and the second would overwrite the first.

@@ -48,10 +48,9 @@ namespace SeeFight3D.Events
 
         static void Inbox(string line)
         {
-            // Four levels up from the Assets folder, then into the server's event inbox, which
-            // this probe drives by dropping command files.
-            var dir = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "..", "..",
-                "Server", "data", "events", "inbox"));
+            // The server's event inbox (the one EventManager reads), which this probe drives by
+            // dropping command files.
+            var dir = Path.Combine(EventManager.ServerDir(), "data", "events", "inbox");
             Directory.CreateDirectory(dir);
             // The millisecond stamp keeps two commands sent within the same second from
             // overwriting each other.
