@@ -219,10 +219,10 @@ namespace SeeFight3D.Events
             if (nm == null || !nm.IsServer || !SeaWorld.Active) return;
             if ((_tick -= Time.deltaTime) > 0f) return;
             _tick = 1f;
-            // The calendar loads on the first server tick, not in Awake, so it waits until the
+            // The calendar loads on the first server tick (or a command before it), not in Awake, so it waits until the
             // NetworkManager is a server and SeaWorld is active. The command-line flag forces the
             // day on only for the current date.
-            if (!_loaded) { _loaded = true; LoadCalendar(); if (Net.Profiles.ProfileArgs.Has("--jolly-roger-day")) { _forced = true; _forcedDate = DateTime.Now.Date; } } // forced on: only until the date changes
+            EnsureLoaded();
 
             // A force is tied to the server day it was set on. Once the local date moves past it,
             // the day returns to the calendar, and the file is saved so a restart does not load
@@ -254,6 +254,11 @@ namespace SeeFight3D.Events
             // The update runs about once a second, so the progress card goes out roughly every ten
             // seconds.
             if ((_cardT -= 1f) <= 0f) { _cardT = 10f; EventManager.Send(Card("progress")); }
+        }
+
+        void EnsureLoaded()
+        {
+            if (!_loaded) { _loaded = true; LoadCalendar(); if (Net.Profiles.ProfileArgs.Has("--jolly-roger-day")) { _forced = true; _forcedDate = DateTime.Now.Date; } } // forced on: only until the date changes
         }
 
         void StartDay(Day today)
@@ -606,6 +611,7 @@ namespace SeeFight3D.Events
         {
             var me = Instance;
             if (me == null) return "Jolly Roger Day not running on this server";
+            me.EnsureLoaded(); // a command before the first tick acts on the loaded calendar, not an empty one
             var cmd = a.Length > 1 ? a[1].ToLowerInvariant() : "status";
             switch (cmd)
             {
