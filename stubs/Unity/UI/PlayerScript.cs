@@ -19,7 +19,7 @@ namespace UnityStandIn
     /// <summary>
     /// Before each frame: moves the input devices on a frame, lays out the UI, and runs the script given by
     /// <c>--script FILE</c> (or <c>-</c> for standard input), one command a line, one command a frame:
-    /// <c>wait SECONDS</c>, <c>click TEXT</c> (or <c>click @X,Y</c> at a screen point), <c>type FIELD TEXT</c>, <c>key KEY</c>, <c>screen</c>, <c>quit</c>.
+    /// <c>wait SECONDS</c>, <c>click TEXT</c> (or <c>click @X,Y</c> at a screen point), <c>drag X1,Y1 X2,Y2</c>, <c>type FIELD TEXT</c>, <c>key KEY</c>, <c>screen</c>, <c>quit</c>.
     /// Blank lines and lines starting with # are skipped.
     /// </summary>
     internal static class PlayerScript
@@ -83,6 +83,10 @@ namespace UnityStandIn
                 case "click":
                     if (rest.StartsWith("@")) { var xy = rest.Substring(1).Split(','); Press(new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture))); }
                     else Click(Unquote(rest));
+                    break;
+                case "drag":
+                    var pts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(p => p.Split(',')).Select(xy => new Vector2(float.Parse(xy[0], CultureInfo.InvariantCulture), float.Parse(xy[1], CultureInfo.InvariantCulture))).ToArray();
+                    Drag(pts[0], pts[1]);
                     break;
                 case "type":
                     string field, text;
@@ -170,6 +174,16 @@ namespace UnityStandIn
             var mouse = Mouse.current;
             mouse.MoveTo(point);
             s_Steps.Enqueue(() => mouse.SetLeft(true));
+            s_Steps.Enqueue(() => mouse.SetLeft(false));
+        }
+
+        // Presses the left button at one screen point, moves to the other over a few frames and releases there.
+        static void Drag(Vector2 from, Vector2 to)
+        {
+            var mouse = Mouse.current;
+            mouse.MoveTo(from);
+            s_Steps.Enqueue(() => mouse.SetLeft(true));
+            for (int i = 1; i <= 5; i++) { var p = Vector2.Lerp(from, to, i / 5f); s_Steps.Enqueue(() => mouse.MoveTo(p)); }
             s_Steps.Enqueue(() => mouse.SetLeft(false));
         }
 
