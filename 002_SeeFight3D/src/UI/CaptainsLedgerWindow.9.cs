@@ -154,7 +154,7 @@ namespace SeeFight3D.UI
                 }, false, 16);
                 RectTransform hr = (RectTransform)head.transform;
                 hr.anchorMax = hr.anchorMin = new Vector2(0f, 1f); hr.pivot = new Vector2(0f, 1f); hr.anchoredPosition = new Vector2(4f, -yp);
-                head.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleLeft;
+                head.GetComponentInChildren<Text>(true).alignment = TextAnchor.MiddleLeft;
                 if (n > 0)
                 {
                     // Nothing of a kind means nothing to do - no button if there is nothing to move.
