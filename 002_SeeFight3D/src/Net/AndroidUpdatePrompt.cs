@@ -100,10 +100,6 @@ namespace SeeFight3D.Net
             string base_ = JsonUtility.FromJson<PatchConfig>(cfg.text)?.url;
             if (string.IsNullOrEmpty(base_)) { Next(); yield break; }
             if (!base_.EndsWith("/")) base_ += "/";
-            // --patch-url overrides the compiled-in address, as for the ClientUpdater.
-            var ca = Environment.GetCommandLineArgs();
-            int pi = Array.IndexOf(ca, "--patch-url");
-            if (pi >= 0 && pi + 1 < ca.Length) base_ = ca[pi + 1].EndsWith("/") ? ca[pi + 1] : ca[pi + 1] + "/";
 
             using var req = UnityWebRequest.Get(base_ + "android.signed.json");
             // Time limit in seconds, so a server that does not answer cannot hold the first screen
