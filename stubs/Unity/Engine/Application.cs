@@ -7,8 +7,6 @@ namespace UnityEngine
 {
     public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, IPhonePlayer = 8, Android = 11, LinuxPlayer = 13, LinuxEditor = 16, WebGLPlayer = 17, WindowsServer = 46, LinuxServer = 47, OSXServer = 48 }
     public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
-    public enum ApplicationInstallMode { Unknown = 0, Store = 1, DeveloperBuild = 2, Adhoc = 3, Enterprise = 4, Editor = 5 }
-    public enum ThreadPriority { Low = 0, BelowNormal = 1, Normal = 2, High = 4 }
     public enum SystemLanguage
     {
         Afrikaans = 0, Arabic = 1, Basque = 2, Belarusian = 3, Bulgarian = 4, Catalan = 5, Chinese = 6, Czech = 7, Danish = 8, Dutch = 9, English = 10, Estonian = 11, Faroese = 12, Finnish = 13, French = 14, German = 15, Greek = 16, Hebrew = 17, Hugarian = 18, Hungarian = 18, Icelandic = 19, Indonesian = 20, Italian = 21, Japanese = 22, Korean = 23, Latvian = 24, Lithuanian = 25, Norwegian = 26, Polish = 27, Portuguese = 28, Romanian = 29, Russian = 30, SerboCroatian = 31, Slovak = 32, Slovenian = 33, Spanish = 34, Swedish = 35, Thai = 36, Turkish = 37, Ukrainian = 38, Vietnamese = 39, ChineseSimplified = 40, ChineseTraditional = 41, Hindi = 42, Unknown = 43
@@ -17,7 +15,6 @@ namespace UnityEngine
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public delegate void LowMemoryCallback();
 
         internal static volatile bool s_QuitRequested;
         internal static int s_ExitCode;
@@ -28,8 +25,6 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
         public static event Action unloading;
         public static event Action<bool> focusChanged;
-        public static event LowMemoryCallback lowMemory;
-        public static event Action<string> deepLinkActivated;
 
         [ThreadStatic] static bool s_InLogCallback;
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
@@ -67,13 +62,7 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static bool isFocused => true;
         public static bool isMobilePlatform => false;
-        public static bool isConsolePlatform => false;
-        public static bool genuine => true;
-        public static bool genuineCheckAvailable => false;
-        public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
-        public static ThreadPriority backgroundLoadingPriority { get; set; } = ThreadPriority.Normal;
-        public static ApplicationInstallMode installMode => ApplicationInstallMode.DeveloperBuild;
         public static NetworkReachability internetReachability => NetworkReachability.ReachableViaLocalAreaNetwork;
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static RuntimePlatform platform =>
@@ -81,14 +70,6 @@ namespace UnityEngine
             RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? (isBatchMode ? RuntimePlatform.OSXServer : RuntimePlatform.OSXPlayer) :
             (isBatchMode ? RuntimePlatform.LinuxServer : RuntimePlatform.LinuxPlayer);
         public static string version => "1.0";
-        public static string unityVersion => "6000.0.0f1";
-        public static string productName => "SeeFight3D";
-        public static string companyName => "DefaultCompany";
-        public static string identifier => "com.DefaultCompany.SeeFight3D";
-        public static string buildGUID => "00000000000000000000000000000000";
-        public static string cloudProjectId => "";
-        public static string absoluteURL => "";
-        public static string consoleLogPath => "";
 
         public static string dataPath => Path.Combine(Paths.GameFolder, "Assets").Replace('\\', '/');
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets").Replace('\\', '/');
@@ -113,14 +94,8 @@ namespace UnityEngine
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
         public static bool CanStreamedLevelBeLoaded(string levelName) => true;
         public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0;
-        public static bool HasUserAuthorization(UserAuthorization mode) => true;
-        public static AsyncOperation RequestUserAuthorization(UserAuthorization mode) { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static StackTraceLogType GetStackTraceLogType(LogType logType) => StackTraceLogType.ScriptOnly;
-        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) { }
         internal static void RaiseFocus(bool focus) { try { focusChanged?.Invoke(focus); } catch (Exception e) { Debug.LogException(e); } }
     }
-
-    public enum UserAuthorization { WebCam = 1, Microphone = 2 }
 
     /// <summary>Finds the repository root (the folder holding 002_SeeFight3D/Resources or /src).</summary>
     internal static class Paths

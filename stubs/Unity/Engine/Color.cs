@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Color, Color32 and ColorUtility with Unity's formulas.
+// Stand-in for the Unity engine: Color and Color32 with Unity's formulas.
 using System;
 using System.Globalization;
 
@@ -13,19 +13,14 @@ namespace UnityEngine
 
         public static Color red => new Color(1F, 0F, 0F, 1F);
         public static Color green => new Color(0F, 1F, 0F, 1F);
-        public static Color blue => new Color(0F, 0F, 1F, 1F);
         public static Color white => new Color(1F, 1F, 1F, 1F);
         public static Color black => new Color(0F, 0F, 0F, 1F);
         public static Color yellow => new Color(1F, 235F / 255F, 4F / 255F, 1F);
         public static Color cyan => new Color(0F, 1F, 1F, 1F);
-        public static Color magenta => new Color(1F, 0F, 1F, 1F);
         public static Color gray => new Color(.5F, .5F, .5F, 1F);
-        public static Color grey => new Color(.5F, .5F, .5F, 1F);
         public static Color clear => new Color(0F, 0F, 0F, 0F);
 
-        public float grayscale => 0.299F * r + 0.587F * g + 0.114F * b;
         public Color linear => new Color(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
-        public Color gamma => new Color(Mathf.LinearToGammaSpace(r), Mathf.LinearToGammaSpace(g), Mathf.LinearToGammaSpace(b), a);
         public float maxColorComponent => Mathf.Max(Mathf.Max(r, g), b);
         public float this[int index]
         {
@@ -46,26 +41,6 @@ namespace UnityEngine
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
-        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
-        {
-            if (rgbColor.b > rgbColor.g && rgbColor.b > rgbColor.r) RGBToHSVHelper(4.0f, rgbColor.b, rgbColor.r, rgbColor.g, out H, out S, out V);
-            else if (rgbColor.g > rgbColor.r) RGBToHSVHelper(2.0f, rgbColor.g, rgbColor.b, rgbColor.r, out H, out S, out V);
-            else RGBToHSVHelper(0.0f, rgbColor.r, rgbColor.g, rgbColor.b, out H, out S, out V);
-        }
-        static void RGBToHSVHelper(float offset, float dominantcolor, float colorone, float colortwo, out float H, out float S, out float V)
-        {
-            V = dominantcolor;
-            if (V != 0)
-            {
-                float small = colorone > colortwo ? colortwo : colorone;
-                float diff = V - small;
-                if (diff != 0) { S = diff / V; H = offset + (colorone - colortwo) / diff; }
-                else { S = 0; H = offset + (colorone - colortwo); }
-                H /= 6;
-                if (H < 0) H += 1.0f;
-            }
-            else { S = 0; H = 0; }
-        }
         public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
         public static Color HSVToRGB(float H, float S, float V, bool hdr)
         {
@@ -125,51 +100,5 @@ namespace UnityEngine
         public bool Equals(Color32 other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override int GetHashCode() => (r << 24) | (g << 16) | (b << 8) | a;
         public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
-    }
-
-    public static class ColorUtility
-    {
-        public static bool TryParseHtmlString(string htmlString, out Color color)
-        {
-            color = new Color(1, 1, 1, 1);
-            if (string.IsNullOrEmpty(htmlString)) return false;
-            string s = htmlString.Trim();
-            if (s.StartsWith("#"))
-            {
-                s = s.Substring(1);
-                if (s.Length == 3 || s.Length == 4) { var sb = new System.Text.StringBuilder(); foreach (char ch in s) sb.Append(ch).Append(ch); s = sb.ToString(); }
-                if ((s.Length != 6 && s.Length != 8) || !uint.TryParse(s, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
-                if (s.Length == 6) v = (v << 8) | 0xFF;
-                color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
-                return true;
-            }
-            switch (s.ToLowerInvariant())
-            {
-                case "red": color = Color.red; return true;
-                case "cyan": color = Color.cyan; return true;
-                case "blue": color = Color.blue; return true;
-                case "darkblue": color = new Color32(0, 0, 160, 255); return true;
-                case "lightblue": color = new Color32(173, 216, 230, 255); return true;
-                case "purple": color = new Color32(128, 0, 128, 255); return true;
-                case "yellow": color = new Color32(255, 255, 0, 255); return true;
-                case "lime": color = new Color32(0, 255, 0, 255); return true;
-                case "fuchsia": case "magenta": color = Color.magenta; return true;
-                case "white": color = Color.white; return true;
-                case "silver": color = new Color32(192, 192, 192, 255); return true;
-                case "grey": case "gray": color = new Color32(128, 128, 128, 255); return true;
-                case "black": color = Color.black; return true;
-                case "orange": color = new Color32(255, 165, 0, 255); return true;
-                case "brown": color = new Color32(165, 42, 42, 255); return true;
-                case "maroon": color = new Color32(128, 0, 0, 255); return true;
-                case "green": color = new Color32(0, 128, 0, 255); return true;
-                case "olive": color = new Color32(128, 128, 0, 255); return true;
-                case "navy": color = new Color32(0, 0, 128, 255); return true;
-                case "teal": color = new Color32(0, 128, 128, 255); return true;
-                case "aqua": color = Color.cyan; return true;
-            }
-            return false;
-        }
-        public static string ToHtmlStringRGB(Color color) { Color32 c = color; return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}", c.r, c.g, c.b); }
-        public static string ToHtmlStringRGBA(Color color) { Color32 c = color; return string.Format(CultureInfo.InvariantCulture, "{0:X2}{1:X2}{2:X2}{3:X2}", c.r, c.g, c.b, c.a); }
     }
 }

@@ -75,10 +75,6 @@ namespace UnityEngine
         [NonSerialized] internal LifecycleMessages m_Messages;
         [NonSerialized] internal CancellationTokenSource m_DestroyCts;
 
-        public bool useGUILayout { get; set; } = true;
-        public bool runInEditMode { get; set; }
-        public bool didAwake => m_Awoken;
-        public bool didStart => m_Started;
         public CancellationToken destroyCancellationToken
         {
             get
@@ -99,7 +95,6 @@ namespace UnityEngine
             var e = m.Invoke(this, m.GetParameters().Length == 0 ? null : new[] { value }) as IEnumerator;
             return e == null ? null : Coroutines.Start(this, e, methodName);
         }
-        public Coroutine StartCoroutine_Auto(IEnumerator routine) => StartCoroutine(routine);
         public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, routine);
         public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, routine);
         public void StopCoroutine(string methodName) => Coroutines.Stop(this, methodName);

@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
     public enum LogOption { None = 0, NoStacktrace = 1 }
-    public enum StackTraceLogType { None = 0, ScriptOnly = 1, Full = 2 }
 
     public interface ILogHandler
     {
@@ -60,8 +59,6 @@ namespace UnityEngine
         static readonly object s_Lock = new object();
         public static ILogger unityLogger { get; } = new Logger(new ConsoleLogHandler());
         public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
-        public static bool developerConsoleEnabled { get; set; }
 
         internal static string Str(object message) => message == null ? "Null" : message is IFormattable f ? f.ToString(null, System.Globalization.CultureInfo.InvariantCulture) : message.ToString();
         internal static void Write(LogType type, string message, string stackTrace, string full = null)
@@ -90,15 +87,11 @@ namespace UnityEngine
         public static void LogErrorFormat(Object context, string format, params object[] args) => unityLogger.LogFormat(LogType.Error, context, format, args);
         public static void LogException(Exception exception) => unityLogger.LogException(exception, null);
         public static void LogException(Exception exception, Object context) => unityLogger.LogException(exception, context);
-        public static void LogAssertion(object message) => unityLogger.Log(LogType.Assert, message);
-        public static void LogAssertionFormat(string format, params object[] args) => unityLogger.LogFormat(LogType.Assert, null, format, args);
         public static void Assert(bool condition) { if (!condition) unityLogger.Log(LogType.Assert, "Assertion failed"); }
         public static void Assert(bool condition, object message) { if (!condition) unityLogger.Log(LogType.Assert, message); }
         public static void Assert(bool condition, string message) { if (!condition) unityLogger.Log(LogType.Assert, message); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) unityLogger.Log(LogType.Assert, message); }
-        public static void AssertFormat(bool condition, string format, params object[] args) { if (!condition) unityLogger.LogFormat(LogType.Assert, null, format, args); }
         public static void Break() { }
-        public static void ClearDeveloperConsole() { }
         public static void DrawLine(Vector3 start, Vector3 end) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }

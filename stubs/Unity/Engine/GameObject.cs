@@ -44,7 +44,6 @@ namespace UnityEngine
         public string tag { get => m_Tag; set => m_Tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
         public bool CompareTag(string tag) => m_Tag == tag;
         public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(this);
-        public ulong sceneCullingMask => ulong.MaxValue;
 
         public bool activeSelf => m_ActiveSelf;
         public bool activeInHierarchy
@@ -186,18 +185,6 @@ namespace UnityEngine
                 if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
             }
             return null;
-        }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (var go in Lifecycle.AllGameObjects()) if (go.m_Tag == tag && go.activeInHierarchy) return go;
-            return null;
-        }
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var l = new List<GameObject>();
-            foreach (var go in Lifecycle.AllGameObjects()) if (go.m_Tag == tag && go.activeInHierarchy) l.Add(go);
-            return l.ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)

@@ -61,10 +61,6 @@ namespace UnityEngine
         public static bool operator !=(Matrix4x4 lhs, Matrix4x4 rhs) => !lhs.Equals(rhs);
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
-        public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
-        public Vector3 GetPosition() => new Vector3(m03, m13, m23);
         public Vector3 MultiplyPoint(Vector3 point)
         {
             Vector3 res;
@@ -99,8 +95,6 @@ namespace UnityEngine
             return m;
         }
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) { this = TRS(pos, q, s); }
-        public bool ValidTRS() => m30 == 0 && m31 == 0 && m32 == 0 && m33 != 0;
         public Quaternion rotation
         {
             get
@@ -110,8 +104,6 @@ namespace UnityEngine
             }
         }
         public Vector3 lossyScale => new Vector3(new Vector3(m00, m10, m20).magnitude, new Vector3(m01, m11, m21).magnitude, new Vector3(m02, m12, m22).magnitude);
-        public bool isIdentity => this == identity;
-        public Matrix4x4 transpose { get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i]; return r; } }
         public float determinant
         {
             get
@@ -129,7 +121,6 @@ namespace UnityEngine
             return s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
         }
         public static Matrix4x4 Inverse(Matrix4x4 m) => m.inverse;
-        public static float Determinant(Matrix4x4 m) => m.determinant;
         public Matrix4x4 inverse
         {
             get

@@ -40,12 +40,6 @@ namespace UnityStandIn
             foreach (Action<string> d in h.GetInvocationList()) { try { d(name); } catch (Exception e) { UnityEngine.Debug.LogException(e); } }
         }
 
-        /// <summary>Runs frames without the loop (for tests that drive scripts directly): Start, Update, coroutines, posted work, Destroy.</summary>
-        public static void Step(int frames = 1, float deltaSeconds = 1f / 60f)
-        {
-            if (s_Context == null) AdoptThread();
-            for (int i = 0; i < frames; i++) Frame(deltaSeconds);
-        }
         static void AdoptThread()
         {
             s_MainThreadId = Thread.CurrentThread.ManagedThreadId;
@@ -110,7 +104,6 @@ namespace UnityStandIn
             Time.s_UnscaledTime += unscaled;
             float dt = Math.Min(unscaled, Time.maximumDeltaTime) * Time.timeScale;
             Time.s_DeltaTime = dt;
-            Time.s_SmoothDeltaTime = Time.s_SmoothDeltaTime * 0.8f + dt * 0.2f;
             Time.s_Time += dt;
 
             SceneManager.RunPending();
@@ -123,7 +116,6 @@ namespace UnityStandIn
             {
                 steps++;
                 Time.s_FixedTime += fdt;
-                Time.s_FixedUnscaledTime += fdt;
                 Time.s_InFixedStep = true;
                 try
                 {

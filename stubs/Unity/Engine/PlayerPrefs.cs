@@ -45,7 +45,6 @@ namespace UnityEngine
         public static string GetString(string key) => GetString(key, "");
         public static bool HasKey(string key) { lock (s_Lock) return Values.ContainsKey(key); }
         public static void DeleteKey(string key) { lock (s_Lock) { if (Values.Remove(key)) s_Dirty = true; } }
-        public static void DeleteAll() { lock (s_Lock) { Values.Clear(); s_Dirty = true; } }
         static float s_LastFlush;
         /// <summary>The player loop writes changes out at most once a second (and at quit).</summary>
         internal static void FlushIfDue()

@@ -60,14 +60,6 @@ namespace UnityEngine
             float half = angle * Mathf.Deg2Rad * 0.5f, s = (float)Math.Sin(half);
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(half));
         }
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = Normalize(this);
-            if (q.w < 0) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-            angle = 2.0f * (float)Math.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            float s = (float)Math.Sqrt(1.0f - q.w * q.w);
-            axis = s > 0.00001f ? new Vector3(q.x / s, q.y / s, q.z / s) : new Vector3(1, 0, 0);
-        }
         public static Quaternion Euler(float x, float y, float z)
         {
             float hx = x * Mathf.Deg2Rad * 0.5f, hy = y * Mathf.Deg2Rad * 0.5f, hz = z * Mathf.Deg2Rad * 0.5f;
@@ -99,7 +91,6 @@ namespace UnityEngine
             }
             set => this = Euler(value);
         }
-        public void SetEulerAngles(Vector3 euler) { this = Euler(euler); }
 
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -140,7 +131,6 @@ namespace UnityEngine
             Vector3 c = Vector3.Cross(a, b);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + dot));
         }
-        public void SetFromToRotation(Vector3 fromDirection, Vector3 toDirection) { this = FromToRotation(fromDirection, toDirection); }
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {

@@ -11,7 +11,6 @@ namespace UnityEngine
         static int s_Seed = Environment.TickCount, s_Calls;
         static readonly object s_Lock = new object();
 
-        public static void InitState(int seed) { lock (s_Lock) { s_Seed = seed; s_Calls = 0; s_Rng = new System.Random(seed); } }
         public static State state
         {
             get { lock (s_Lock) return new State { s0 = s_Seed, calls = s_Calls }; }
@@ -31,7 +30,6 @@ namespace UnityEngine
         public static Vector2 insideUnitCircle { get { Vector2 v; do v = new Vector2(Range(-1f, 1f), Range(-1f, 1f)); while (v.sqrMagnitude > 1f); return v; } }
         public static Vector3 onUnitSphere { get { Vector3 v; do v = insideUnitSphere; while (v.sqrMagnitude < 1e-6f); return v.normalized; } }
         public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
-        public static Quaternion rotationUniform => rotation;
         public static Color ColorHSV() => ColorHSV(0f, 1f, 0f, 1f, 0f, 1f, 1f, 1f);
         public static Color ColorHSV(float hueMin, float hueMax) => ColorHSV(hueMin, hueMax, 0f, 1f, 0f, 1f, 1f, 1f);
         public static Color ColorHSV(float hueMin, float hueMax, float saturationMin, float saturationMax) => ColorHSV(hueMin, hueMax, saturationMin, saturationMax, 0f, 1f, 1f, 1f);

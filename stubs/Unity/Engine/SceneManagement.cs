@@ -29,10 +29,6 @@ namespace UnityEngine.SceneManagement
         public string name { get => SceneManager.NameOf(m_Handle); set { } }
         public string path => m_Handle == 0 ? "" : "Assets/Scenes/" + name + ".unity";
         public int buildIndex => SceneManager.BuildIndexOf(m_Handle);
-        public bool isLoaded => SceneManager.IsLoaded(m_Handle);
-        public bool isDirty => false;
-        public bool isSubScene { get; set; }
-        public int rootCount => Lifecycle.Roots(m_Handle).Count;
         public bool IsValid() => m_Handle != 0;
         public GameObject[] GetRootGameObjects() => m_Handle == 0 ? new GameObject[0] : Lifecycle.Roots(m_Handle).ToArray();
         public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); if (m_Handle != 0) rootGameObjects.AddRange(Lifecycle.Roots(m_Handle)); }
@@ -65,7 +61,6 @@ namespace UnityEngine.SceneManagement
             }
         }
         internal static string NameOf(int handle) => s_Names.TryGetValue(handle, out var n) ? n : "";
-        internal static bool IsLoaded(int handle) => handle == DontDestroyOnLoadHandle || s_Loaded.Contains(handle);
         internal static int BuildIndexOf(int handle) => handle == DontDestroyOnLoadHandle || handle == 0 ? -1 : BuildIndex(NameOf(handle));
         static int BuildIndex(string name)
         {
@@ -76,24 +71,13 @@ namespace UnityEngine.SceneManagement
         internal static Scene SceneOf(GameObject go) => new Scene(go.m_IsAsset ? 0 : go.m_Transform.root.m_GameObject.m_SceneHandle);
 
         public static int sceneCount => s_Loaded.Count;
-        public static int loadedSceneCount => s_Loaded.Count;
-        public static int sceneCountInBuildSettings => s_BuildList.Count;
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!s_Loaded.Contains(scene.handle)) return false;
-            var old = new Scene(s_Active);
-            s_Active = scene.handle;
-            if (old.handle != s_Active) activeSceneChanged?.Invoke(old, scene);
-            return true;
-        }
         public static Scene GetSceneAt(int index) => new Scene(s_Loaded[index]);
         public static Scene GetSceneByName(string name)
         {
             foreach (var h in s_Loaded) if (s_Names[h] == name || "Assets/Scenes/" + s_Names[h] + ".unity" == name) return new Scene(h);
             return default;
         }
-        public static Scene GetSceneByPath(string scenePath) => GetSceneByName(System.IO.Path.GetFileNameWithoutExtension(scenePath ?? ""));
         public static Scene GetSceneByBuildIndex(int buildIndex) => buildIndex >= 0 && buildIndex < s_BuildList.Count ? GetSceneByName(s_BuildList[buildIndex]) : default;
         public static Scene CreateScene(string sceneName) => CreateScene(sceneName, default);
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
@@ -204,11 +188,5 @@ namespace UnityEngine.SceneManagement
             if (handlers == null) return;
             foreach (var d in handlers.GetInvocationList()) { try { call(d); } catch (Exception e) { Debug.LogException(e); } }
         }
-    }
-
-    public static class SceneUtility
-    {
-        public static string GetScenePathByBuildIndex(int buildIndex) { var s = SceneManager.GetSceneByBuildIndex(buildIndex); return s.IsValid() ? s.path : ""; }
-        public static int GetBuildIndexByScenePath(string scenePath) => SceneManager.GetSceneByPath(scenePath).buildIndex;
     }
 }

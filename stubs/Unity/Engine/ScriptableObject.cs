@@ -26,7 +26,6 @@ namespace UnityEngine
             Lifecycle.Call(this, m_Messages.Awake);
             Lifecycle.Call(this, m_Messages.OnEnable);
         }
-        public void SetDirty() { }
     }
 
     public class TextAsset : Object
@@ -49,7 +48,6 @@ namespace UnityEngine
             }
         }
         public byte[] bytes => m_Bytes;
-        public long dataSize => m_Bytes.Length;
         public override string ToString() => text;
     }
 }

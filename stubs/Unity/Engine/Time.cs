@@ -6,8 +6,8 @@ namespace UnityEngine
     public static class Time
     {
         static readonly Stopwatch s_Clock = Stopwatch.StartNew();
-        internal static double s_Time, s_UnscaledTime, s_FixedTime, s_FixedUnscaledTime, s_LevelLoadTime;
-        internal static float s_DeltaTime = 0.02f, s_UnscaledDeltaTime = 0.02f, s_SmoothDeltaTime = 0.02f;
+        internal static double s_Time, s_UnscaledTime, s_FixedTime, s_LevelLoadTime;
+        internal static float s_DeltaTime = 0.02f, s_UnscaledDeltaTime = 0.02f;
         internal static bool s_InFixedStep;
         internal static int s_FrameCount;
         static float s_TimeScale = 1f, s_FixedDeltaTime = 0.02f;
@@ -18,24 +18,11 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_UnscaledTime;
         public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_InFixedStep ? s_FixedDeltaTime : s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_SmoothDeltaTime;
-        public static float fixedTime => (float)s_FixedTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
-        public static double fixedUnscaledTimeAsDouble => s_FixedUnscaledTime;
-        public static float fixedUnscaledDeltaTime => s_FixedDeltaTime;
         public static float fixedDeltaTime { get => s_FixedDeltaTime; set => s_FixedDeltaTime = value < 0.0001f ? 0.0001f : value; }
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float maximumParticleDeltaTime { get; set; } = 0.03f;
         public static float timeScale { get => s_TimeScale; set => s_TimeScale = value < 0f ? 0f : value; }
         public static int frameCount => s_FrameCount;
-        public static int renderedFrameCount => s_FrameCount;
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
         public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static double timeSinceLevelLoadAsDouble => s_Time - s_LevelLoadTime;
-        public static bool inFixedTimeStep => s_InFixedStep;
-        public static int captureFramerate { get; set; }
-        public static float captureDeltaTime { get; set; }
     }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine
         protected internal Transform() { }
 
         public bool hasChanged { get; set; }
-        public int hierarchyCapacity { get; set; } = 64;
         public int hierarchyCount { get { int n = 1; foreach (var c in m_Children) n += c.hierarchyCount; return n; } }
 
         public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; hasChanged = true; } }
@@ -54,9 +53,6 @@ namespace UnityEngine
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation) { this.localPosition = localPosition; this.localRotation = localRotation; }
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation) { position = this.position; rotation = this.rotation; }
-        public void GetLocalPositionAndRotation(out Vector3 localPosition, out Quaternion localRotation) { localPosition = m_LocalPosition; localRotation = m_LocalRotation; }
 
         public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
         public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
@@ -105,15 +101,6 @@ namespace UnityEngine
             else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }
         public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Vector3 worldPos = position;
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            Vector3 dif = worldPos - point;
-            dif = q * dif;
-            position = point + dif;
-            rotation = q * rotation;
-        }
         public void LookAt(Transform target) { if (target) LookAt(target.position, Vector3.up); }
         public void LookAt(Transform target, Vector3 worldUp) { if (target) LookAt(target.position, worldUp); }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -165,7 +152,6 @@ namespace UnityEngine
             }
             return t;
         }
-        public Transform FindChild(string n) => Find(n);
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_Parent) if (ReferenceEquals(t, parent)) return true; return false; }
         public int GetSiblingIndex() => m_Parent == null ? Lifecycle.RootIndex(this) : m_Parent.m_Children.IndexOf(this);
         public void SetSiblingIndex(int index)
@@ -177,7 +163,6 @@ namespace UnityEngine
         }
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void DetachChildren() { foreach (var c in m_Children.ToArray()) c.SetParent(null, true); }
         public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
     }
 }

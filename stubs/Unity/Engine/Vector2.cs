@@ -33,7 +33,6 @@ namespace UnityEngine
         public void Normalize() { float mag = magnitude; if (mag > kEpsilon) this = this / mag; else this = zero; }
         public Vector2 normalized { get { var v = new Vector2(x, y); v.Normalize(); return v; } }
         public static Vector2 Reflect(Vector2 inDirection, Vector2 inNormal) { float factor = -2F * Dot(inNormal, inDirection); return new Vector2(factor * inNormal.x + inDirection.x, factor * inNormal.y + inDirection.y); }
-        public static Vector2 Perpendicular(Vector2 inDirection) => new Vector2(-inDirection.y, inDirection.x);
         public static float Dot(Vector2 lhs, Vector2 rhs) => lhs.x * rhs.x + lhs.y * rhs.y;
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
         public float sqrMagnitude => x * x + y * y;

@@ -98,13 +98,6 @@ namespace UnityEngine
         public void Normalize() { float mag = Magnitude(this); if (mag > kEpsilon) this = this / mag; else this = zero; }
         public Vector3 normalized => Normalize(this);
         public static float Dot(Vector3 lhs, Vector3 rhs) => lhs.x * rhs.x + lhs.y * rhs.y + lhs.z * rhs.z;
-        public static Vector3 Project(Vector3 vector, Vector3 onNormal)
-        {
-            float sqrMag = Dot(onNormal, onNormal);
-            if (sqrMag < Mathf.Epsilon) return zero;
-            var dot = Dot(vector, onNormal);
-            return new Vector3(onNormal.x * dot / sqrMag, onNormal.y * dot / sqrMag, onNormal.z * dot / sqrMag);
-        }
         public static Vector3 ProjectOnPlane(Vector3 vector, Vector3 planeNormal)
         {
             float sqrMag = Dot(planeNormal, planeNormal);
@@ -139,12 +132,6 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public static Vector3 Min(Vector3 lhs, Vector3 rhs) => new Vector3(Mathf.Min(lhs.x, rhs.x), Mathf.Min(lhs.y, rhs.y), Mathf.Min(lhs.z, rhs.z));
         public static Vector3 Max(Vector3 lhs, Vector3 rhs) => new Vector3(Mathf.Max(lhs.x, rhs.x), Mathf.Max(lhs.y, rhs.y), Mathf.Max(lhs.z, rhs.z));
-        public static void OrthoNormalize(ref Vector3 normal, ref Vector3 tangent)
-        {
-            normal = Normalize(normal);
-            tangent = Normalize(tangent - Project(tangent, normal));
-            if (tangent.sqrMagnitude < kEpsilon) tangent = Normalize(Cross(normal, Mathf.Abs(normal.x) < 0.9f ? right : up));
-        }
 
         static readonly Vector3 zeroVector = new Vector3(0F, 0F, 0F);
         public static Vector3 zero => zeroVector;

@@ -174,12 +174,5 @@ namespace UnityEngine
             for (int i = 0; i < n; i++) results[i] = l[i];
             return n;
         }
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            var l = CastAll(origin, direction, radius, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = l.Count > 0 ? l[0] : default;
-            return l.Count > 0;
-        }
     }
 }

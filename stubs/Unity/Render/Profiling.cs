@@ -7,7 +7,6 @@ namespace UnityEngine.Profiling
     {
         public static void BeginSample(string name) { }
         public static void BeginSample(string name, Object targetObject) { }
-        public static void EndSample() { }
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().TotalCommittedBytes;
     }
@@ -47,7 +46,5 @@ namespace Unity.Profiling
         public ProfilerMarker(ProfilerCategory category, string name) { }
         public void Begin() { }
         public void End() { }
-        public AutoScope Auto() => default;
-        public readonly struct AutoScope : IDisposable { public void Dispose() { } }
     }
 }

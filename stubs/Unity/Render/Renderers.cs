@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3, Static = 4 }
     public enum LineAlignment { View = 0, Local = 1, TransformZ = 1 }
-    public enum SpriteDrawMode { Simple = 0, Sliced = 1, Tiled = 2 }
 
     public class Renderer : Component
     {
@@ -155,7 +154,6 @@ namespace UnityEngine
         public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
         public int numCornerVertices { get; set; }
         public LineAlignment alignment { get; set; }
         public LineTextureMode textureMode { get; set; }

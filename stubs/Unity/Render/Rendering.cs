@@ -94,7 +94,6 @@ namespace UnityEngine
                 : new Vector3(x * TanHalf * aspect * z, y * TanHalf * z, z);
             return transform.position + transform.rotation * local;
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Ray ViewportPointToRay(Vector3 position)
         {
             var origin = ViewportToWorldPoint(new Vector3(position.x, position.y, nearClipPlane));

@@ -50,7 +50,6 @@ namespace UnityEngine
         }
         public void SetPixels(Color[] colors) { if (colors != null) Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length)); }
         public void SetPixels(Color[] colors, int miplevel) => SetPixels(colors);
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public Color32[] GetPixels32()
         {
             var r = new Color32[_pixels.Length];

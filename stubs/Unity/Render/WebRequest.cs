@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: UnityEngine.Networking's UnityWebRequest, run for real over HttpClient (and file:// from disk).
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Threading;
@@ -21,7 +20,6 @@ namespace UnityEngine.Networking
         public const string kHttpVerbGET = "GET";
         static readonly HttpClient s_Http = new HttpClient(new SocketsHttpHandler { AutomaticDecompression = System.Net.DecompressionMethods.All }) { Timeout = Timeout.InfiniteTimeSpan };
 
-        readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
         readonly CancellationTokenSource _cancel = new CancellationTokenSource();
         UnityWebRequestAsyncOperation _op;
         long _received, _expected = -1;
@@ -51,7 +49,6 @@ namespace UnityEngine.Networking
                 return total > 0 ? Mathf.Clamp01((float)Interlocked.Read(ref _received) / total) : 0f;
             }
         }
-        public void SetRequestHeader(string name, string value) => _headers[name] = value;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
@@ -91,7 +88,6 @@ namespace UnityEngine.Networking
                     return (Result.Success, 200, null);
                 }
                 using var msg = new HttpRequestMessage(new HttpMethod(method ?? kHttpVerbGET), uri);
-                foreach (var h in _headers) msg.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 using var resp = await s_Http.SendAsync(msg, HttpCompletionOption.ResponseHeadersRead, cts.Token);
                 long code = (long)resp.StatusCode;
                 if (resp.Content.Headers.ContentLength is long len) Interlocked.Exchange(ref _expected, len);
