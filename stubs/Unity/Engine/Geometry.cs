@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Rect, RectInt, Bounds, Plane, Ray, Ray2D with Unity's formulas.
+// Stand-in for the Unity engine: Rect, RectInt, Bounds, Plane, Ray with Unity's formulas.
 using System;
 using System.Globalization;
 
@@ -130,16 +130,6 @@ namespace UnityEngine
         public Vector3 direction { get => m_Direction; set => m_Direction = value.normalized; }
         public Vector3 GetPoint(float distance) => m_Origin + m_Direction * distance;
         public override string ToString() => $"Origin: {m_Origin}, Dir: {m_Direction}";
-    }
-
-    [Serializable]
-    public struct Ray2D
-    {
-        Vector2 m_Origin, m_Direction;
-        public Ray2D(Vector2 origin, Vector2 direction) { m_Origin = origin; m_Direction = direction.normalized; }
-        public Vector2 origin { get => m_Origin; set => m_Origin = value; }
-        public Vector2 direction { get => m_Direction; set => m_Direction = value.normalized; }
-        public Vector2 GetPoint(float distance) => m_Origin + m_Direction * distance;
     }
 
     [Serializable]

@@ -78,11 +78,8 @@ namespace UnityEngine
             r.Complete();
             return r;
         }
-        public static AsyncOperation UnloadUnusedAssets() { var op = new AsyncOperation(); op.Complete(); return op; }
-        public static void UnloadAsset(Object assetToUnload) { }
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Lifecycle.FindAll<T>(true);
         public static Object[] FindObjectsOfTypeAll(Type type) => Lifecycle.FindAll(type, true).ToArray();
-        public static Object InstanceIDToObject(int instanceID) => null;
 
         static Type FontType => TypeFinder.Find("UnityEngine.Font");
         public static T GetBuiltinResource<T>(string path) where T : Object => GetBuiltinResource(typeof(T), path) as T;

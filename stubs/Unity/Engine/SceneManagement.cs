@@ -5,21 +5,6 @@ using System.Collections.Generic;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single = 0, Additive = 1 }
-    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
-    public enum UnloadSceneOptions { None = 0, UnloadAllEmbeddedSceneObjects = 1 }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-        public LocalPhysicsMode localPhysicsMode;
-        public LoadSceneParameters(LoadSceneMode mode) { loadSceneMode = mode; localPhysicsMode = LocalPhysicsMode.None; }
-        public LoadSceneParameters(LoadSceneMode mode, LocalPhysicsMode physicsMode) { loadSceneMode = mode; localPhysicsMode = physicsMode; }
-    }
-    public struct CreateSceneParameters
-    {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
-    }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -79,13 +64,6 @@ namespace UnityEngine.SceneManagement
             return default;
         }
         public static Scene GetSceneByBuildIndex(int buildIndex) => buildIndex >= 0 && buildIndex < s_BuildList.Count ? GetSceneByName(s_BuildList[buildIndex]) : default;
-        public static Scene CreateScene(string sceneName) => CreateScene(sceneName, default);
-        public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
-        {
-            int h = s_NextHandle++;
-            s_Names[h] = sceneName; s_Loaded.Add(h);
-            return new Scene(h);
-        }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (go == null || go.m_Transform.m_Parent != null) return;
@@ -97,10 +75,8 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) { string n = Clean(sceneName); lock (s_Pending) s_Pending.Add(() => LoadNow(n, mode)); }
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) { LoadScene(sceneName, parameters.loadSceneMode); return default; }
         public static void LoadScene(int sceneBuildIndex) => LoadScene(NameFromIndex(sceneBuildIndex), LoadSceneMode.Single);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode) => LoadScene(NameFromIndex(sceneBuildIndex), mode);
-        public static Scene LoadScene(int sceneBuildIndex, LoadSceneParameters parameters) => LoadScene(NameFromIndex(sceneBuildIndex), parameters);
 
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
@@ -116,15 +92,12 @@ namespace UnityEngine.SceneManagement
             lock (s_Pending) s_Pending.Add(Step);
             return op;
         }
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex) => LoadSceneAsync(NameFromIndex(sceneBuildIndex), LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode) => LoadSceneAsync(NameFromIndex(sceneBuildIndex), mode);
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneParameters parameters) => LoadSceneAsync(NameFromIndex(sceneBuildIndex), parameters.loadSceneMode);
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(Clean(sceneName)));
         public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             if (!scene.IsValid() || !s_Loaded.Contains(scene.handle)) return null;
             var op = new AsyncOperation();

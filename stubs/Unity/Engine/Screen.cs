@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: Screen (a fixed 1920x1080 display), Display, SystemInfo, Gizmos (no-ops), LayerMask, Cursor, SleepTimeout, GUIUtility (in-memory clipboard).
+// Stand-in for the Unity engine: Screen (a fixed 1920x1080 display), Display, SystemInfo, LayerMask, SleepTimeout, GUIUtility (in-memory clipboard).
 using System;
 using System.Collections.Generic;
 
@@ -56,11 +56,6 @@ namespace UnityEngine
         public static string systemCopyBuffer { get; set; } = "";
     }
 
-    public static class Cursor
-    {
-        public static bool visible { get; set; } = true;
-    }
-
     public static class SystemInfo
     {
         public static string deviceUniqueIdentifier
@@ -72,17 +67,6 @@ namespace UnityEngine
             }
         }
         public static string graphicsDeviceName => "Null Device";
-    }
-
-    public static class Gizmos
-    {
-        public static Color color { get; set; } = Color.white;
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static void DrawLine(Vector3 from, Vector3 to) { }
-        public static void DrawRay(Vector3 from, Vector3 direction) { }
-        public static void DrawRay(Ray r) { }
-        public static void DrawIcon(Vector3 center, string name) { }
-        public static void DrawIcon(Vector3 center, string name, bool allowScaling) { }
     }
 
     [Serializable]

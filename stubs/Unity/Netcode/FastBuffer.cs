@@ -20,7 +20,6 @@ namespace Unity.Netcode
         public int Position => _b.Pos;
         public int Length => Math.Max(_b.Pos, _b.Len);
         public int Capacity => _b.Data.Length;
-        public int MaxCapacity => _b.Max;
 
         public void Seek(int where) { _b.Len = Length; _b.Pos = Math.Clamp(where, 0, _b.Len); }
         public void Truncate(int where = -1) { if (where < 0) where = _b.Pos; _b.Len = Math.Min(where, Length); if (_b.Pos > _b.Len) _b.Pos = _b.Len; }
@@ -39,16 +38,6 @@ namespace Unity.Netcode
         {
             if (!TryBeginWrite(bytes)) throw new OverflowException("Writing past the end of the buffer");
         }
-
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
-        {
-            if (size < 0) size = value.Length - offset;
-            Need(size);
-            Buffer.BlockCopy(value, offset, _b.Data, _b.Pos, size);
-            _b.Pos += size;
-        }
-
-        public void WriteByteSafe(byte value) { Need(1); _b.Data[_b.Pos++] = value; }
 
         // A string is its length (uint) then each char as two bytes, or one byte with oneByteChars.
         public void WriteValueSafe(string s, bool oneByteChars = false)
@@ -127,15 +116,6 @@ namespace Unity.Netcode
             _pos += Marshal.SizeOf<T>();
             return v;
         }
-
-        public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
-        {
-            Need(size);
-            Buffer.BlockCopy(_d, _pos, value, offset, size);
-            _pos += size;
-        }
-
-        public void ReadByteSafe(out byte value) { Need(1); value = _d[_pos++]; }
 
         public void ReadValueSafe(out string s, bool oneByteChars = false)
         {

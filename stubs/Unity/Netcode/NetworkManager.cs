@@ -18,20 +18,12 @@ namespace Unity.Netcode
         public GameObject PlayerPrefab;
         public NetworkPrefabs Prefabs = new NetworkPrefabs();
         public uint TickRate = 30;
-        public int ClientConnectionBufferTimeout = 10;
         public bool ConnectionApproval;
         public byte[] ConnectionData = Array.Empty<byte>();
-        public bool EnableTimeResync;
-        public int TimeResyncInterval = 30;
         public bool EnsureNetworkVariableLengthSafety;
         public bool EnableSceneManagement = true;
         public bool ForceSamePrefabs = true;
-        public bool RecycleNetworkIds = true;
-        public float NetworkIdRecycleDelay = 120f;
         public HashSize RpcHashSize = HashSize.VarIntFourBytes;
-        public int LoadSceneTimeOut = 120;
-        public float SpawnTimeout = 10f;
-        public bool EnableNetworkLogs = true;
 
         // A hash of the fields that must match between peers (FNV-1a over them).
         public ulong GetConfig(bool cache = true)
@@ -48,22 +40,14 @@ namespace Unity.Netcode
     {
         public ulong ClientId;
         public NetworkObject PlayerObject;
-        public List<NetworkObject> OwnedObjects => m_Owned;
         internal readonly List<NetworkObject> m_Owned = new List<NetworkObject>();
     }
 
     public struct NetworkTime
     {
-        readonly uint m_TickRate;
         readonly double m_Time;
-        public NetworkTime(uint tickRate, double timeSec = 0) { m_TickRate = tickRate == 0 ? 30u : tickRate; m_Time = timeSec; }
+        public NetworkTime(double timeSec) { m_Time = timeSec; }
         public double Time => m_Time;
-        public float TimeAsFloat => (float)m_Time;
-        public uint TickRate => m_TickRate;
-        public int Tick => (int)(m_Time * TickRate);
-        public double FixedTime => (double)Tick / TickRate;
-        public float FixedDeltaTime => 1f / TickRate;
-        public double TickOffset => m_Time - FixedTime;
     }
 
     public class NetworkSpawnManager
@@ -74,10 +58,6 @@ namespace Unity.Netcode
         public readonly HashSet<NetworkObject> SpawnedObjectsList = new HashSet<NetworkObject>();
 
         internal NetworkSpawnManager(NetworkManager manager) => m_Manager = manager;
-
-        public NetworkObject GetPlayerNetworkObject(ulong clientId) =>
-            m_Manager.ConnectedClients.TryGetValue(clientId, out var c) ? c.PlayerObject : null;
-        public NetworkObject GetLocalPlayerObject() => GetPlayerNetworkObject(m_Manager.LocalClientId);
 
         internal void Spawn(NetworkObject o, ulong owner, bool playerObject, bool destroyWithScene)
         {
@@ -268,7 +248,6 @@ namespace Unity.Netcode
 
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public LogLevel LogLevel = LogLevel.Normal;
-        public bool RunInBackground = true;
 
         public struct ConnectionApprovalRequest
         {
@@ -280,7 +259,6 @@ namespace Unity.Netcode
         {
             public bool Approved;
             public bool CreatePlayerObject;
-            public uint? PlayerPrefabHash;
             public Vector3? Position;
             public Quaternion? Rotation;
             public bool Pending;
@@ -323,8 +301,7 @@ namespace Unity.Netcode
         // advances each frame; a client follows the server's clock by the offset its pings measure.
         [NonSerialized] double m_StartedAt, m_ServerOffset;
         double Elapsed => IsListening ? Time.unscaledTimeAsDouble - m_StartedAt + m_ServerOffset : 0;
-        public NetworkTime ServerTime => new NetworkTime(NetworkConfig.TickRate, Elapsed);
-        public NetworkTime LocalTime => new NetworkTime(NetworkConfig.TickRate, Elapsed);
+        public NetworkTime ServerTime => new NetworkTime(Elapsed);
 
         // The transport that carries this session's remote peers.
         [NonSerialized] Transports.UTP.UnityTransport m_Wire;

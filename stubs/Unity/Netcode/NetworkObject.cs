@@ -10,11 +10,8 @@ namespace Unity.Netcode
 {
     public sealed class NetworkObject : MonoBehaviour
     {
-        public bool AlwaysReplicateAsRoot;
-        public bool SynchronizeTransform = true;
         public bool SpawnWithObservers = true;
         public bool DontDestroyWithOwner;
-        public bool AutoObjectParentSync = true;
 
         public delegate bool VisibilityDelegate(ulong clientId);
         public VisibilityDelegate CheckObjectVisibility;
@@ -48,7 +45,6 @@ namespace Unity.Netcode
         }
 
         public void Spawn(bool destroyWithScene = false) => ServerManager().SpawnManager.Spawn(this, NetworkManager.ServerClientId, false, destroyWithScene);
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false) => ServerManager().SpawnManager.Spawn(this, clientId, false, destroyWithScene);
         public void SpawnAsPlayerObject(ulong clientId, bool destroyWithScene = false) => ServerManager().SpawnManager.Spawn(this, clientId, true, destroyWithScene);
 
         public void Despawn(bool destroy = true)
@@ -67,10 +63,7 @@ namespace Unity.Netcode
             nm.SpawnManager.ChangeOwnership(this, newOwnerClientId);
         }
 
-        public void RemoveOwnership() => ChangeOwnership(NetworkManager.ServerClientId);
-
         public bool IsNetworkVisibleTo(ulong clientId) => Observers.Contains(clientId);
-        public HashSet<ulong>.Enumerator GetObservers() => Observers.GetEnumerator();
 
         void CheckVisibilityChange()
         {
@@ -134,7 +127,6 @@ namespace Unity.Netcode
             }
         }
 
-        public bool HasNetworkObject => NetworkObject != null;
         public NetworkManager NetworkManager => NetworkObject != null ? NetworkObject.NetworkManager : NetworkManager.Singleton;
         public bool IsSpawned => m_Spawned;
         bool Running => IsSpawned && NetworkManager != null && NetworkManager.IsListening;
@@ -153,7 +145,6 @@ namespace Unity.Netcode
         public virtual void OnGainedOwnership() { }
         public virtual void OnLostOwnership() { }
         protected virtual void OnOwnershipChanged(ulong previous, ulong current) { }
-        public virtual void OnNetworkObjectParentChanged(NetworkObject parentNetworkObject) { }
         public virtual void OnDestroy() { }
 
         [NonSerialized] internal ushort m_BehaviourId;
@@ -312,13 +303,10 @@ namespace Unity.Netcode
         public static implicit operator NetworkObjectReference(GameObject g) => new NetworkObjectReference(g);
     }
 
-    public enum RpcDelivery { Reliable = 0, Unreliable }
-
     // The attributes only mark the game's methods: in one process an RPC's body runs where it is called.
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
     {
-        public RpcDelivery Delivery = RpcDelivery.Reliable;
         public bool RequireOwnership;
     }
 
@@ -346,16 +334,10 @@ namespace Unity.Netcode
     public class SpawnStateException : Exception { public SpawnStateException(string message) : base(message) { } }
     public class VisibilityChangeException : Exception { public VisibilityChangeException(string message) : base(message) { } }
 
-    public enum NetworkPrefabOverride { None, Prefab, Hash }
-
     [Serializable]
     public class NetworkPrefab
     {
-        public NetworkPrefabOverride Override;
         public GameObject Prefab;
-        public GameObject SourcePrefabToOverride;
-        public uint SourceHashToOverride;
-        public GameObject OverridingTargetPrefab;
     }
 
     // Loaded by Resources from JSON: {"List":[{"Prefab":"<Resources path>"}]}.

@@ -10,14 +10,9 @@ namespace Unity.Netcode.Components
         public enum AuthorityModes { Server, Owner }
 
         public AuthorityModes AuthorityMode = AuthorityModes.Server;
-        public bool SyncPositionX = true, SyncPositionY = true, SyncPositionZ = true;
-        public bool SyncRotAngleX = true, SyncRotAngleY = true, SyncRotAngleZ = true;
-        public bool SyncScaleX = true, SyncScaleY = true, SyncScaleZ = true;
-        public float PositionThreshold = 0.001f, RotAngleThreshold = 0.01f, ScaleThreshold = 0.01f;
-        public bool UseQuaternionSynchronization, UseQuaternionCompression, UseHalfFloatPrecision;
+        public float PositionThreshold = 0.001f, RotAngleThreshold = 0.01f;
         public bool InLocalSpace;
         public bool Interpolate = true;
-        public bool SlerpPosition;
 
         public bool CanCommitToTransform => IsSpawned && (AuthorityMode == AuthorityModes.Server ? IsServer : IsOwner);
 

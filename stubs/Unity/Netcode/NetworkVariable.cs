@@ -151,7 +151,6 @@ namespace Unity.Netcode
         }
 
         public int Count => m_List.Count;
-        public int LastModifiedTick => 0;
 
         public T this[int index]
         {

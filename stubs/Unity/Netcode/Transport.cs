@@ -47,13 +47,8 @@ namespace Unity.Netcode.Transports.UTP
 
         public ConnectionAddressData ConnectionData = new ConnectionAddressData { Address = "127.0.0.1", Port = 7777, ServerListenAddress = string.Empty };
         public bool UseEncryption;
-        public bool UseWebSockets;
-        public int MaxPacketQueueSize = 128;
-        public int MaxPayloadSize = 6144;
-        public int HeartbeatTimeoutMS = 500;
         public int ConnectTimeoutMS = 1000;
         public int MaxConnectAttempts = 60;
-        public int DisconnectTimeoutMS = 30000;
 
         internal string ServerCertificate, ServerPrivateKey, ServerCommonName, ClientCaCertificate;
 

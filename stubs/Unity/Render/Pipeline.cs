@@ -103,7 +103,6 @@ namespace UnityEngine.Rendering
 
     public class VolumeParameter<T> : VolumeParameter
     {
-        public VolumeParameter() { }
         public VolumeParameter(T value, bool overrideState = false) { this.value = value; this.overrideState = overrideState; }
         public T value { get; set; }
         public void Override(T x) { overrideState = true; value = x; }

@@ -1,12 +1,10 @@
-// Stand-in for the Unity engine: UnityEngine.Profiling and Unity.Profiling (markers do nothing; memory figures come from the .NET heap).
+// Stand-in for the Unity engine: UnityEngine.Profiling and Unity.Profiling (recorders are never valid; memory figures come from the .NET heap).
 using System;
 
 namespace UnityEngine.Profiling
 {
     public static class Profiler
     {
-        public static void BeginSample(string name) { }
-        public static void BeginSample(string name, Object targetObject) { }
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetTotalReservedMemoryLong() => GC.GetGCMemoryInfo().TotalCommittedBytes;
     }
@@ -38,13 +36,5 @@ namespace Unity.Profiling
         public bool Valid => false;
         public long LastValue => 0;
         public void Dispose() { }
-    }
-
-    public readonly struct ProfilerMarker
-    {
-        public ProfilerMarker(string name) { }
-        public ProfilerMarker(ProfilerCategory category, string name) { }
-        public void Begin() { }
-        public void End() { }
     }
 }
