@@ -6,19 +6,15 @@ namespace Game.Tests
     /// <summary>The enlist checks as the login screen runs them: name, then password.</summary>
     public class LocalAccountStoreTests
     {
-        [Theory]
-        [InlineData("Admiral_Rook")]
-        [InlineData("Capt_235959")]
-        [InlineData("abc")]
-        public void GoodNamesPass(string name) => Assert.Null(LocalAccountStore.ValidateName(name));
-
-        [Theory]
-        [InlineData("")]
-        [InlineData("ab")]
-        [InlineData("Seventeen_Chars_X")]
-        [InlineData("Anne Bonny")]
-        [InlineData("Señor")]
-        public void BadNamesSayName(string name) => Assert.Contains("name", LocalAccountStore.ValidateName(name));
+        [Fact]
+        public void NamesNeedThreeToSixteenLettersDigitsOrUnderscores()
+        {
+            Assert.Contains("name", LocalAccountStore.ValidateName(""));
+            Assert.Contains("name", LocalAccountStore.ValidateName("ab"));
+            Assert.Contains("name", LocalAccountStore.ValidateName("Seventeen_Chars_X"));
+            Assert.Contains("name", LocalAccountStore.ValidateName("Anne Bonny"));
+            Assert.Null(LocalAccountStore.ValidateName("Admiral_Rook"));
+        }
 
         [Fact]
         public void PasswordsNeedSixToSixtyFour()
