@@ -1,11 +1,16 @@
 // Stand-in for Unity's Netcode package and its Unity Transport: TCP on this machine, one length-prefixed frame a message,
 // so every delivery arrives reliably and in order. Socket threads queue what they read; Pump raises it on the main thread.
+// A listening server also holds the UDP port of its number, as Unity's transport owns it. With UseEncryption the stream
+// is TLS (SslStream, standing in for DTLS): the server shows the certificate it was given, the client accepts only the
+// pinned certificate (or one it issued) under the common name it was given.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using UnityEngine;
 
@@ -70,7 +75,8 @@ namespace Unity.Netcode.Transports.UTP
         }
 
         TcpListener m_Listener;
-        readonly ConcurrentDictionary<ulong, TcpClient> m_Connections = new ConcurrentDictionary<ulong, TcpClient>();
+        UdpClient m_Port;
+        readonly ConcurrentDictionary<ulong, (TcpClient tcp, Stream stream)> m_Connections = new ConcurrentDictionary<ulong, (TcpClient, Stream)>();
         readonly ConcurrentQueue<(NetworkEvent type, ulong id, byte[] data)> m_Events = new ConcurrentQueue<(NetworkEvent, ulong, byte[])>();
         long m_NextId;
         volatile int m_Session;
@@ -82,10 +88,11 @@ namespace Unity.Netcode.Transports.UTP
             try
             {
                 var ip = IPAddress.TryParse(bind, out var a) ? a : IPAddress.Loopback;
+                m_Port = new UdpClient(new IPEndPoint(ip, ConnectionData.Port));
                 m_Listener = new TcpListener(ip, ConnectionData.Port);
                 m_Listener.Start();
             }
-            catch (Exception e) { Debug.LogError($"[UTP] Listen on {bind}:{ConnectionData.Port} failed: {e.Message}"); m_Listener = null; return false; }
+            catch (Exception e) { Debug.LogError($"[UTP] Listen on {bind}:{ConnectionData.Port} failed: {e.Message}"); m_Port?.Dispose(); m_Port = null; m_Listener = null; return false; }
             int session = ++m_Session;
             var listener = m_Listener;
             new Thread(() =>
@@ -94,13 +101,14 @@ namespace Unity.Netcode.Transports.UTP
                 {
                     TcpClient c;
                     try { c = listener.AcceptTcpClient(); } catch { return; }
-                    Open((ulong)Interlocked.Increment(ref m_NextId), c, session);
+                    new Thread(() => Open((ulong)Interlocked.Increment(ref m_NextId), c, session)) { IsBackground = true, Name = "UTP read" }.Start();
                 }
             }) { IsBackground = true, Name = "UTP accept" }.Start();
             return true;
         }
 
-        // Tries the server every ConnectTimeoutMS, MaxConnectAttempts times; the connection is the server's id 0.
+        // Tries the server every ConnectTimeoutMS, MaxConnectAttempts times (a failed handshake is a failed try); the
+        // connection is the server's id 0.
         public override bool StartClient()
         {
             int session = ++m_Session;
@@ -111,7 +119,11 @@ namespace Unity.Netcode.Transports.UTP
                 for (int i = 0; i < attempts && m_Session == session; i++)
                 {
                     var c = new TcpClient { NoDelay = true };
-                    try { if (c.ConnectAsync(host, port).Wait(wait) && c.Connected && m_Session == session) { Open(ServerClientId, c, session); return; } }
+                    try
+                    {
+                        var stream = c.ConnectAsync(host, port).Wait(wait) && c.Connected && m_Session == session ? Secure(c, false) : null;
+                        if (stream != null) { Open(ServerClientId, c, session, stream); return; }
+                    }
                     catch { }
                     c.Dispose();
                     Thread.Sleep(wait);
@@ -121,14 +133,48 @@ namespace Unity.Netcode.Transports.UTP
             return true;
         }
 
-        void Open(ulong id, TcpClient c, int session)
+        // The connection's stream: plain, or TLS when encryption is on (null when the handshake fails).
+        Stream Secure(TcpClient c, bool server)
+        {
+            if (!UseEncryption) return c.GetStream();
+            var ssl = new SslStream(c.GetStream(), false, (sender, cert, chain, errors) => server || Pinned(cert, errors));
+            c.ReceiveTimeout = c.SendTimeout = 5000;
+            try
+            {
+                if (server) ssl.AuthenticateAsServer(X509Certificate2.CreateFromPem(ServerCertificate, ServerPrivateKey));
+                else ssl.AuthenticateAsClient(ServerCommonName);
+            }
+            catch (Exception e) { Debug.LogWarning("[UTP] TLS handshake failed: " + e.Message); ssl.Dispose(); return null; }
+            c.ReceiveTimeout = c.SendTimeout = 0;
+            return ssl;
+        }
+
+        // The server's certificate must carry the common name and be the pinned certificate or issued by it.
+        bool Pinned(X509Certificate cert, SslPolicyErrors errors)
+        {
+            if (cert == null || (errors & (SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateNotAvailable)) != 0) return false;
+            var pin = X509Certificate2.CreateFromPem(ClientCaCertificate);
+            var shown = new X509Certificate2(cert);
+            if (shown.RawData.AsSpan().SequenceEqual(pin.RawData)) return true;
+            using (var chain = new X509Chain())
+            {
+                chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+                chain.ChainPolicy.CustomTrustStore.Add(pin);
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                return chain.Build(shown);
+            }
+        }
+
+        void Open(ulong id, TcpClient c, int session, Stream stream = null)
         {
             c.NoDelay = true;
-            m_Connections[id] = c;
+            stream = stream ?? Secure(c, true);
+            if (stream == null || m_Session != session) { c.Dispose(); return; }
+            m_Connections[id] = (c, stream);
             m_Events.Enqueue((NetworkEvent.Connect, id, null));
             new Thread(() =>
             {
-                var input = new BinaryReader(c.GetStream());
+                var input = new BinaryReader(stream);
                 try
                 {
                     while (true)
@@ -147,11 +193,10 @@ namespace Unity.Netcode.Transports.UTP
             if (!m_Connections.TryGetValue(clientId, out var c)) return;
             try
             {
-                lock (c)
+                lock (c.tcp)
                 {
-                    var stream = c.GetStream();
-                    stream.Write(BitConverter.GetBytes(payload.Count), 0, 4);
-                    stream.Write(payload.Array, payload.Offset, payload.Count);
+                    c.stream.Write(BitConverter.GetBytes(payload.Count), 0, 4);
+                    c.stream.Write(payload.Array, payload.Offset, payload.Count);
                 }
             }
             catch (Exception) { Close(clientId); m_Events.Enqueue((NetworkEvent.Disconnect, clientId, null)); }
@@ -167,8 +212,8 @@ namespace Unity.Netcode.Transports.UTP
         bool Close(ulong id)
         {
             if (!m_Connections.TryRemove(id, out var c)) return false;
-            try { c.Client.Shutdown(SocketShutdown.Both); } catch { }
-            c.Dispose();
+            try { c.tcp.Client.Shutdown(SocketShutdown.Both); } catch { }
+            c.tcp.Dispose();
             return true;
         }
 
@@ -184,6 +229,7 @@ namespace Unity.Netcode.Transports.UTP
             m_Session++;
             try { m_Listener?.Stop(); } catch { }
             m_Listener = null;
+            m_Port?.Dispose(); m_Port = null;
             foreach (var id in new List<ulong>(m_Connections.Keys)) Close(id);
             while (m_Events.TryDequeue(out _)) { }
             Rtt.Clear();
