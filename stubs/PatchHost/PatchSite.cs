@@ -14,7 +14,7 @@ namespace SeaOfMarauders.PatchHost
 {
     /// <summary>
     /// Publishes a source folder into a site folder:
-    ///   game/**           -> manifest.signed.json (files, chunks) + files/&lt;sha256&gt; (launcher, ClientUpdater)
+    ///   game/**           -> manifest.signed.json (files, chunks; exe: game/*.exe) + files/&lt;sha256&gt; (launcher, ClientUpdater)
     ///   launcher/*.exe    -> the manifest's launcher entry
     ///   content/*         -> content2.signed.json (sets) and content.signed.json (bundle), ContentDownloader;
     ///                        without any, one small placeholder set "base"
@@ -82,9 +82,11 @@ namespace SeaOfMarauders.PatchHost
                     launcher = new { version = fi.LastWriteTimeUtc.ToString("yyyyMMddHHmm"), sha256 = Store(exe, files), size = fi.Length };
                     break;
                 }
+            // The game's exe: the folder's game/*.exe, else none (the launcher and the game fall back to SeeFight3D.exe).
+            string[] exes = dir != null && Directory.Exists(game) ? Directory.GetFiles(game, "*.exe") : new string[0];
             Sign(site, "manifest.signed.json", new
             {
-                version, built = version, exe = "SeeFight3D.exe", published = DateTime.UtcNow.ToString("o"),
+                version, built = version, exe = exes.Length > 0 ? Path.GetFileName(exes[0]) : null, published = DateTime.UtcNow.ToString("o"),
                 files = entries, launcher
             }, key);
 

@@ -153,6 +153,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void OpsQueueShowsInStateForItsPortAndWrongSecretIsRefused()
+        {
+            Assert.True(Send(new ProfileRequest { op = "ops_snapshot", secret = Secret, port = 7777, server = "emerald", snapshot = "{}" }).ok);
+            string ops = System.Text.Json.JsonDocument.Parse(File.ReadAllText(Path.Combine(_root, "config", "ops.local.json")))
+                .RootElement.GetProperty("opsSecret").GetString();
+            Assert.False(Send(new ProfileRequest { op = "ops_queue", secret = Secret, port = 7777, line = "list", by = "Ops" }).ok);
+            Assert.True(Send(new ProfileRequest { op = "ops_queue", secret = ops, port = 7777, line = "list", by = "Ops" }).ok);
+            var state = JsonUtility.FromJson<OpsState>(Send(new ProfileRequest { op = "ops_state", secret = ops }).state);
+            Assert.Equal(7777, Assert.Single(state.servers).port);
+            var cmd = Assert.Single(state.commands);
+            Assert.Equal(("list", 7777, "queued"), (cmd.line, cmd.port, cmd.status));
+        }
+
+        [Fact]
         public void RegisterRefusesNamesTheLoginScreenRefuses()
         {
             foreach (var name in new[] { "Anne Bonny", "Jack-Rackham", "Seventeen_Chars_X" })

@@ -526,8 +526,8 @@ namespace SeeFight3D.Combat
             {
                 // Clients with graphics show the repair effect whenever mending turns on, and at
                 // once if it was already on when the ship spawned.
-                _mending.OnValueChanged += (_, now) => { if (now) ItemFx.Ensure().Repair(transform, this); };
-                if (_mending.Value) ItemFx.Ensure().Repair(transform, this);
+                _mending.OnValueChanged += (_, now) => { if (now && ItemFx.Available) ItemFx.Ensure().Repair(transform, this); };
+                if (_mending.Value && ItemFx.Available) ItemFx.Ensure().Repair(transform, this);
             }
             if (IsServer)
             {

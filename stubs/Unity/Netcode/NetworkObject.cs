@@ -303,7 +303,8 @@ namespace Unity.Netcode
         public static implicit operator NetworkObjectReference(GameObject g) => new NetworkObjectReference(g);
     }
 
-    // The attributes only mark the game's methods: in one process an RPC's body runs where it is called.
+    // The attributes mark the game's RPC methods; the weaver's prologue hands each call to NetworkBehaviour.__RpcIntercept,
+    // which runs a ServerRpc's body on the server and a ClientRpc's on the clients that see the object (or its targets).
     [AttributeUsage(AttributeTargets.Method)]
     public class RpcAttribute : Attribute
     {

@@ -1,5 +1,5 @@
 // Stand-in for Unity's Netcode code generation (the post-compile RPC step): rewrites the game's assembly in place so
-// every [ServerRpc]/[ClientRpc]/[Rpc] method starts with
+// every [ServerRpc]/[ClientRpc] method starts with
 //     if (this.__RpcIntercept("<MethodName>", new object[] { arg1, arg2, ... })) return;
 // A method that already makes that call is left alone, so running it twice weaves once.
 using System;
@@ -12,7 +12,7 @@ using Mono.Cecil.Rocks;
 static class Program
 {
     static readonly string[] RpcAttributes =
-        { "Unity.Netcode.ServerRpcAttribute", "Unity.Netcode.ClientRpcAttribute", "Unity.Netcode.RpcAttribute" };
+        { "Unity.Netcode.ServerRpcAttribute", "Unity.Netcode.ClientRpcAttribute" };
     const string Intercept = "__RpcIntercept";
 
     static int Main(string[] args)
