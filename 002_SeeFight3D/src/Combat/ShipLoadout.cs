@@ -529,6 +529,13 @@ namespace SeeFight3D.Combat
                 _mending.OnValueChanged += (_, now) => { if (now) ItemFx.Ensure().Repair(transform, this); };
                 if (_mending.Value) ItemFx.Ensure().Repair(transform, this);
             }
+            if (!IsServer)
+            {
+                // A client opens the instance its ship is told of, as the server does, and closes
+                // it when the slot goes back to -1.
+                _bonusMap.OnValueChanged += (_, __) => ClientBonusOpen();
+                _bonusSlot.OnValueChanged += (was, now) => { if (now < 0) BonusInstances.Close(was); else ClientBonusOpen(); };
+            }
             if (IsServer)
             {
                 // The server rebuilds the lists to match the catalogue one to one, so every index
@@ -548,6 +555,12 @@ namespace SeeFight3D.Combat
             if (IsOwner) Local = this;
             if (!Application.isBatchMode && GetComponent<ItemAuras>() == null)
                 gameObject.AddComponent<ItemAuras>();
+        }
+
+        void ClientBonusOpen()
+        {
+            if (_bonusSlot.Value >= 0 && _bonusMap.Value != 0)
+                BonusInstances.Open(_bonusSlot.Value, BonusMaps.MapOf(BonusMaps.ByItem(_bonusMap.Value)));
         }
 
         public override void OnNetworkDespawn()
