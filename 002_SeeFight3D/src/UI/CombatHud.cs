@@ -702,8 +702,8 @@ namespace SeeFight3D.UI
             {
                 _introT += dt / 0.9f;
                 // A cubic ease-out over 0.9 s fades the HUD in and slides the chart in from the
-                // right to its place plus the player's layout offset. It runs only while _introT is between 0 and 1, and BindLocal sets it to
-                // 0.
+                // right, then adds the player's layout offset. It runs only while _introT is
+                // between 0 and 1, and BindLocal sets it to 0.
                 float e = 1f - Mathf.Pow(1f - Mathf.Clamp01(_introT), 3f);
                 _rootGroup.alpha = e;
                 _minimapRoot.anchoredPosition = new Vector2(Mathf.Lerp(200, -172, e), -226) + HudLayout.Offset("chart");
