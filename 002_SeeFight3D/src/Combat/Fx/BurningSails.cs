@@ -18,7 +18,8 @@ namespace SeeFight3D.Combat.Fx
             if (Application.isBatchMode || ship == null || visual == null) return;
             // Reuses an existing component, so calling Attach again rebuilds the effect in place
             // instead of stacking a second one.
-            var burn = ship.GetComponent<BurningSails>() ?? ship.AddComponent<BurningSails>();
+            var burn = ship.GetComponent<BurningSails>();
+            if (burn == null) burn = ship.AddComponent<BurningSails>();
             burn.Build(visual);
         }
 
