@@ -175,7 +175,7 @@ namespace SeeFight3D.Combat.Fx
             tsa.numTilesX = 2;
             tsa.numTilesY = 2;
             tsa.animation = ParticleSystemAnimationType.WholeSheet;
-            tsa.frameOverTime = new ParticleSystem.MinMaxCurve(0f, 0.999f);
+            tsa.frameOverTime = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0f, 1f, 0.999f));
             tsa.cycleCount = 1;
         }
 
