@@ -82,9 +82,10 @@ namespace SeeFight3D.Combat
             _targeting = GetComponent<ShipTargeting>();
             _hull = GetComponent<ShipHullHealth>();
 
-            // The class comes from the local player's choice and overrides the serialized field,
-            // so it must be set before names and resource are configured from it.
-            classId = PlayerShipChoice.SelectedClass;
+            // On the local player's own ship (or off the network) the class comes from the local
+            // player's choice and overrides the serialized field, so it must be set before names
+            // and resource are configured from it; other players' ships keep their own class.
+            if (!IsSpawned || IsOwner) classId = PlayerShipChoice.SelectedClass;
             _resource?.ConfigureForClass(classId);
             var a1 = GetAbility(classId, 0);
             var a2 = GetAbility(classId, 1);
