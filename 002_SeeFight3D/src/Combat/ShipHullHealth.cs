@@ -590,6 +590,9 @@ namespace SeeFight3D.Combat
             var combat = GetComponent<Npc.NpcShipCombat>();
             if (combat != null) combat.enabled = true;
 
+            var motor = GetComponent<Ships.ShipMotor>();
+            if (motor != null) motor.enabled = true;
+
             Debug.Log($"[SeeFight3D] NPC respawned {name} at {at}");
         }
 
