@@ -326,6 +326,7 @@ namespace SeeFight3D.Events
                     foreach (var card in _rows.Values) Destroy(card.root.gameObject);
                     _rows.Clear();
                     Live.Clear();
+                    s_RestartAt = 0f;
                 }
             }
 
