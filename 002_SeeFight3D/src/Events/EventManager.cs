@@ -157,14 +157,15 @@ namespace SeeFight3D.Events
 
         void LoadDefinitions()
         {
-            _defs.Clear();
             var text = Resources.Load<TextAsset>("Events/events")?.text;     // built-in default
             var disk = Path.Combine(ServerDir(), "config", "events.json");   // production: Server/config/events.json wins when present
             // The disk file replaces the built-in text completely; the two are not merged.
             if (File.Exists(disk)) { text = File.ReadAllText(disk); Debug.Log("[SeeFight3D] Events: definitions from " + disk); }
-            if (string.IsNullOrEmpty(text)) return;
+            if (string.IsNullOrEmpty(text)) { _defs.Clear(); return; }
+            var parsed = JsonUtility.FromJson<EventDefList>(text).events;
+            _defs.Clear();
             // A duplicate id keeps the later entry. Entries without an id are ignored.
-            foreach (var d in JsonUtility.FromJson<EventDefList>(text).events)
+            foreach (var d in parsed)
                 if (!string.IsNullOrEmpty(d.id)) _defs[d.id] = d;
         }
 
@@ -211,8 +212,9 @@ namespace SeeFight3D.Events
                     if (inst.state == EventState.Ending) { Finish(inst, def, inst.result == "success"); continue; }
                     bool wasActive = inst.state == EventState.Active;
                     // An Active or Starting instance becomes Starting again, so the countdown is
-                    // announced once more and Activate respawns the stored wave.
-                    inst.state = EventState.Starting; // re-announce countdown; spawns resume at the stored wave without duplicates
+                    // announced once more and Activate respawns what is left of each wave up to
+                    // the stored one.
+                    inst.state = EventState.Starting; // re-announce countdown; spawns resume up to the stored wave without duplicates
                     // The countdown restarts so that only 15 seconds remain, or none when
                     // startingSeconds is 15 or less; for example, startingSeconds 60 gives
                     // stateSince = Now - 45.
@@ -379,7 +381,8 @@ namespace SeeFight3D.Events
             // Guarantees at least 60 seconds of play after any activation, including a resume
             // whose deadline has already passed.
             if (inst.endsAt < Now + 60) inst.endsAt = Now + 60; // resumed past a wall clock: give the captains a fair shot
-            SpawnWave(inst, def, inst.wave, inst.result == "resumed");
+            bool resumed = inst.result == "resumed";
+            for (int w = resumed ? 0 : inst.wave; w <= inst.wave; w++) SpawnWave(inst, def, w, resumed);
             _dirty = true;
             Log(inst, $"Starting → Active (wave {inst.wave}, {_npcs.Count(n => n.Value.inst == inst)} NPCs)");
             Broadcast(Notice("announce", inst, def.announceActive));
@@ -711,7 +714,8 @@ namespace SeeFight3D.Events
                     result = $"{def.id} reset (next automatic start in {def.intervalMinutes:0} min)";
                     break;
                 case "reload":
-                    LoadDefinitions();
+                    try { LoadDefinitions(); }
+                    catch (Exception e) { return "reload failed: " + e.Message; }
                     // Newly added definitions get a first start after firstDelayMinutes. Existing
                     // schedules are kept.
                     foreach (var d in _defs.Values) if (Schedule(d.id) == null) _state.schedule.Add(new EventSchedule { eventId = d.id, nextAt = Now + d.firstDelayMinutes * 60 });
