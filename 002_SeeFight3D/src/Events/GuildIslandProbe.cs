@@ -328,7 +328,7 @@ namespace SeeFight3D.Events
             }
             // Do not wait out the build: finish it.
             Inbox("isle finish");
-            t = 0f; while (UnityEngine.Object.FindObjectsByType<NpcIdentity>().Count(n => n.Type != null && n.Type.structure) == 0 && t < 20f)
+            t = 0f; while ((GuildIslands.Live.islands[0].towers.First(x => x.slot == "socket_01").Busy || UnityEngine.Object.FindObjectsByType<NpcIdentity>().Count(n => n.Type != null && n.Type.structure) == 0) && t < 20f)
             { yield return new WaitForSecondsRealtime(0.5f); t += 0.5f; }
 
             var tower = UnityEngine.Object.FindObjectsByType<NpcIdentity>()
