@@ -647,13 +647,13 @@ namespace SeeFight3D.Events
                 }
                 case "upgrade":
                 {
-                    if (!t.Built || t.buildingLevel > 0) return "!Nothing to upgrade here (or work already under way).";
+                    if (!t.Built || t.buildingLevel != 0) return "!Nothing to upgrade here (or work already under way).";
                     var tt = TType(t.role);
                     // Level tables are 1-based in use, so levels[t.level] is the next tier.
                     if (t.level >= tt.levels.Length) return "!Already at the highest level.";
                     var l = tt.levels[t.level];
-                    // The same -1 mark as for a build. An upgrade checks only buildingLevel > 0,
-                    // so it relies on this mark to keep a second paid order off the socket.
+                    // The same -1 mark as for a build. An upgrade refuses any nonzero buildingLevel,
+                    // so this mark keeps a second paid order off the socket.
                     t.buildingLevel = -1;
                     PayThenBuild(sender, captainO.Uid, s, t, tt, t.level + 1, l, gid, tag, false);
                     return string.Format("Ordering the upgrade to level {0}: {1} from the guild treasury...", t.level + 1, CostText(l.cost));
@@ -792,6 +792,7 @@ namespace SeeFight3D.Events
         {
             var nm = NetworkManager.Singleton;
             if (nm == null || !nm.IsServer || nm.CustomMessagingManager == null) return;
+            if (nm.IsClient) { Live = Message(); _liveAt = Time.realtimeSinceStartup; LiveChanged?.Invoke(); }
             // With no remote client there is nobody to send to.
             if (!nm.ConnectedClientsIds.Any(id => id != NetworkManager.ServerClientId)) return;
             string s = JsonUtility.ToJson(Message());
