@@ -303,13 +303,14 @@ namespace SeeFight3D.Events
             yield return Snap("06b_floating_chest_opened");
 
             // -------------------------------------------------- the evening off
+            int keysHeld = lo.Count(key);
             Inbox("jolly off");
             yield return new WaitForSecondsRealtime(4f);
             bool gone = Find("jr_freedom2") == null && Find("jr_shipwreck") == null;
             bool chestsGone = !SeaGlitters.Live.Values.Any(g => g.kind == 5);
             bool questsGone = !cp.QuestStateNow.jrOn;
-            // Keys stay with the player after the day ends, so at least one must still be held.
-            ok &= gone && chestsGone && questsGone && lo.Count(key) >= 1;  // keys are the player's items
+            // Keys stay with the player after the day ends, so the count held before must remain.
+            ok &= gone && chestsGone && questsGone && lo.Count(key) == keysHeld;  // keys are the player's items
             Note($"day over: event ships and wrecks gone {gone}, Lion Chests gone {chestsGone}, " +
                  $"event quests closed {questsGone}, Lion Keys kept {lo.Count(key)}");
             yield return Snap("07_day_over");
