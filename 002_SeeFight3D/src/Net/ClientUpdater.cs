@@ -67,7 +67,8 @@ namespace SeeFight3D.Net
         }
 
         /// <summary>Path patches install next to: one level above the data folder.</summary>
-        private static string InstallDir => Path.GetDirectoryName(Application.dataPath);
+        private static string InstallDir => _installDir ?? (_installDir = Path.GetDirectoryName(Application.dataPath));
+        private static string _installDir;
 
         /// <summary>True between confirming a new version and the relaunch (or a failed update).</summary>
         public static bool Busy { get; private set; }
@@ -248,6 +249,7 @@ namespace SeeFight3D.Net
         private bool Download(string baseUrl, List<FileEntry> todo)
         {
             string stage = Path.Combine(InstallDir, "_update");
+            if (Directory.Exists(stage)) Directory.Delete(stage, true);
             Directory.CreateDirectory(stage);
 
             // 1) What each file is made of, and how many bytes are NOT already on disk.
