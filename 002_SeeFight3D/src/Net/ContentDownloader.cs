@@ -260,24 +260,19 @@ namespace SeeFight3D.Net
                             ok = req.result == UnityWebRequest.Result.Success && Sha256(tmp) == e.sha256;
                         }
                     }
-                    // The first failed set stops the loop; sets already committed in this pass
-                    // stay on disk with their sidecars.
+                    // The first failed set stops the loop; verified sets wait as .part files and
+                    // nothing is committed until every set in this pass is verified.
                     if (!ok)
                     {
                         if (File.Exists(tmp)) File.Delete(tmp);
                         failed = true;
                         break;
                     }
-                    // The old file is deleted before the move because File.Move does not overwrite
-                    // an existing target. The sidecar is written last, so it only ever marks a
-                    // complete, verified file.
-                    if (File.Exists(dst)) File.Delete(dst);
-                    File.Move(tmp, dst);
-                    File.WriteAllText(dst + ".sha256", e.sha256);
-                    if (TestDir != null && !_shot) { _shot = true; yield return Shot(); }
                 }
                 if (failed)
                 {
+                    foreach (var e in todo)
+                        if (File.Exists(SetPath(e) + ".part")) File.Delete(SetPath(e) + ".part");
                     // Working state (possibly stale-but-consistent) stays intact;
                     // never load a mix of old and new clusters.
                     if (CachedSetFiles().Count > 0)
@@ -285,6 +280,17 @@ namespace SeeFight3D.Net
                     yield return Retry("Download stopped");
                     continue;
                 }
+                foreach (var e in todo)
+                {
+                    string dst = SetPath(e);
+                    // The old file is deleted before the move because File.Move does not overwrite
+                    // an existing target. The sidecar is written last, so it only ever marks a
+                    // complete, verified file.
+                    if (File.Exists(dst)) File.Delete(dst);
+                    File.Move(dst + ".part", dst);
+                    File.WriteAllText(dst + ".sha256", e.sha256);
+                }
+                if (TestDir != null && !_shot) { _shot = true; yield return Shot(); }
                 CleanStale(mine);
                 LoadSetsNow(string.Format("sets updated: {0:0.0} MB downloaded, {1:0} MB re-used",
                     need / 1048576f, keepBytes / 1048576f));
@@ -543,10 +549,9 @@ namespace SeeFight3D.Net
                 UnityWebRequestAsyncOperation op = null;
                 // watchdog/CI: a bogus host must fail, not wedge
                 try { op = req.SendWebRequest(); } catch (Exception) { op = null; }
-                // If the request cannot even start, the loop repeats at once; `want` is still set,
-                // so it goes straight back into the cache check and the download with no pause
-                // between attempts.
-                if (op == null) continue;
+                // If the request cannot even start, the loop repeats after the retry pause; `want`
+                // is still set, so it goes back into the cache check and the download.
+                if (op == null) { yield return Retry("Download stopped"); continue; }
                 while (!op.isDone)
                 {
                     _cDone = before + (long)req.downloadedBytes;
