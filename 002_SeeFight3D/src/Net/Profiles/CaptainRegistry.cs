@@ -181,12 +181,23 @@ namespace SeeFight3D.Net.Profiles
                     }
                     // Only one connection per captain: an older connection with
                     // the same uid is dropped.
+                    bool dropped = false;
                     foreach (var old in new List<Captain>(_byClient.Values))
                         if (old.Profile.uid == r.profile.uid && old.ClientId != id)
                         {
                             Debug.Log($"[SeeFight3D] {r.profile.name} reconnected; dropping old client {old.ClientId}");
+                            // Store the old session's progress before the new one loads the profile.
+                            _byClient.Remove(old.ClientId);
+                            Save(old, release: true);
                             _nm.DisconnectClient(old.ClientId, "Signed in elsewhere.");
+                            dropped = true;
                         }
+                    if (dropped)
+                    {
+                        // Ask again so the new session loads the profile as the old one left it.
+                        Invoke2(0.5f, () => VerifyLoop(id, token, resp, started, startHarbour));
+                        return;
+                    }
                     // A captain already known to be flooding the server is turned
                     // away here, before a profile is loaded for them and a
                     // network object is spawned on their behalf.
