@@ -74,6 +74,7 @@ namespace SeeFight3D.Net
                     yield return null;
                     w -= Time.unscaledDeltaTime;
                 }
+                if (_giveUp) break;
                 _line.text = $"Rejoining {realm.name}…  ·  try {attempt} of {Tries}";
 
                 // Stand the half-dead connection down, then reload the sea
