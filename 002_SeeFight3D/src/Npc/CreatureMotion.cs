@@ -73,7 +73,7 @@ namespace SeeFight3D.Npc
                 if (n.StartsWith("Reefcoil_Hump") && !n.EndsWith("_Fin")) { k = Kind.Bob; phase = (n[n.Length - 1] - '0') * 1.15f; }
                 else if (n == "Reefcoil_Neck") k = Kind.Sway;
                 else if (n == "Reefcoil_Tail" || n == "Duskwing_Tail") k = Kind.Swish;
-                else if (n.StartsWith("Clawmaw_Leg_") || n.StartsWith("Clawling_Leg_")) { k = Kind.Paddle; side = n.Contains("_L") ? -1f : 1f; phase = (n[n.Length - 1] - '0') * 0.9f + (side < 0 ? Mathf.PI : 0f); }
+                else if (n.StartsWith("Clawmaw_Leg_") || n.StartsWith("Clawling_Leg_")) { k = Kind.Paddle; side = n.IndexOf("_L", n.IndexOf("_Leg_") + 4) >= 0 ? -1f : 1f; phase = (n[n.Length - 1] - '0') * 0.9f + (side < 0 ? Mathf.PI : 0f); }
                 else if (n.StartsWith("Clawmaw_Claw_") || n.StartsWith("Clawling_Claw_")) { k = Kind.Claw; side = n.EndsWith("_L") ? -1f : 1f; phase = side < 0f ? 0f : 1.7f; }
                 else if (n == "Clawmaw_EyeStalks" || n == "Clawling_EyeStalks") k = Kind.Stalks;
                 else if (n.StartsWith("Duskwing_Wing_")) { k = Kind.Wing; side = n.EndsWith("_L") ? -1f : 1f; }
