@@ -85,9 +85,8 @@ public sealed class NpcShipPatrol : NetworkBehaviour
     {
         waypoints = points;
         _index = 0;
-        // Assigning waypoints still leaves free-roam on, so the waypoints are not followed until
-        // freeRoam is turned off.
-        freeRoam = true;
+        // Assigning waypoints switches to waypoint mode, so the ship patrols them.
+        freeRoam = false;
     }
 
     /// <summary>
