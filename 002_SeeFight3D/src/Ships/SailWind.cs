@@ -50,10 +50,11 @@ namespace SeeFight3D.Ships
         private Vector3 _lastPos;
         private float _speed;
         private float _fill = 0.7f;
+        private bool _initForTest;
 
         private void Start()
         {
-            if (Application.isBatchMode) { enabled = false; return; }
+            if (Application.isBatchMode && !_initForTest) { enabled = false; return; }
 
             // Counts only parts that get animated, so each one gets its own phase, 1.7 radians
             // apart, and neighbouring sails never move in lockstep.
@@ -210,7 +211,9 @@ namespace SeeFight3D.Ships
         {
             // Calling Start directly would add the parts a second time if Unity also runs Start
             // later, so this suits a one-off headless setup.
+            _initForTest = true;
             Start();
+            _initForTest = false;
         }
 
         private void OnDestroy()
