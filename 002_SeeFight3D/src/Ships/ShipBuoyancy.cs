@@ -82,8 +82,8 @@ namespace SeeFight3D.Ships
             // near zero.
             float dL = Mathf.Max(sampleHalfLength * 2f, 0.5f);
             float dB = Mathf.Max(sampleHalfBeam * 2f, 0.5f);
-            float targetPitch = Mathf.Clamp(Mathf.Atan2(hBow - hStern, dL) * Mathf.Rad2Deg, -maxPitch, maxPitch);
-            float targetRoll = Mathf.Clamp(-Mathf.Atan2(hStar - hPort, dB) * Mathf.Rad2Deg, -maxRoll, maxRoll);
+            float targetPitch = Mathf.Clamp(-Mathf.Atan2(hBow - hStern, dL) * Mathf.Rad2Deg, -maxPitch, maxPitch);
+            float targetRoll = Mathf.Clamp(Mathf.Atan2(hStar - hPort, dB) * Mathf.Rad2Deg, -maxRoll, maxRoll);
 
             // The first frame after enabling snaps straight to the water, so a newly placed ship
             // does not glide up from its old height.
