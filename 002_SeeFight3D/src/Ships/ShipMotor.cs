@@ -164,7 +164,7 @@ namespace SeeFight3D.Ships
         {
             // Orders are on the water plane; Y is dropped before any path or clamp sees it.
             point.y = 0f;
-            if (Authority) ServerSailTo(point, null, 0f);
+            if (Authority) ServerSailTo(ClampFor(point), null, 0f);
             else SailToServerRpc(point);
         }
 
