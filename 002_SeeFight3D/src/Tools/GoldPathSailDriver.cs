@@ -274,7 +274,7 @@ namespace SeeFight3D.Tools
                     ",\"start\":\"" + start + "\"" +
                     ",\"end\":\"" + end + "\"" +
                     ",\"moved\":" + moved.ToString().ToLowerInvariant() +
-                    ",\"distance\":" + Vector3.Distance(start, end).ToString("F2") +
+                    ",\"distance\":" + Vector3.Distance(start, end).ToString("F2", System.Globalization.CultureInfo.InvariantCulture) +
                     ",\"mode\":\"" + _mode + "\"" +
                     "}";
                 // Writes to a temp file then moves it, so a reader never sees a half-written
