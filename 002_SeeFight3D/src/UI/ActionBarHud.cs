@@ -1733,10 +1733,10 @@ namespace SeeFight3D.UI
 
                 var want = chosen ? _menuCellHi : _menuCell;
                 if (cell.sprite != want) cell.sprite = want;
-                // The null-coalescing fallback adds a CanvasGroup the first time a cell is
+                // The fallback adds a CanvasGroup the first time a cell is
                 // updated; later frames reuse it.
-                var cg = cell.GetComponent<CanvasGroup>()
-                     ?? cell.gameObject.AddComponent<CanvasGroup>();
+                var cg = cell.GetComponent<CanvasGroup>();
+                if (cg == null) cg = cell.gameObject.AddComponent<CanvasGroup>();
                 // Entries with none left or not yet available are drawn at half alpha through a
                 // CanvasGroup, which fades the cell's text and icon with it.
                 float wantA = e.Locked || (!unlimited && n <= 0) ? 0.5f : 1f;
