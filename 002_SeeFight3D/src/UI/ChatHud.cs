@@ -394,7 +394,7 @@ namespace SeeFight3D.UI
         {
             // The home position is captured only when no shake is running, so a shake that
             // restarts mid-wiggle keeps the true rest position rather than an offset one.
-            if (_shakeT <= 0f) _home = _root.anchoredPosition;
+            if (_shakeT <= 0f) _home = _root.anchoredPosition - Settings.HudLayout.Offset("chat");
             _shakeT = 0.5f;
             Shakes++;
             _lastActivity = Time.unscaledTime;
