@@ -176,6 +176,7 @@ namespace SeeFight3D.UI
             // its name.
             var old = GameObject.Find(CanvasName);
             if (old != null) Destroy(old);
+            _blips.Clear();
 
             var go = new GameObject(CanvasName,
                 typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster), typeof(CanvasGroup));
