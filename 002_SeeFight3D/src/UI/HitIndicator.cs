@@ -115,7 +115,7 @@ namespace SeeFight3D.UI
                 float u = a.Age / Life;
                 // Fade in over the first 8% of life, hold, then smooth out from 35% to the end; at
                 // u = 0.04 alpha is 0.5 * 0.55 = 0.275.
-                float al = (u < .08f ? u / .08f : 1f - Mathf.SmoothStep(.35f, 1f, u)) * MaxAlpha;
+                float al = (u < .08f ? u / .08f : 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.35f, 1f, u))) * MaxAlpha;
                 a.Img.color = new Color(1f, MaxAlpha, .45f, al);
                 // A pop that starts at 1.08 and settles to 1.0 once u reaches 0.25, which is 0.3s
                 // of the 1.2s life.
