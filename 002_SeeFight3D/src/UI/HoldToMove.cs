@@ -25,7 +25,8 @@ namespace SeeFight3D.UI
         public static void Attach(GameObject go, string layoutId, RectTransform panel)
         {
             // Attaching twice reuses the existing component and only rebinds its fields.
-            var h = go.GetComponent<HoldToMove>() ?? go.AddComponent<HoldToMove>();
+            var h = go.GetComponent<HoldToMove>();
+            if (h == null) h = go.AddComponent<HoldToMove>();
             h.LayoutId = layoutId; h.Panel = panel;
             h._scroll = go.GetComponent<ScrollRect>();
         }
