@@ -47,9 +47,11 @@ namespace SeeFight3D.UI.Settings
             _dir = Arg("--settings-test"); Directory.CreateDirectory(_dir);
             float t = 0;
             GameObject ship;
-            // Waits at most about 40 s of unscaled time for the local ship. If none appears, ship
-            // stays null and the wake and plate steps below dereference it.
+            // Waits at most about 40 s of unscaled time for the local ship. If none appears, the
+            // run records a failure and ends early.
             while ((ship = SeeFight3D.World.Maps.MapRuntime.LocalShip()) == null && t < 40f) { t += Time.unscaledDeltaTime; yield return null; }
+            Check(ship != null, "local ship exists");
+            if (ship == null) { Done(); yield break; }
             yield return new WaitForSeconds(4f);
 
             // Everything starts from defaults so the expected values in the checks hold. A
