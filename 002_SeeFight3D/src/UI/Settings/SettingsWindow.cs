@@ -164,7 +164,7 @@ namespace SeeFight3D.UI.Settings
             // its art.
             if (_canvas == null) Build();
             // The menu configurator and this window are never active together.
-            if (HudLayout.Editing) HudLayout.StopEditing();
+            if (HudLayout.Editing) EndEditing();
             _open = true;
             _canvas.gameObject.SetActive(true);
             ShowTab(tab);
