@@ -73,6 +73,7 @@ namespace SeeFight3D.World
                 Debug.Log($"[SeeFight3D] IslandCard dump {tr.name} at {tr.position} active {tr.gameObject.activeInHierarchy} parent {(tr.parent != null ? tr.parent.name : "-")}/{(tr.parent != null && tr.parent.parent != null ? tr.parent.parent.name : "-")}");
             // Inactive cards are logged above for diagnosis but left out of every check.
             cards = cards.FindAll(tr => tr.gameObject.activeInHierarchy);
+            if (cards.Count == 0) { Write(false, "no active island cards in the map"); yield break; }
             var log = new StringBuilder($"{cards.Count} cards in 1-1; ");
             bool ok = true;
 
