@@ -261,8 +261,8 @@ namespace SeeFight3D.World.Maps
             bool reflections = PlanarReflections.Instance != null && PlanarReflections.Instance.isActiveAndEnabled;
             Directory.CreateDirectory(dir);
             string json =
-                $"{{\"utc\":\"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}\",\"map\":\"{id}\",\"frames\":{dts.Count},\"seconds\":{seconds:0.0}," +
-                $"\"fps_avg\":{avgFps:0.0},\"fps_1pct_low\":{fps1pct:0.0},\"fps_worst\":{worstFps:0.0},\"reflections\":{(reflections ? "true" : "false")}," +
+                FormattableString.Invariant($"{{\"utc\":\"{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}\",\"map\":\"{id}\",\"frames\":{dts.Count},\"seconds\":{seconds:0.0},") +
+                FormattableString.Invariant($"\"fps_avg\":{avgFps:0.0},\"fps_1pct_low\":{fps1pct:0.0},\"fps_worst\":{worstFps:0.0},\"reflections\":{(reflections ? "true" : "false")},") +
                 $"\"resolution\":\"{Screen.width}x{Screen.height}\",\"gpu\":\"{SystemInfo.graphicsDeviceName}\"}}";
             var costs = new StringBuilder();
             for (int k = 0; k < rec.Length; k++)
