@@ -200,9 +200,12 @@ namespace SeeFight3D.World.Maps
             // Existing block values are read first so that other properties set on the same
             // renderer are kept.
             mr.GetPropertyBlock(_mpb);
-            _mpb.SetColor("_DeepColor", Color.Lerp(_from.deepColor, _to.deepColor, t));
-            _mpb.SetColor("_ShallowColor", Color.Lerp(_from.shallowColor, _to.shallowColor, t));
-            _mpb.SetColor("_HorizonColor", Color.Lerp(_from.horizonColor, _to.horizonColor, t));
+            // A zone that does not override water blends to or from the material's own colours.
+            var mat = mr.sharedMaterial;
+            bool fw = _from.overrideWater || mat == null, tw = _to.overrideWater || mat == null;
+            _mpb.SetColor("_DeepColor", Color.Lerp(fw ? _from.deepColor : mat.GetColor("_DeepColor"), tw ? _to.deepColor : mat.GetColor("_DeepColor"), t));
+            _mpb.SetColor("_ShallowColor", Color.Lerp(fw ? _from.shallowColor : mat.GetColor("_ShallowColor"), tw ? _to.shallowColor : mat.GetColor("_ShallowColor"), t));
+            _mpb.SetColor("_HorizonColor", Color.Lerp(fw ? _from.horizonColor : mat.GetColor("_HorizonColor"), tw ? _to.horizonColor : mat.GetColor("_HorizonColor"), t));
             mr.SetPropertyBlock(_mpb);
         }
 
