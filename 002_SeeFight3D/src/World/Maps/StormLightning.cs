@@ -162,7 +162,7 @@ namespace SeeFight3D.World.Maps
             target.y = 0f;
             float dist = Vector3.Distance(new Vector3(cam.transform.position.x, 0f, cam.transform.position.z), target);
 
-            var bolt = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            var bolt = GameObject.CreatePrimitive(PrimitiveType.Quad);
             Destroy(bolt.GetComponent<Collider>());
             bolt.name = "LightningBolt";
             // The bolt is at least 140 m tall and grows with camera height so that it still
