@@ -75,6 +75,10 @@ namespace SeeFight3D.World
                 _nm = nm;
                 _serverReady = false;
                 _clientRegistered = false;
+                _spots.Clear();
+                _respawns.Clear();
+                _chestRespawns.Clear();
+                _zoneOf.Clear();
             }
             // When not listening, the handler flag is reset so the handler is registered again
             // after reconnecting.
