@@ -304,7 +304,8 @@ namespace SeeFight3D.Net
             // Falls back to this object's manager when the singleton is not set yet.
             var nm = NetworkManager.Singleton ?? GetComponent<NetworkManager>();
             if (nm == null) return;
-            var transport = nm.GetComponent<UnityTransport>() ?? GetComponent<UnityTransport>();
+            var transport = nm.GetComponent<UnityTransport>();
+            if (transport == null) transport = GetComponent<UnityTransport>();
             if (transport == null) transport = gameObject.AddComponent<UnityTransport>();
             nm.NetworkConfig.NetworkTransport = transport;
             // The canonical config is applied on every start so host, server and client compute

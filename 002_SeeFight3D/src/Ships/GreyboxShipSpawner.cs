@@ -114,7 +114,8 @@ namespace SeeFight3D.Ships
                 // next launch.
                 SettingsStore.SetInt("SeeFight3D.JoinLocal", 0);
                 SettingsStore.Save();
-                NetworkGameManager joiner = GetComponent<NetworkGameManager>() ?? FindAnyObjectByType<NetworkGameManager>();
+                NetworkGameManager joiner = GetComponent<NetworkGameManager>();
+                if (joiner == null) joiner = FindAnyObjectByType<NetworkGameManager>();
                 if (joiner == null)
                 {
                     joiner = NetworkGameManager.EnsureExists();

@@ -43,7 +43,8 @@ namespace SeeFight3D.Ships
             _motor = GetComponent<ShipMotor>();
             // Targeting is added if missing, since every click path below calls it without a null
             // check.
-            _targeting = GetComponent<ShipTargeting>() ?? gameObject.AddComponent<ShipTargeting>();
+            _targeting = GetComponent<ShipTargeting>();
+            if (_targeting == null) _targeting = gameObject.AddComponent<ShipTargeting>();
             _battery = GetComponent<ShipCannonBattery>();
             BuildMarker();
         }

@@ -387,7 +387,9 @@ namespace SeeFight3D.UI {
 
         // Tiny scale-up on pointer hover.
         private static void Hover(RectTransform target, float scale = 1.05f) {
-            (target.gameObject.GetComponent<LedgerHover>() ?? target.gameObject.AddComponent<LedgerHover>()).Scale = scale;
+            var hover = target.gameObject.GetComponent<LedgerHover>();
+            if (hover == null) hover = target.gameObject.AddComponent<LedgerHover>();
+            hover.Scale = scale;
         }
 
         private Text WalletChip(Vector2 pos, string icon, float w, string tip) {

@@ -25,7 +25,10 @@ namespace SeeFight3D.Combat.Fx
             // The instance is rebuilt if the main camera changed, so shake always lands on the
             // current camera.
             if (_instance == null || _instance.gameObject != cam.gameObject)
-                _instance = cam.GetComponent<CameraShake>() ?? cam.gameObject.AddComponent<CameraShake>();
+            {
+                _instance = cam.GetComponent<CameraShake>();
+                if (_instance == null) _instance = cam.gameObject.AddComponent<CameraShake>();
+            }
             // Trauma saturates at 1; a negative amount can lower it, and a result under zero is
             // clamped to zero.
             _instance._trauma = Mathf.Clamp01(_instance._trauma + amount);

@@ -382,7 +382,8 @@ namespace SeeFight3D.World.Maps
                 go.name = "SeaGate_" + gd.id + "_to_" + gd.targetMap;
                 go.transform.SetPositionAndRotation(gd.position, Quaternion.Euler(0f, gd.yaw, 0f));
                 // A gate prefab that already carries a SeaGate keeps it; otherwise one is added.
-                var gate = go.GetComponent<SeaGate>() ?? go.AddComponent<SeaGate>();
+                var gate = go.GetComponent<SeaGate>();
+                if (gate == null) gate = go.AddComponent<SeaGate>();
                 gate.Setup(gd, target);
             }
         }
