@@ -701,7 +701,7 @@ namespace SeeFight3D.Net
             if (TestDir != null)
             {
                 File.WriteAllText(Path.Combine(TestDir, "content_test.json"),
-                    $"{{\"ok\":{(GameContent.Ready ? "true" : "false")},\"from\":\"{(GameContent.LoadedFrom ?? "").Replace("\\", "/")}\",\"seconds\":{_clock.Elapsed.TotalSeconds:0.0},\"frame\":{(_shot ? "true" : "false")}}}");
+                    FormattableString.Invariant($"{{\"ok\":{(GameContent.Ready ? "true" : "false")},\"from\":\"{(GameContent.LoadedFrom ?? "").Replace("\\", "/")}\",\"seconds\":{_clock.Elapsed.TotalSeconds:0.0},\"frame\":{(_shot ? "true" : "false")}}}"));
                 Application.Quit();
             }
             Destroy(gameObject);

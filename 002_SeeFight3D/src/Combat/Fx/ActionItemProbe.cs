@@ -163,8 +163,8 @@ namespace SeeFight3D.Combat.Fx
             // Reached only with a non-null npc, since every path that failed to find one has
             // already returned.
             string json = $"{{\"utc\":\"{System.DateTime.UtcNow:yyyy-MM-ddTHH:mm:ssZ}\",\"npc\":\"{npc.name}\","
-                        + $"\"plates\":{{\"hits_off\":{off.Count},\"avg_off\":{avgOff:F1},\"hits_on\":{on.Count},\"avg_on\":{avgOn:F1},\"ratio\":{ratio:F3},\"spent\":{spent},\"ok\":{(platesOk ? "true" : "false")}}},"
-                        + $"\"frostbolt\":{{\"before\":{before:F2},\"after\":{after:F2},\"ok\":{(frostOk ? "true" : "false")}}}}}";
+                        + System.FormattableString.Invariant($"\"plates\":{{\"hits_off\":{off.Count},\"avg_off\":{avgOff:F1},\"hits_on\":{on.Count},\"avg_on\":{avgOn:F1},\"ratio\":{ratio:F3},\"spent\":{spent},\"ok\":{(platesOk ? "true" : "false")}}},")
+                        + System.FormattableString.Invariant($"\"frostbolt\":{{\"before\":{before:F2},\"after\":{after:F2},\"ok\":{(frostOk ? "true" : "false")}}}}}");
             Done(platesOk, frostOk, json);
         }
 
