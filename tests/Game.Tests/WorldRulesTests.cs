@@ -90,6 +90,17 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AShipsOwnSailOrderIsHeldOffAClosedEdge()
+        {
+            // Unnetworked, as a host's own order runs: palmshade's south edge is not linked.
+            var ship = new GameObject("Sloop").AddComponent<SeeFight3D.Ships.ShipMotor>();
+            ship.transform.position = new Vector3(1200f, 0f, -300f);
+            ship.SailTo(new Vector3(1200f, 0f, -590f));
+            Assert.Equal(new Vector3(1200f, 0f, -575f), ship.Destination);
+            UnityEngine.Object.DestroyImmediate(ship.gameObject);
+        }
+
+        [Fact]
         public void MapSessionTravelsAndFallsBackToTheStart()
         {
             MapSession.TravelTo("lantern", "west");
