@@ -202,7 +202,7 @@ namespace SeeFight3D.UI
         {
             var hall = Panel(_content, new Vector2(760f, 640f), new Vector2(214f, -8f));
             Label(hall, "Hall of Fame", _heading, 26, GoldHi, new Vector2(-238f, 288f), 240f, TextAnchor.MiddleLeft);
-            // One page at a time: the captains against the guilds (D-069). Everything below is
+            // One page at a time: the captains against the guilds. Everything below is
             // the chosen page's rankings, search and ranks; the two never mix.
             Sel(Btn(hall, "Captains", new Vector2(130f, 36f), new Vector2(160f, 288f), () => { if (_hallGuilds) { _hallGuilds = false; _hall = null; _hallPage = 0; } Click(); Rebuild(); }, !_hallGuilds, 16), !_hallGuilds);
             Sel(Btn(hall, "Guilds", new Vector2(130f, 36f), new Vector2(300f, 288f), () => { if (!_hallGuilds) { _hallGuilds = true; _hall = null; _hallPage = 0; } Click(); Rebuild(); }, _hallGuilds, 16), _hallGuilds);
@@ -222,7 +222,7 @@ namespace SeeFight3D.UI
                 Sel(Btn(hall, pr.name, new Vector2(92f, 36f), new Vector2(20 + i * 98, 236f), () => { _hallPeriod = pr.mode; _hallPage = 0; Click(); Rebuild(); }, _hallPeriod == pr.mode, 15), _hallPeriod == pr.mode);
             }
             Label(hall, _hallGuilds ? "Find a guild" : "Find a captain", _body, 16, Muted, new Vector2(-30f, 198f), 130f, TextAnchor.MiddleRight);
-            // A game-styled box (D-045) over an InputField; Enter runs the search.
+            // A game-styled box over an InputField; Enter runs the search.
             var box = Img(hall, null, Color.white, new Vector2(220f, 34f));
             UiStyle.Card(box, 9f);
             box.color = new Color(0f, 0f, 0f, 0.55f); // darker, so the typed name reads against the panel
@@ -360,12 +360,12 @@ namespace SeeFight3D.UI
 
         static float DesignKn(DesignDef d) { return d.SpeedKn > 0f ? d.SpeedKn : 23.28f; }
 
-        /// <summary>Ships and the Foundry work as widening side docks (D-001..D-003): the ledger
+        /// <summary>Ships and the Foundry work as widening side docks: the ledger
         /// keeps showing at the left for the dock's width, the dock fills the rest, nothing dims.
         /// Any other tab puts the ledger back and empties the dock.</summary>
         bool Dock { get { return _tab == Tab.Ships || _tab == Tab.Foundry; } }
 
-        /// <summary>A screen controller asks this before reacting to WASD (D-002: a key chord
+        /// <summary>A screen controller asks this before reacting to WASD (a key chord
         /// must not command the crew while the cursor is in another of the game's windows).</summary>
         public bool DockOpen { get { return _open && Dock; } }
 
