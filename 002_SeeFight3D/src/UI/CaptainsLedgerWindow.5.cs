@@ -391,7 +391,7 @@ namespace SeeFight3D.UI
                         // highest elite design the player has reached.
                         if (d.EliteLevel <= p.eliteLevel) goldHeader = x + 88;
                     }
-                    x += TokenW + 14;
+                    x += TokenW + TokenGap;
                 }
                 x += GroupGap;
             }
@@ -432,7 +432,7 @@ namespace SeeFight3D.UI
             bool owned = DesignCatalog.Owned(p, d.Id), active = p.activeDesign == d.Id, sel = d.Id == _selectedDesign;
             bool unlocked = DesignCatalog.Unlocked(p, d);
             var t = Img(content, _slot, sel ? new Color(1f, .9f, .6f)
-                                 : active ? new Color(.75f, 1f, .8f) : Color.white, new Vector2(176, 150));
+                                 : active ? new Color(.75f, 1f, .8f) : Color.white, new Vector2(TokenW, 150));
             t.type = Image.Type.Sliced; t.pixelsPerUnitMultiplier = 1.8f;   // ornate corners keep their size
             t.raycastTarget = true;   // whole bay is the click target
             var rt = t.rectTransform; rt.anchorMin = rt.anchorMax = new Vector2(0, .5f);
