@@ -67,10 +67,10 @@ namespace SeeFight3D.UI
             var infoSpot = Img(c, null, new Color(0, 0, 0, .001f), new Vector2(400f, 90f));
             Pos(infoSpot.rectTransform, new Vector2(0f, 18f));
             Tip(infoSpot.rectTransform, StatsTip(def));
-            Stat2(c, "Hit", string.Format("{0:0}%", def.Hit * 100f), -100f, 46f);
-            Stat2(c, "Range Lv0→5", Span(def.Range0, def.Range1, "0") + " m", 100f, 46f);
-            Stat2(c, "Reload Lv0→5", Span(def.Reload0, def.Reload1, "0.0") + " s", -100f, 18f);
-            Stat2(c, "Crit Lv0→5", Span(def.Crit0 * 100f, def.Crit1 * 100f, "0") + "%", 100f, 18f);
+            StatCell(c, "Hit", string.Format("{0:0}%", def.Hit * 100f), -100f, 46f);
+            StatCell(c, "Range Lv0→5", Span(def.Range0, def.Range1, "0") + " m", 100f, 46f);
+            StatCell(c, "Reload Lv0→5", Span(def.Reload0, def.Reload1, "0.0") + " s", -100f, 18f);
+            StatCell(c, "Crit Lv0→5", Span(def.Crit0 * 100f, def.Crit1 * 100f, "0") + "%", 100f, 18f);
             if (def.Repair)
                 Label(c, string.Format("Repairs {0:0} hull a ball  ·  needs Repair Ammunition", def.Heal0 * 10f), _heading, 18, Good, new Vector2(0f, -10f), 420f);
             else

@@ -131,7 +131,7 @@ namespace SeeFight3D.UI
             Label(parent, sub, _body, 17, Muted, new Vector2(20, y - 42), 600, TextAnchor.MiddleLeft);
         }
 
-        void Stat2(RectTransform parent, string k, string v, float x, float y)
+        void StatCell(RectTransform parent, string k, string v, float x, float y)
         {
             // Keys longer than 8 characters get a smaller font to fit the 110-wide column.
             Label(parent, k, _body, k.Length > 8 ? 15 : 19, new Color(.79f, .84f, .85f), new Vector2(x - 40, y), 110, TextAnchor.MiddleLeft);
