@@ -97,9 +97,9 @@ namespace SeeFight3D.UI
                 gw.DebugTab(0);
                 yield return Snap("09_tab_overview", 0.4f);
             }
-            _v2 = $"announcement {noted}, donation {donated}, payout {paid}";
+            _guildActions = $"announcement {noted}, donation {donated}, payout {paid}";
             // Stays false when no guild was founded, so the run then fails.
-            _v2ok = noted && donated && paid;
+            _guildActionsOk = noted && donated && paid;
             // tag round-trip
             t = 0f; while (string.IsNullOrEmpty(cp.GuildTag) && t < 30f) { yield return new WaitForSecondsRealtime(0.5f); t += 0.5f; }
             bool tagged = !string.IsNullOrEmpty(cp.GuildTag);
@@ -136,12 +136,12 @@ namespace SeeFight3D.UI
             // and leave, so the probe guild doesn't linger
             gw.Call("guild_leave", null, "left");
             yield return new WaitForSecondsRealtime(2f);
-            Write(founded && tagged && guildLine && ranked && _v2ok,
-                $"captain {cp.CaptainName}: guild {gname}, tag [{tag}] {tagged}, guild chat {guildLine}, ranked in the Hall {ranked}, {_v2}; left after");
+            Write(founded && tagged && guildLine && ranked && _guildActionsOk,
+                $"captain {cp.CaptainName}: guild {gname}, tag [{tag}] {tagged}, guild chat {guildLine}, ranked in the Hall {ranked}, {_guildActions}; left after");
         }
 
-        private bool _v2ok;
-        private string _v2 = "";
+        private bool _guildActionsOk;
+        private string _guildActions = "";
 
         private IEnumerator Snap(string name, float wait)
         {
