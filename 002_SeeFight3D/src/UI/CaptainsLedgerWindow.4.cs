@@ -111,7 +111,7 @@ namespace SeeFight3D.UI
             var p = _snap;
             // The design being looked at and the design being sailed may be the same; the plate
             // then shows no deltas.
-            var d0 = DesignCatalog.Get(_selectedDesign);          // being looked at
+            var viewed = DesignCatalog.Get(_selectedDesign);          // being looked at
             var now = DesignCatalog.Get(p.activeDesign);          // being sailed
             var backdrop = new GameObject("Backdrop", typeof(RectTransform)).GetComponent<RectTransform>();
             backdrop.SetParent(_dock, false);
@@ -137,8 +137,8 @@ namespace SeeFight3D.UI
             DockBand(new Vector2(0f, 0f), new Vector2(1f, 0f), 300f, new Color(0.02f, 0.02f, 0.03f, 0.78f), top: false);
 
             BuildDockTitle(p, now);
-            BuildDockShip(d0);
-            BuildDockPlate(p, d0, now);
+            BuildDockShip(viewed);
+            BuildDockPlate(p, viewed, now);
 
             // The rail of fleet tokens.
             BuildDockRail(p);
@@ -267,7 +267,7 @@ namespace SeeFight3D.UI
         }
 
         /// <summary>The ship being looked at, dominant and turnable.</summary>
-        private void BuildDockShip(DesignDef d0)
+        private void BuildDockShip(DesignDef viewed)
         {
             var podium = Img(_dock, _glow, new Color(0f, 0f, 0f, 0.55f), new Vector2(820f, 120f));
             podium.rectTransform.anchorMin = podium.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
@@ -282,7 +282,7 @@ namespace SeeFight3D.UI
             Image flat;
             // When the turntable cannot show this design, the raw image holder is destroyed and a
             // flat sprite takes its place, with no spin and no drag hint.
-            if (DesignTurntable.Show(hull, d0.Id))
+            if (DesignTurntable.Show(hull, viewed.Id))
             {
                 // DockSpin is added only to a live turntable, so drag and zoom only work where
                 // there is a 3D hull.
@@ -296,7 +296,7 @@ namespace SeeFight3D.UI
             else
             {
                 Destroy(holder);
-                flat = Img(_dock, DesignSprite(d0.Id), Color.white, new Vector2(860f, 484f));
+                flat = Img(_dock, DesignSprite(viewed.Id), Color.white, new Vector2(860f, 484f));
                 var fr = flat.rectTransform;
                 fr.anchorMin = fr.anchorMax = new Vector2(0.5f, 0.5f);
                 flat.rectTransform.anchoredPosition = new Vector2(ShipX, 60f);
@@ -304,7 +304,7 @@ namespace SeeFight3D.UI
         }
 
         /// <summary>Ship plate: what launching this hull does for the fleet.</summary>
-        private void BuildDockPlate(ProfileData p, DesignDef d0, DesignDef now)
+        private void BuildDockPlate(ProfileData p, DesignDef viewed, DesignDef now)
         {
             var plate = Img(_dock, _slot, PanelTint, new Vector2(500f, 640f));
             plate.type = Image.Type.Sliced; plate.pixelsPerUnitMultiplier = 1.3f;
@@ -314,17 +314,17 @@ namespace SeeFight3D.UI
             prt.anchoredPosition = new Vector2(-48f, 70f);
             // Event hulls are purple, admin hulls spectral, and elite hulls teal; the same tone
             // colours the name and the source line.
-            var tone = d0.Kind == DesignKind.Event ? Purple : d0.Kind == DesignKind.Admin ? Spectral : Teal;
-            var kindLabel = d0.Kind == DesignKind.Elite
-                ? (d0.EliteLevel <= 0 ? "ELITE DESIGN  ·  YOUR FIRST HULL" : $"ELITE DESIGN  ·  ELITE {d0.EliteLevel}")
-                : d0.Kind == DesignKind.Admin ? "ADMIN FLAGSHIP  ·  KEEPERS ONLY" : "EVENT DESIGN  ·  WON, NEVER SOLD";
+            var tone = viewed.Kind == DesignKind.Event ? Purple : viewed.Kind == DesignKind.Admin ? Spectral : Teal;
+            var kindLabel = viewed.Kind == DesignKind.Elite
+                ? (viewed.EliteLevel <= 0 ? "ELITE DESIGN  ·  YOUR FIRST HULL" : $"ELITE DESIGN  ·  ELITE {viewed.EliteLevel}")
+                : viewed.Kind == DesignKind.Admin ? "ADMIN FLAGSHIP  ·  KEEPERS ONLY" : "EVENT DESIGN  ·  WON, NEVER SOLD";
             var kind = Txt(prt, kindLabel, _heading, 16, Gold,
                 TextAnchor.MiddleCenter, new Vector2(440f, 24f));
             Pos(kind.rectTransform, new Vector2(0f, 278f));
-            var name = Txt(prt, d0.Name, _heading, 40, tone, TextAnchor.MiddleCenter, new Vector2(460f, 52f));
+            var name = Txt(prt, viewed.Name, _heading, 40, tone, TextAnchor.MiddleCenter, new Vector2(460f, 52f));
             Pos(name.rectTransform, new Vector2(0f, 240f));
             Shadow(name);
-            var lore = Txt(prt, d0.Description, _body, 18, Foam,
+            var lore = Txt(prt, viewed.Description, _body, 18, Foam,
                 TextAnchor.UpperCenter, new Vector2(420f, 80f));
             lore.horizontalOverflow = HorizontalWrapMode.Wrap;
             Pos(lore.rectTransform, new Vector2(0f, 166f));
@@ -333,34 +333,34 @@ namespace SeeFight3D.UI
 
             // When looking at the ship already sailed, rows skip the delta column since every
             // difference would be zero.
-            bool mine = now.Id == d0.Id;
+            bool mine = now.Id == viewed.Id;
             var vsNow = Txt(prt, mine ? "The ship you sail now" : $"Against your {now.Name}", _italic,
                 17, Muted, TextAnchor.MiddleCenter, new Vector2(440f, 24f));
             Pos(vsNow.rectTransform, new Vector2(0f, 86f));
 
             // Both bonuses use the player's current elite level, so the comparison is of the two
             // hulls at the same level.
-            float dmg = d0.DamageBonus(p.eliteLevel), dmgNow = now.DamageBonus(p.eliteLevel);
+            float dmg = viewed.DamageBonus(p.eliteLevel), dmgNow = now.DamageBonus(p.eliteLevel);
             float y = 48f;
             Row(prt, "Damage", dmg > 0 ? $"+{dmg * 100f:0.#}%" : "-", (dmg - dmgNow) * 100f, "%", mine, ref y);
-            float hp = HullWith(p, d0), hpNow = HullWith(p, now);
+            float hp = HullWith(p, viewed), hpNow = HullWith(p, now);
             Row(prt, "Hull", $"{hp:N0}", hp - hpNow, "", mine, ref y);
-            Row(prt, "Vs event ships", d0.VsEvent > 0 ? $"+{d0.VsEvent * 100f:0}%" : "-",
-                (d0.VsEvent - now.VsEvent) * 100f, "%", mine, ref y);
-            float kn = DesignKn(d0);
+            Row(prt, "Vs event ships", viewed.VsEvent > 0 ? $"+{viewed.VsEvent * 100f:0}%" : "-",
+                (viewed.VsEvent - now.VsEvent) * 100f, "%", mine, ref y);
+            float kn = DesignKn(viewed);
             Row(prt, "Top speed", $"{kn:0} kn", kn - DesignKn(now), " kn", mine, ref y);
             // An empty affinity and an affinity missing from the loadout catalog both give -1 and
             // show a dash. This row is never compared.
-            int bestAmmo = string.IsNullOrEmpty(d0.AmmoAffinity) ? -1
-                : LoadoutCatalog.IndexOf(d0.AmmoAffinity);
+            int bestAmmo = string.IsNullOrEmpty(viewed.AmmoAffinity) ? -1
+                : LoadoutCatalog.IndexOf(viewed.AmmoAffinity);
             Row(prt, "Ammo affinity",
-                bestAmmo >= 0 ? $"+{d0.AmmoBonus * 100f:0}% {LoadoutCatalog.All[bestAmmo].Name}" : "-",
+                bestAmmo >= 0 ? $"+{viewed.AmmoBonus * 100f:0}% {LoadoutCatalog.All[bestAmmo].Name}" : "-",
                 0f, "", true, ref y);
 
-            bool owned = DesignCatalog.Owned(p, d0.Id);
+            bool owned = DesignCatalog.Owned(p, viewed.Id);
             // Sailing is checked before ownership, so the sailed hull never offers a launch
             // button.
-            if (p.activeDesign == d0.Id)
+            if (p.activeDesign == viewed.Id)
             {
                 var sunkThis = Txt(prt, "You are sailing this hull", _heading, 24, Good,
                     TextAnchor.MiddleCenter, new Vector2(440f, 34f));
@@ -373,14 +373,14 @@ namespace SeeFight3D.UI
                 {
                     // Launching sends an equip order; the plate changes only when the profile
                     // snapshot comes back and the dock rebuilds.
-                    Order(CaptainProfile.ShopOp.EquipDesign, d0.Id);
+                    Order(CaptainProfile.ShopOp.EquipDesign, viewed.Id);
                     Burst(prt, GoldHi);
                 });
             }
-            else if (d0.Kind == DesignKind.Elite)
+            else if (viewed.Kind == DesignKind.Elite)
             {
-                long need = EconomyCatalog.ElpFor(d0.EliteLevel);
-                var nlab = Txt(prt, $"On the stocks  ·  reach elite {d0.EliteLevel}", _heading,
+                long need = EconomyCatalog.ElpFor(viewed.EliteLevel);
+                var nlab = Txt(prt, $"On the stocks  ·  reach elite {viewed.EliteLevel}", _heading,
                     21, Bad, TextAnchor.MiddleCenter, new Vector2(440f, 30f));
                 Pos(nlab.rectTransform, new Vector2(0f, -228f));
                 RoundBar(prt, new Vector2(60f, -576f), 380f, Mathf.Clamp01((float)p.elitePoints / Math.Max(1L, need)), Teal);
@@ -390,7 +390,7 @@ namespace SeeFight3D.UI
             }
             else
             {
-                var source = d0.Kind == DesignKind.Admin ? "For the realm's keepers only"
+                var source = viewed.Kind == DesignKind.Admin ? "For the realm's keepers only"
                     : "Won in events and rankings";
                 var nlab = Txt(prt, source, _italic, 20, tone, TextAnchor.MiddleCenter,
                     new Vector2(440f, 30f));
