@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 
 namespace SeeFight3D.Combat
 {
-    // §d repair ordnance end to end: equip Light Repair Cannons, buy the repair ammo,
+    // Repair ordnance end to end: equip Light Repair Cannons, buy the repair ammo,
     // select it, volley at a wrecked friendly ship —before/after hull.
     public sealed class RepairCannonProbe : MonoBehaviour
     {

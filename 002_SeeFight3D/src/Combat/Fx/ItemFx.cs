@@ -9,7 +9,7 @@ using SeeFight3D.UI.Login;
 namespace SeeFight3D.Combat.Fx
 {
     /// <summary>
-    /// Item and captain-skill visuals (plan §8d.4): cast colours on the ship, travel VFX for
+    /// Item and captain-skill visuals: cast colours on the ship, travel VFX for
     /// the projectiles, proximity fog / mark stamp, teleport countdown aura, mend cross bursts
     /// and the tortuga bubble. Short one-shot effects are pooled.
     /// </summary>
@@ -546,7 +546,7 @@ namespace SeeFight3D.Combat.Fx
         /// <summary>Loadouts whose repair effect is currently running.</summary>
         readonly HashSet<ShipLoadout> _repairing = new HashSet<ShipLoadout>();
 
-        /// <summary>A cross/plus field over the repairing ship while it Repairs (plan 8d.5).</summary>
+        /// <summary>A cross/plus field over the repairing ship while it Repairs.</summary>
         public void Repair(Transform ship, ShipLoadout lo)
         {
             // One repair effect per loadout; repeated calls while it runs are ignored.
@@ -956,7 +956,7 @@ namespace SeeFight3D.Combat.Fx
                 case "mine_pulse":
                 {
                     var r = New(key, 1.6f);
-                    // The boom a ball makes (plan 2026-04 art r5): a hot shock ring that races out across the
+                    // The boom a ball makes: a hot shock ring that races out across the
                     // water, then a softer echo of it — ships up to ~60u away should FEEL the explosion.
                     Ring(r, "fx_ring", true, new Color(1f, 0.45f, 0.25f, 0.9f), 8f, 120f, 1.1f);
                     Ring(r, "fx_ring", true, new Color(1f, 0.8f, 0.5f, 0.6f), 4f, 90f, 1.3f);
@@ -970,7 +970,7 @@ namespace SeeFight3D.Combat.Fx
                     FxBuilder.Shape(spray, ParticleSystemShapeType.Cone, 12, 1.5f);
                     spray.transform.localRotation = Quaternion.Euler(-90f, 0f, 0f);
                     FxBuilder.Gravity(spray, 1.4f);
-                    // The same propagating wavefront as the rocket shock (plan 2026-04 art r5) —
+                    // The same propagating wavefront as the rocket shock —
                     // mines punch just as hard as balls and should reach the supports alike.
                     Ring(r, "fx_ring", true, new Color(1f, 0.6f, 0.3f, 0.8f), 3f, 26f, 0.6f);
                     Light(r, new Color(1f, 0.55f, 0.25f), 26f, 7f, 0.5f);
