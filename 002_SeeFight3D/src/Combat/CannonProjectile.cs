@@ -32,9 +32,9 @@ namespace SeeFight3D.Combat
             p.y += Mathf.Sin(k * Mathf.PI) * _arcHeight;
             transform.position = p;
             // Faces the point 5% further along the arc.
-            Vector3 k2 = Vector3.Lerp(_start, _end, Mathf.Min(1f, k + 0.05f));
-            k2.y += Mathf.Sin(Mathf.Min(1f, k + 0.05f) * Mathf.PI) * _arcHeight;
-            Vector3 dir = k2 - p;
+            Vector3 ahead = Vector3.Lerp(_start, _end, Mathf.Min(1f, k + 0.05f));
+            ahead.y += Mathf.Sin(Mathf.Min(1f, k + 0.05f) * Mathf.PI) * _arcHeight;
+            Vector3 dir = ahead - p;
             if (dir.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(dir.normalized, Vector3.up);
             if (k >= 1f)
             {

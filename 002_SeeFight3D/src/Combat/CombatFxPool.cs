@@ -215,8 +215,8 @@ namespace SeeFight3D.Combat
             var nm = Unity.Netcode.NetworkManager.Singleton;
             // Returns null before networking starts or when the local client has no player object
             // yet.
-            var porto = nm != null && nm.LocalClient != null ? nm.LocalClient.PlayerObject : null;
-            return porto != null ? porto.GetComponent<ShipLoadout>() : null;
+            var player = nm != null && nm.LocalClient != null ? nm.LocalClient.PlayerObject : null;
+            return player != null ? player.GetComponent<ShipLoadout>() : null;
         }
     }
 }

@@ -330,7 +330,7 @@ namespace SeeFight3D.Combat
             int seed = (int)(now * 1000d) ^ (int)NetworkObjectId ^ 24301;
             var rng = new System.Random(seed);
             int fired = 0, hits = 0;
-            float healed = 0f, vitalRoll = 0f;
+            float healed = 0f, elp = 0f;
             foreach (var stack in profile.cannons)
             {
                 if (stack.equipped <= 0) continue;
@@ -347,7 +347,7 @@ namespace SeeFight3D.Combat
                     // ±10%. With Heal 4 and RepairAmmo 1.5, one hit restores 54 to 66 hull.
                     healed += def.Heal(stack.level) * 10f * ammo.RepairAmmo * (0.9f + 0.2f * (float)rng.NextDouble());
                     // Elite repair ammo also earns ELP per hit.
-                    if (ammo.Elite) vitalRoll += def.Elp(stack.level) * (1f + ammo.ElpBonus);
+                    if (ammo.Elite) elp += def.Elp(stack.level) * (1f + ammo.ElpBonus);
                 }
             }
             // A volley where no gun was in reach or there was no ammo spends nothing and starts no
@@ -360,9 +360,9 @@ namespace SeeFight3D.Combat
             float dealt = healed > 0f ? target.Heal(healed) : 0f;
             // ELP shrinks in proportion to the hull actually restored. If 300 was rolled but only
             // 120 fit under MaxHp, ELP is scaled by 0.4.
-            if (healed > 0f) vitalRoll *= Mathf.Clamp01(dealt / healed);                          // ELP only for the hull actually restored
+            if (healed > 0f) elp *= Mathf.Clamp01(dealt / healed);                          // ELP only for the hull actually restored
             var prof = GetComponent<SeeFight3D.Net.Profiles.CaptainProfile>();
-            if (prof != null) prof.ServerCombatRewards(0f, vitalRoll, 0f, ammoType, fired, 0f);
+            if (prof != null) prof.ServerCombatRewards(0f, elp, 0f, ammoType, fired, 0f);
             Debug.Log($"[SeeFight3D] Repair volley {name} -> {target.name}: {fired} fired, {hits} landed, +{dealt:0} hull ({ammo.Id})");
             RepairVolleyClientRpc(targetNetworkId, dealt, fired, hits, ammoType);
         }
@@ -470,7 +470,7 @@ namespace SeeFight3D.Combat
             float crewRange = stats.CannonRange;
             if (!target.IsPlayerShip) hitBonus += stats.NpcHitPct / 100f;  // crew bonus to hit NPC ships
 
-            int fired = 0, hits = 0, hitCrits = 0, fittedGuns = 0;
+            int fired = 0, hits = 0, hitCrits = 0, eliteHits = 0;
             float damage = 0f, elp = 0f, peakHit = 0f, xpOut = 0f;
             foreach (var stack in profile.cannons)
             {
@@ -502,7 +502,7 @@ namespace SeeFight3D.Combat
                     damage += dmg;
                     peakHit = Mathf.Max(peakHit, dmg);
                     // Elite ammo also earns ELP per hit.
-                    if (ammo.Elite) { elp += def.Elp(stack.level) * (1f + ammo.ElpBonus); fittedGuns++; }
+                    if (ammo.Elite) { elp += def.Elp(stack.level) * (1f + ammo.ElpBonus); eliteHits++; }
                 }
             }
             if (fired == 0) return;
@@ -522,8 +522,8 @@ namespace SeeFight3D.Combat
                         Debug.Log($"[SeeFight3D] Event ship {target.name} hit with gold shot ({ammo.Name}): x0.35 -> {damage:0}");
                     }
                 }
-                var during = DesignCatalog.Get(profile.activeDesign);
-                if (during != null && during.VsEvent > 0f) damage *= 1f + during.VsEvent;
+                var design = DesignCatalog.Get(profile.activeDesign);
+                if (design != null && design.VsEvent > 0f) damage *= 1f + design.VsEvent;
                 if (ammo.Id == "flare") damage *= 1.5f;                                      // bonus vs event ships
             }
             // The server reload follows the ammo's own reload, at 90% so honest clients are not
@@ -534,8 +534,8 @@ namespace SeeFight3D.Combat
             if (!loadout.IsUnlimited(ammoType)) loadout.ServerConsume(ammoType, fired);
             loadout.ServerOnVolley();
             target.ServerMarkAttacked(OwnerClientId);
-            float desire = ammo.Id == "voodoo_doom" ? 0.4f : 0f;
-            float dealt = damage > 0f ? target.ApplyDamage(damage, OwnerClientId, desire) : 0f;
+            float hullShare = ammo.Id == "voodoo_doom" ? 0.4f : 0f;
+            float dealt = damage > 0f ? target.ApplyDamage(damage, OwnerClientId, hullShare) : 0f;
             if (dealt > 0f) loadout.ServerApplyAmmoEffects(target, ammoType, hits);
             // Rewards are tallied server-side.
             var rewards = GetComponent<SeeFight3D.Net.Profiles.CaptainProfile>();

@@ -300,11 +300,11 @@ namespace SeeFight3D.Combat
             // A disconnected owner, or one without a player object, drops the claim at once.
             if (nm == null || !nm.ConnectedClients.TryGetValue(_claimBy, out var c)
                 || c.PlayerObject == null) return false;
-            var targetHull = c.PlayerObject.GetComponent<ShipHullHealth>();
+            var ownerHull = c.PlayerObject.GetComponent<ShipHullHealth>();
             // A sunk owner releases the claim.
-            if (targetHull == null || targetHull.IsSunk) return false;
+            if (ownerHull == null || ownerHull.IsSunk) return false;
             // The claim lapses once the owner is out of range.
-            if ((targetHull.transform.position - transform.position).sqrMagnitude > ClaimRange * ClaimRange)
+            if ((ownerHull.transform.position - transform.position).sqrMagnitude > ClaimRange * ClaimRange)
                 return false;
             return true;
         }
@@ -440,12 +440,12 @@ namespace SeeFight3D.Combat
             if (_vp.Value > 0f)
             {
                 // hullShare is clamped to 0..1 and only the remaining fraction is offered to the
-                // pool. Example: amount 50, hullShare 0.4, VP 10 gives light 20, vpTaken = min(10,
+                // pool. Example: amount 50, hullShare 0.4, VP 10 gives heavy 20, vpTaken = min(10,
                 // 30) = 10, and 40 goes on to the hull.
-                float light = amount * Mathf.Clamp01(hullShare);
+                float heavy = amount * Mathf.Clamp01(hullShare);
                 // The pool soaks at most what it holds. Any excess of the pool-bound part falls
                 // through to the hull together with the hull share.
-                vpTaken = Mathf.Min(_vp.Value, amount - light);
+                vpTaken = Mathf.Min(_vp.Value, amount - heavy);
                 _vp.Value -= vpTaken;
                 amount -= vpTaken;
             }
@@ -675,11 +675,11 @@ namespace SeeFight3D.Combat
 
             // The loadout may name a respawn point (null = the ship's own place).
             var at = GetComponent<ShipLoadout>()?.ServerTakeRespawnNear();
-            Vector3 dockish = at ?? transform.position;
+            Vector3 origin = at ?? transform.position;
             // Never inside the PvP arena: fall back to the first region.
-            if (World.Maps.SeaWorld.InArena(dockish))
-                dockish = World.Maps.SeaWorld.Regions.Count > 0 ? World.Maps.SeaWorld.Regions[0].offset : Vector3.zero;
-            Vector3 spot = RandomSeaPoint(dockish);
+            if (World.Maps.SeaWorld.InArena(origin))
+                origin = World.Maps.SeaWorld.Regions.Count > 0 ? World.Maps.SeaWorld.Regions[0].offset : Vector3.zero;
+            Vector3 spot = RandomSeaPoint(origin);
             spot.y = World.OceanWaves.SampleHeight(spot.x, spot.z, Time.time);
 
             var motor = GetComponent<Ships.ShipMotor>();
@@ -742,10 +742,10 @@ namespace SeeFight3D.Combat
                 }
                 if (open) return cand;
             }
-            var m0 = World.Maps.MapRuntime.Current != null ? World.Maps.MapRuntime.Current.Definition : null;
+            var mapDef = World.Maps.MapRuntime.Current != null ? World.Maps.MapRuntime.Current.Definition : null;
             // Used when all 300 tries fail. The fixed point applies only when no map definition is
             // loaded.
-            return m0 != null ? m0.playerSpawn : new Vector3(0f, 0f, -300f);
+            return mapDef != null ? mapDef.playerSpawn : new Vector3(0f, 0f, -300f);
         }
 
         /// <summary>Restores hull up to max; returns what was restored.</summary>

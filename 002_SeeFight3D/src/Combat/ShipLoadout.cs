@@ -1692,7 +1692,7 @@ namespace SeeFight3D.Combat
             // the server picks each wave
             var rng = new System.Random(Environment.TickCount ^ (int)OwnerClientId);
             int wave = _bonusWave.Value;
-            float NpcHp = Mathf.Max(0.1f, GameBalanceManager.Settings.npcHpMultiplier);
+            float npcHpMul = Mathf.Max(0.1f, GameBalanceManager.Settings.npcHpMultiplier);
             ShipNavGrid.EnsureBuilt(720f);      // nothing spawns inside an island
             int count = 0;
             foreach (string id in BonusMaps.WaveShips(d, wave, rng))
@@ -1717,7 +1717,7 @@ namespace SeeFight3D.Combat
                 float hp = BonusMaps.HullFor(hpBar, wave)
                            * (id == d.Boss ? d.BossMul : 1f);
                 var h = spawner.SpawnEventNpc(type, pos, code, _bonusCentre, 250f,
-                                              hp / Mathf.Max(1f, type.hp * NpcHp),
+                                              hp / Mathf.Max(1f, type.hp * npcHpMul),
                                               1f + 0.03f * wave);
                 if (h == null) continue;
                 h.BonusOwner = OwnerClientId;

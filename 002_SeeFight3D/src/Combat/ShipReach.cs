@@ -67,8 +67,8 @@ namespace SeeFight3D.Combat
             var q = t.InverseTransformPoint(p);
             q = new Vector3(Mathf.Clamp(q.x, h.Local.min.x, h.Local.max.x), 0f,
                             Mathf.Clamp(q.z, h.Local.min.z, h.Local.max.z));
-            var wdl = t.TransformPoint(q); wdl.y = 0f;
-            return wdl;
+            var world = t.TransformPoint(q); world.y = 0f;
+            return world;
         }
         /// <summary>
         /// Returns float.MaxValue when either transform is missing, so range checks fail instead of
