@@ -70,7 +70,7 @@ namespace SeeFight3D.Combat
         {
             new Reward { id = "explosive", label = "Explosive Ammunition", kind = Kind.Item, item = 26, min = 40, max = 120, weight = 14f },
             new Reward { id = "flare", label = "Flare Ammunition", kind = Kind.Item, item = 27, min = 40, max = 120, weight = 14f },
-            new Reward { id = "repair", label = "Repair Ammunition", kind = Kind.Item, item = 86, min = 40, max = 120, weight = 10f },
+            new Reward { id = "repair", label = "Repair Ammunition", kind = Kind.Item, item = LoadoutCatalog.RepairAmmo1, min = 40, max = 120, weight = 10f },
             new Reward { id = "black_gunpowder", label = "Black Gunpowder", kind = Kind.Item, item = 30, min = 10, max = 30, weight = 8f },
             new Reward { id = "armor_plates", label = "Agwe's Armor Plates", kind = Kind.Item, item = 32, min = 10, max = 30, weight = 8f },
             new Reward { id = "hailstorm", label = "Hailstorm", kind = Kind.Item, item = 31, min = 10, max = 30, weight = 7f },

@@ -140,7 +140,7 @@ namespace SeeFight3D.Combat
 
             // Catalog indices of the level 1 and level 2 repair rounds, fixed here rather than
             // looked up by id; they must match LoadoutCatalog's order.
-            int r1 = 86, r2 = 87;
+            int r1 = LoadoutCatalog.RepairAmmo1, r2 = LoadoutCatalog.RepairAmmo2;
             int hb = LoadoutCatalog.IndexOf("hard_boiled");
             bool equipped = bat.RepairGuns == 10;
             // Counts use >= because the captain may already hold some of each round before these

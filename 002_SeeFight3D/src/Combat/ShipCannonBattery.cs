@@ -63,7 +63,7 @@ namespace SeeFight3D.Combat
         public static bool IsMonster(ShipHullHealth h)
             => h != null && !h.IsPlayerShip && h.GetComponent<SeeFight3D.Npc.NpcIdentity>()?.Type?.creature == true;
         /// <summary>Cannon reach for ships; monsters only within a harpoon's throw.</summary>
-        public float ReachFor(ShipHullHealth t) => IsMonster(t) ? 30f : EffectiveRange;
+        public float ReachFor(ShipHullHealth t) => IsMonster(t) ? LoadoutCatalog.HarpoonRange : EffectiveRange;
         public float HarpoonCooldownRemaining => Mathf.Max(0f, _harpoonCooldownLeft);
         /// <summary>Fires at the current target, same as the fire key.</summary>
         public void Fire() { TryFire(); }
@@ -189,8 +189,8 @@ namespace SeeFight3D.Combat
                 if (_harpoonCooldownLeft > 0f || !IsSpawned || target.NetworkObject == null) return;
                 // Client pre-check with the same 30 m reach the server allows with 5% slack. Local
                 // cooldown is set only after it passes.
-                if (ShipReach.Gap(transform, target.transform) > 30f) return;
-                _harpoonCooldownLeft = 6f;
+                if (ShipReach.Gap(transform, target.transform) > LoadoutCatalog.HarpoonRange) return;
+                _harpoonCooldownLeft = LoadoutCatalog.HarpoonReload;
                 LastFiredAt = Time.time;
                 if (IsServer) ResolveHarpoon(target.NetworkObject.NetworkObjectId, target.LifeId);
                 else HarpoonServerRpc(target.NetworkObject.NetworkObjectId, target.LifeId);
@@ -265,7 +265,7 @@ namespace SeeFight3D.Combat
             if (target == null || target.IsSunk || target.LifeId != targetLife || !IsMonster(target)) return;
             if (shooter != null && shooter.IsSunk) return;
             // The same 5% slack as volleys over the fixed 30 m harpoon reach.
-            if (ShipReach.Gap(transform, target.transform) > 30f * 1.05f) return; // range is judged server-side
+            if (ShipReach.Gap(transform, target.transform) > LoadoutCatalog.HarpoonRange * 1.05f) return; // range is judged server-side
             var loadout = GetComponent<ShipLoadout>();
             if (loadout == null) return;
             int pick = loadout.ServerHarpoonToThrow();
@@ -287,7 +287,7 @@ namespace SeeFight3D.Combat
             if (NetworkManager.Singleton == null || !NetworkManager.Singleton.SpawnManager.SpawnedObjects.TryGetValue(targetNetworkId, out var tn) || tn == null) return;
             // Owner's harpoon timer is raised to at least 5.88 s, so a client that skipped its own
             // cooldown gets resynced from the server.
-            if (IsOwner) _harpoonCooldownLeft = Mathf.Max(_harpoonCooldownLeft, 6f * 0.98f);
+            if (IsOwner) _harpoonCooldownLeft = Mathf.Max(_harpoonCooldownLeft, LoadoutCatalog.HarpoonReload * 0.98f);
             if (!NavalFx.Available) return;
             ItemFx.Ensure().Thread(transform, tn.transform, harpoon);
             if (dealt > 0.01f) CombatFxPool.Ensure().SpawnDamageText(tn.transform.position + Vector3.up * 4f, dealt, 0.95f, tn.transform, transform.position);
@@ -319,7 +319,7 @@ namespace SeeFight3D.Combat
             int ammoType = ld.SelectedRepairAmmo;
             // When the selected repair ammo is out, the server tries the other of the two repair
             // types before giving up with a notice.
-            if (!ld.Has(ammoType)) { int alt = ammoType == 86 ? 87 : 86; if (ld.Has(alt)) ammoType = alt; else { ld.ServerNotice("No Repair Ammunition: buy it at the Chandlery"); return; } }
+            if (!ld.Has(ammoType)) { int alt = ammoType == LoadoutCatalog.RepairAmmo1 ? LoadoutCatalog.RepairAmmo2 : LoadoutCatalog.RepairAmmo1; if (ld.Has(alt)) ammoType = alt; else { ld.ServerNotice("No Repair Ammunition: buy it at the Chandlery"); return; } }
             var ammo = LoadoutCatalog.All[ammoType];
             // Unlimited ammo counts as long.MaxValue, so the per-gun loop below is limited only by
             // the equipped gun count.

@@ -436,7 +436,7 @@ namespace SeeFight3D.Combat
 
         // Invisible to detection while either stealth item runs. A ghost shows
         // no hull pips and is in no red arcs.
-        public bool Stealthed => BuffActive(53) || BuffActive(55);
+        public bool Stealthed => BuffActive(LoadoutCatalog.TortugaLight) || BuffActive(LoadoutCatalog.AdminTortugaLight);
 
         // True while the given hull is a ghost to its hunters.
         public static bool IsStealthed(ShipHullHealth h)
@@ -608,7 +608,7 @@ namespace SeeFight3D.Combat
         {
             // 54 is the Teleport Compass; the chosen region index travels in the target-id
             // argument, which ServerUseAction reads as a region.
-            int item = 54;
+            int item = LoadoutCatalog.TeleportCompass;
             if (IsSpawned) UseServerRpc(item, (ulong)Mathf.Max(0, region));
             else ServerUse(item, (ulong)Mathf.Max(0, region));
         }
@@ -761,19 +761,19 @@ namespace SeeFight3D.Combat
             bool used = false;
             switch (i)
             {
-                case 7:                                         // repair kit
+                case LoadoutCatalog.RepairKit:                        // repair kit
                     if (e.Retired) { Notice("Repair kits are no longer used", false); return; }
                     if (_hull.Hp >= _hull.MaxHp - 0.5f) { Notice("The hull is already sound", false); return; }
                     {
                         // A repair kit mends 4% of the maximum hull: 200 on a 5,000 hull.
-                        float fix = _hull.MaxHp * 0.04f;
+                        float fix = _hull.MaxHp * LoadoutCatalog.RepairKitFraction;
                         _hull.Heal(fix);
                         FxClientRpc(NetworkObjectId, 0, $"+{fix:N0} Hull");
                         used = true;
                     }
                     break;
 
-                case 8:                                         // ship's spirit
+                case LoadoutCatalog.SpiritTonic:                      // ship's spirit
                     if (e.Retired) { Notice("Spirit is no longer used", false); return; }
                     if (_resource == null || _resource.Normalized >= 0.999f) { Notice("Spirit is already full", false); return; }
                     _resource.Restore(60f);
@@ -781,12 +781,12 @@ namespace SeeFight3D.Combat
                     used = true;
                     break;
 
-                case 9:
-                case 10:                                        // 10 sets the target on fire
+                case LoadoutCatalog.PowderRocket:
+                case LoadoutCatalog.FireRocket:                       // 10 sets the target on fire
                 {
-                    var hit = ResolveTarget(targetId, 85f, out string why);
+                    var hit = ResolveTarget(targetId, LoadoutCatalog.RocketRange, out string why);
                     if (hit == null) { Notice(why, false); return; }
-                    bool fire = i == 10;
+                    bool fire = i == LoadoutCatalog.FireRocket;
                     // Rocket damage is five times the per-shot base: 120 for the plain rocket (24
                     // × 5) and 60 for the fire rocket (12 × 5), before the damage multiplier.
                     float dmg = hit.ApplyDamage((fire ? 12f : 24f) * 5f * DamageMultiplier, OwnerClientId);
@@ -1029,7 +1029,7 @@ namespace SeeFight3D.Combat
                     }
                     if (e.ResetCooldowns)
                         for (int j = 0; j < LoadoutCatalog.All.Length && j < _cooldownEnd.Count; j++)
-                            if (j != i && LoadoutCatalog.All[j].Group != "rocket" && j != 9 && j != 10)  // 9/10: the older rockets
+                            if (j != i && LoadoutCatalog.All[j].Group != "rocket" && j != LoadoutCatalog.PowderRocket && j != LoadoutCatalog.FireRocket)  // 9/10: the older rockets
                                 _cooldownEnd[j] = 0;
                     if (e.Duration > 0f)
                     {
@@ -1163,7 +1163,7 @@ namespace SeeFight3D.Combat
             var t = ResolveTarget(targetId, 28.6f, out string why);
             if (t == null)
             { Notice(why.StartsWith("Out of range")
-                ? $"Too far to board: close within {26f:0} m" : why, false); return; }
+                ? $"Too far to board: close within {LoadoutCatalog.BoardRange:0} m" : why, false); return; }
 
             // The raider's edge is the captain's boarding skill; the quarry's is
             // their protection skill, or their type's
@@ -1182,25 +1182,25 @@ namespace SeeFight3D.Combat
             { Notice("Her crew has already been boarded", false); return; }
             // The hull must be at or below the captain's boarding threshold, and that threshold is
             // never under 40%.
-            float ready = Mathf.Max(0.4f, CrewS.BoardingThresholdPct / 100f);
+            float ready = Mathf.Max(LoadoutCatalog.BoardMaxHull, CrewS.BoardingThresholdPct / 100f);
             if (t.Normalized > ready)
             { Notice($"Break her hull below {ready * 100f:0}% before boarding", false); return; }
             // every boarding attempt costs one Hemp Rope
-            if (Count(22) < 1)
+            if (Count(LoadoutCatalog.HempRope) < LoadoutCatalog.BoardRope)
             { Notice("Boarding needs Hemp Rope", false); return; }
             // The rope is spent on every attempt, won or lost.
-            _counts[22] -= 1;
+            _counts[LoadoutCatalog.HempRope] -= LoadoutCatalog.BoardRope;
             // 15 s between crews, 60 s after taking a captain (anti-spam)
-            _boardCooldownEnd.Value = Now + (quarry != null ? 60f : 15f);
+            _boardCooldownEnd.Value = Now + (quarry != null ? LoadoutCatalog.BoardCooldownPlayer : LoadoutCatalog.BoardCooldown);
             // The target is marked before the roll, so a lost attempt still uses up its one
             // boarding.
             t.MarkBoarded();
 
-            float pAttack = 10f + CrewS.BoardingBonus;
+            float pAttack = LoadoutCatalog.BoardBaseBonus + CrewS.BoardingBonus;
             float pDefend = quarry != null ? 10f + quarry.Crew.BoardingProtection : NpcProtection(type);
             // Chance is the raider's share of both sides, kept in 15%..90%: 10 against 10 gives
             // 50%, 10 against 45 about 18%.
-            float chance = Mathf.Clamp(pAttack / Mathf.Max(1f, pAttack + pDefend), 0.15f, 0.9f);
+            float chance = Mathf.Clamp(pAttack / Mathf.Max(1f, pAttack + pDefend), LoadoutCatalog.BoardMinChance, LoadoutCatalog.BoardMaxChance);
             bool won = UnityEngine.Random.value < chance;
             string reward = "";
             if (won && p != null)
@@ -1249,7 +1249,7 @@ namespace SeeFight3D.Combat
         // Attacking or firing breaks the invisibility
         void BreakStealth(string why)
         {
-            foreach (int i in new[] { 53, 55 })
+            foreach (int i in new[] { LoadoutCatalog.TortugaLight, LoadoutCatalog.AdminTortugaLight })
             {
                 if (i < _buffEnd.Count && _buffEnd[i] > Now)
                 { _buffEnd[i] = 0; Notice($"{LoadoutCatalog.All[i].Name} went out: {why}", false); }
@@ -1321,7 +1321,7 @@ namespace SeeFight3D.Combat
             {
                 // Repair rounds come in two kinds, 86 and 87; running out of one loads the other
                 // if it is in stock.
-                int back = i == 86 ? 87 : 86;
+                int back = i == LoadoutCatalog.RepairAmmo1 ? LoadoutCatalog.RepairAmmo2 : LoadoutCatalog.RepairAmmo1;
                 if (Has(back)) { _repairAmmo.Value = (byte)back; Notice($"Out of {LoadoutCatalog.All[i].Name}: {LoadoutCatalog.All[back].Name} loaded", false); }
             }
         }
@@ -1393,14 +1393,14 @@ namespace SeeFight3D.Combat
 
             float heal = 0f;
             // Item 17 heals 0.25% of the maximum hull a second while it runs.
-            if (BuffActive(17)) heal += _hull.MaxHp * 0.0025f;
+            if (BuffActive(LoadoutCatalog.ShipwrightsBlessing)) heal += _hull.MaxHp * LoadoutCatalog.BlessingFractionPerSecond;
             if (_mending.Value)
             {
                 // (R) repairs end the instant the ship comes under attack
                 if (_hull.LastAttackedTime > _repairStartedAt || _hull.LastHitTime > _repairStartedAt)
                     ServerStopRepair("Repair stopped: you are under attack", false);
                 else if (_hull.Hp >= _hull.MaxHp - 0.5f) ServerStopRepair("The hull is sound again", true);
-                else heal += _hull.MaxHp * 0.015f + CrewS.RepairValue / 3f;   // + the Carpenter's own skill
+                else heal += _hull.MaxHp * LoadoutCatalog.PassiveRepairFraction + CrewS.RepairValue / 3f;   // + the Carpenter's own skill
             }
             heal *= RepairMultiplier;
             // stack counts only matter while the buff is alive: drop finished ones
@@ -2066,11 +2066,11 @@ namespace SeeFight3D.Combat
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         // the repair cannons' load
         readonly NetworkVariable<byte> _repairAmmo = new NetworkVariable<byte>(
-            86,
+            LoadoutCatalog.RepairAmmo1,
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         // the harpoon picked for the next sea monster
         readonly NetworkVariable<byte> _harpoon = new NetworkVariable<byte>(
-            107,
+            LoadoutCatalog.CopperHarpoon,
             NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
         // the bonus map this captain is running (0 otherwise)
         readonly NetworkVariable<byte> _bonusMap = new NetworkVariable<byte>(0,
