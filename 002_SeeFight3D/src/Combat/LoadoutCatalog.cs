@@ -93,7 +93,7 @@ namespace SeeFight3D.Combat
                 Retire(E(9, "powder_rocket", LoadoutCategory.Item, "Powder Rocket",
                     "Fires a war rocket at your target: 24 damage, range 85 m.", "item_rocket", 20, false, false, 4f)),
                 Retire(E(FireRocket, "fire_rocket", LoadoutCategory.Item, "Fire Rocket",
-                    "Incendiary rocket: 12 damage and sets the target ablaze. Range 85 m.", "item_firerocket", FireRocket, false, false, 6f)),
+                    "Incendiary rocket: 12 damage and sets the target ablaze. Range 85 m.", "item_firerocket", 10, false, false, 6f)),
                 Src(E(11, "map_kraken", LoadoutCategory.BonusMap, "Kraken's Maw",
                     "Bonus map: your own boiling sea of volcanic isles. 10 waves of Maw ships, the Maw Leviathan in the last. Every wave pays; the last pays a prize. Progress is kept.", "map_red", 0), "Cauldron of Aruba"),
                 Src(E(12, "map_frozen", LoadoutCategory.BonusMap, "Frozen Armada",
