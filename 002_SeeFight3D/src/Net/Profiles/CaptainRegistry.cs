@@ -36,7 +36,7 @@ namespace SeeFight3D.Net.Profiles
         /// <summary>
         /// Due times use real time, so retries keep their spacing when time scale changes.
         /// </summary>
-        void Invoke2(float delay, Action a) { _timers.Add((Time.realtimeSinceStartup + delay, a)); }
+        void InvokeAfter(float delay, Action a) { _timers.Add((Time.realtimeSinceStartup + delay, a)); }
         NetworkManager _nm;
 
         public static event Action<Captain> CaptainJoined;
@@ -168,7 +168,7 @@ namespace SeeFight3D.Net.Profiles
                     if (r.retry && Time.realtimeSinceStartup - started < 12f)
                     {
                         // Another connection is still saving this uid; back off and ask again.
-                        Invoke2(0.5f, () => VerifyLoop(id, token, resp, started, startHarbour));
+                        InvokeAfter(0.5f, () => VerifyLoop(id, token, resp, started, startHarbour));
                         return;
                     }
                     if (!r.ok || r.profile == null)
@@ -195,7 +195,7 @@ namespace SeeFight3D.Net.Profiles
                     if (dropped)
                     {
                         // Ask again so the new session loads the profile as the old one left it.
-                        Invoke2(0.5f, () => VerifyLoop(id, token, resp, started, startHarbour));
+                        InvokeAfter(0.5f, () => VerifyLoop(id, token, resp, started, startHarbour));
                         return;
                     }
                     // A captain already known to be flooding the server is turned
@@ -397,7 +397,7 @@ namespace SeeFight3D.Net.Profiles
                         return;
                     }
                     Debug.LogWarning($"[SeeFight3D] Profile save failed for {uid}: {r?.error}; retry {attempt + 1}");
-                    Invoke2(1.5f, () => SendSave(json, uid, attempt + 1));
+                    InvokeAfter(1.5f, () => SendSave(json, uid, attempt + 1));
                 });
             });
         }
