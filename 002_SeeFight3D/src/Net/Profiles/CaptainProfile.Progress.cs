@@ -219,12 +219,12 @@ namespace SeeFight3D.Net.Profiles
             var battery = GetComponent<ShipCannonBattery>();
             if (battery != null) battery.ServerApplyLoadout(p);
             // Sail points convert to a bonus at 0.001 each; for example, 250 points give 0.25.
-            GetComponent<ShipLoadout>()?.ServerSetSailBonus(EconomyCatalog.SailPoints(p) * 0.001f);
+            GetComponent<ShipLoadout>()?.ServerSetSailBonus(EconomyCatalog.SailPoints(p) * EconomyCatalog.SailSpeedPerPoint);
             bool voodoo = Crew.VoodooPoints > 0 || Crew.VoodooRepair > 0;
             // Voodoo gives a 2500 base plus 0.1 per point, for example 1000 points give 2600, and
             // 0 when the crew has neither points nor repair. The repair rate is VoodooRepair * 0.1
             // / 3.
-            GetComponent<ShipHullHealth>()?.ServerSetVoodoo(voodoo ? 2500f + Crew.VoodooPoints * 0.1f : 0f, Crew.VoodooRepair * 0.1f / 3f);
+            GetComponent<ShipHullHealth>()?.ServerSetVoodoo(voodoo ? EconomyCatalog.VoodooBase + Crew.VoodooPoints * EconomyCatalog.VoodooScale : 0f, Crew.VoodooRepair * 0.1f / 3f);
             // The designs decisive lines resize the hull of a ship that already exists.
             var hull = GetComponent<ShipHullHealth>();
             if (hull != null)

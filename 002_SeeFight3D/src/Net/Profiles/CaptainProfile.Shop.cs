@@ -63,7 +63,7 @@ namespace SeeFight3D.Net.Profiles
                     if (st == null) return "You have no " + s.Name + ".";
                     if (op == ShopOp.EquipSail)
                     {
-                        int free = 4
+                        int free = EconomyCatalog.SailSlots
                                    - SeeFight3D.Combat.EconomyCatalog.SailsMounted(p);
                         int use = Mathf.Min(new[] { amount, st.owned - st.equipped, free });
                         if (use <= 0)
@@ -124,7 +124,7 @@ namespace SeeFight3D.Net.Profiles
                     {
                         if (ex == null)
                         {
-                            if (p.presets.Count >= 6)
+                            if (p.presets.Count >= MaxPresets)
                                 return "At most 6 sets: delete one first.";
                             ex = new EquipPreset { name = name };
                             p.presets.Add(ex);
@@ -449,7 +449,7 @@ namespace SeeFight3D.Net.Profiles
             if (!Crew.AmmoRestock) return;
             var loadout = GetComponent<ShipLoadout>();
             if (loadout == null) return;
-            int i = 26;
+            int i = LoadoutCatalog.Explosive;
             if (loadout.IsUnlimited(i)) return;
             int have = loadout.Count(i);
             if (have >= RestockBelow) return;

@@ -31,7 +31,7 @@ namespace SeeFight3D.Net.Profiles
                 return;
             }
             var d = Captain.Profile;
-            if (d.gold < 50)
+            if (d.gold < TavernCatalog.GrogCost)
             {
                 if (ship != null) ship.ServerNotice("Not enough gold for a grog.", false);
                 return;
@@ -44,11 +44,11 @@ namespace SeeFight3D.Net.Profiles
                 return;
             }
             // Gold is taken only after every refusal check, so a refused visit costs nothing.
-            d.gold -= 50;
+            d.gold -= TavernCatalog.GrogCost;
             Captain.Ledger("tavern", "grog,gold:-50");
             ServerLog("paid", "A grog at The Salty Lantern: 50 gold.");
             // Heals a quarter of max hull, for example +250 on a 1000 hull.
-            if (hp != null) hp.ServerSetHp(hp.Hp + hp.MaxHp * 0.25f);
+            if (hp != null) hp.ServerSetHp(hp.Hp + hp.MaxHp * TavernCatalog.GrogHullFraction);
             Captain.Dirty = true;
             if (ship != null) ship.ServerNotice(
                 "A grog at The Salty Lantern: the crew patches the hull  (+25% hull, -50 gold)",
@@ -393,7 +393,7 @@ namespace SeeFight3D.Net.Profiles
                 var h = Harbor;
                 var flat = new Vector3(p.x, 0, p.z) - new Vector3(h.x, 0, h.z);
                 // Height is ignored. The harbor counts as within 170 units on the water plane.
-                return flat.sqrMagnitude < 170f * 170f;
+                return flat.sqrMagnitude < HarborRadius * HarborRadius;
             }
         }
 

@@ -179,7 +179,7 @@ namespace SeeFight3D.Net.Profiles
                 var (k, de, id, count) = JollyQuests.All[i];
                 if (k != kind) continue;
                 // A job stays closed for 14400 seconds (four hours) after it was last finished.
-                if (profile.jrDoneAt[i] > 0 && now < profile.jrDoneAt[i] + 14400) continue; // on cooldown
+                if (profile.jrDoneAt[i] > 0 && now < profile.jrDoneAt[i] + JollyQuests.RepeatSeconds) continue; // on cooldown
                 profile.jrProgress[i] = (int)Math.Min(count, profile.jrProgress[i] + amount);
                 any = true;
                 if (profile.jrProgress[i] >= count)
@@ -190,11 +190,11 @@ namespace SeeFight3D.Net.Profiles
                     profile.jrDoneAt[i] = now;
                     var loadout = GetComponent<ShipLoadout>();
                     int key = LoadoutCatalog.IndexOf("lion_key");
-                    if (loadout != null && key >= 0) loadout.ServerAdd(key, 1);
-                    profile.pearls += 25;
-                    Captain.Ledger("jolly_roger_quest", $"{de}:lion_key+{1},pearls+{25}");
+                    if (loadout != null && key >= 0) loadout.ServerAdd(key, JollyQuests.RewardKeys);
+                    profile.pearls += JollyQuests.RewardPearls;
+                    Captain.Ledger("jolly_roger_quest", $"{de}:lion_key+{JollyQuests.RewardKeys},pearls+{JollyQuests.RewardPearls}");
                     ServerLog("quests", "Jolly Roger Day quest done: " + de + ".");
-                    loadout?.ServerNotice($"{de} done: +{1} Lion Key, +{25} pearls. Again in 4 h.", true);
+                    loadout?.ServerNotice($"{de} done: +{JollyQuests.RewardKeys} Lion Key, +{JollyQuests.RewardPearls} pearls. Again in 4 h.", true);
                 }
             }
             if (any) { Captain.Dirty = true; ServerRefresh(); }
@@ -287,7 +287,7 @@ namespace SeeFight3D.Net.Profiles
             // level-2 test makes the captain level 3.
             if (q.test && profile.level <= q.level) // passing a captain's test raises level
             {
-                profile.level = Mathf.Min(6, q.level + 1);
+                profile.level = Mathf.Min(QuestCatalog.MaxLevel, q.level + 1);
                 Captain.Ledger("level", "level:" + profile.level + ",test:" + q.id);
                 ServerLog("rank", "Level up! You are level " + profile.level + ": maps up to " + Mathf.Min(profile.level, 5) + " are open.");
                 loadout?.ServerNotice("Level up! Level " + profile.level + ": the way into map " + Mathf.Min(profile.level, 5) + " is open", true);
@@ -323,7 +323,7 @@ namespace SeeFight3D.Net.Profiles
                 state.jrProgress = (int[])(p.jrProgress ?? new int[2]).Clone();
                 state.jrOpenAt = new long[JollyQuests.All.Length];
                 for (int i = 0; i < state.jrOpenAt.Length; i++)
-                    state.jrOpenAt[i] = p.jrDoneAt != null && i < p.jrDoneAt.Length && p.jrDoneAt[i] > 0 ? p.jrDoneAt[i] + 14400 : 0;
+                    state.jrOpenAt[i] = p.jrDoneAt != null && i < p.jrDoneAt.Length && p.jrDoneAt[i] > 0 ? p.jrDoneAt[i] + JollyQuests.RepeatSeconds : 0;
             }
             string json = JsonUtility.ToJson(state);
             // Too long for the synced string: keep the level and the active quests, drop the done ones.
@@ -463,7 +463,7 @@ namespace SeeFight3D.Net.Profiles
             string loot = "";
             if (loadout != null && _boardRng.NextDouble() < 0.3)
             {
-                int[] pool = { 20, 21, 22 };
+                int[] pool = { LoadoutCatalog.IronFittings, LoadoutCatalog.Gunpowder, LoadoutCatalog.HempRope };
                 // One of the loadout slots 20, 21 or 22, chosen evenly, with 1 to 3 of it.
                 int slot = pool[_boardRng.Next(pool.Length)];
                 int qty = 1 + _boardRng.Next(3);
