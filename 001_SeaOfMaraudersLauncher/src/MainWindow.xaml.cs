@@ -165,7 +165,7 @@ namespace SeaOfMarauders.Launcher
             _status.FontSize = 15;
             _status.TextTrimming = TextTrimming.CharacterEllipsis;
             info.Children.Add(_status);
-            Border bar2 = new Border
+            Border progressTrack = new Border
             {
                 Height = 12,
                 Margin = new Thickness(0, 10, 0, 8),
@@ -177,8 +177,8 @@ namespace SeaOfMarauders.Launcher
             _fill.Background = Gradient(0, 0, 1, 0,
                 new[] { (System.Windows.Media.Color.FromRgb(200, 138, 46), 1.0), (Gold, 1.0) });
             _fill.RenderTransform = _fillScale;
-            bar2.Child = _fill;
-            info.Children.Add(bar2);
+            progressTrack.Child = _fill;
+            info.Children.Add(progressTrack);
             _footer.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromArgb(153, Parchment.R, Parchment.G, Parchment.B));
             _footer.FontSize = 11.5;
             info.Children.Add(_footer);

@@ -326,8 +326,8 @@ namespace SeeFight3D.Net.Profiles
             int done = SeeFight3D.Combat.BonusMaps.AddPieces(p, def, n);
             if (done > 0)
             {
-                var splo = GetComponent<ShipLoadout>();
-                splo?.ServerAdd(mapItem, done);
+                var loadout = GetComponent<ShipLoadout>();
+                loadout?.ServerAdd(mapItem, done);
                 Captain.Count(def.Id, done);
             }
             int held = SeeFight3D.Combat.BonusMaps.PiecesHeld(p, def);
@@ -391,8 +391,8 @@ namespace SeeFight3D.Net.Profiles
             {
                 // XP and gold only: no renown, pearls or crystals.
                 Grant(xp, 0, gold, boarded ? "board" : "sink");
-                var ploFull = GetComponent<ShipLoadout>();
-                if (ploFull != null) ploFull.ServerNotice($"+{xp:N0} XP  +{gold:N0} gold", true);
+                var lo = GetComponent<ShipLoadout>();
+                if (lo != null) lo.ServerNotice($"+{xp:N0} XP  +{gold:N0} gold", true);
                 ServerQuestEvent("sink", Npc.NpcCatalog.FromName(npcName)?.id ?? "", 1);
                 return;
             }
@@ -418,8 +418,8 @@ namespace SeeFight3D.Net.Profiles
                 ServerLog("received", $"You received {cry:N0} x Crystals.");
                 ServerRefresh();
             }
-            var plo = GetComponent<ShipLoadout>();
-            if (plo != null) plo.ServerNotice($"+{xp} XP  +{gold:N0} gold" + (pearls > 0 ? $"  +{pearls} pearls" : "") + (cry > 0 ? $"  +{cry} crystals" : ""), true);
+            var loadout = GetComponent<ShipLoadout>();
+            if (loadout != null) loadout.ServerNotice($"+{xp} XP  +{gold:N0} gold" + (pearls > 0 ? $"  +{pearls} pearls" : "") + (cry > 0 ? $"  +{cry} crystals" : ""), true);
             ServerQuestEvent("sink", Npc.NpcCatalog.FromName(npcName)?.id ?? "", 1); // counting quest: sink N <species>
         }
 

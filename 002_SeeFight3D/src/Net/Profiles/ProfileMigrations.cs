@@ -55,15 +55,15 @@ namespace SeeFight3D.Net.Profiles
                 // The active design is renamed before the ownership check below, so a renamed key
                 // still counts as owned.
                 p.activeDesign = RenameDesign(p.activeDesign);
-                var owned2 = new System.Collections.Generic.List<string>();
+                var ownedDesigns = new System.Collections.Generic.List<string>();
                 foreach (string id in p.designs)
                 {
                     // Only event designs that exist in the catalog survive, and duplicates are
                     // dropped, e.g. "elite_spike14" and "elite_14" both become one "elite_14".
                     DesignDef d = DesignCatalog.Find(RenameDesign(id));
-                    if (d != null && d.Kind == DesignKind.Event && !owned2.Contains(d.Id)) owned2.Add(d.Id);
+                    if (d != null && d.Kind == DesignKind.Event && !ownedDesigns.Contains(d.Id)) ownedDesigns.Add(d.Id);
                 }
-                p.designs = owned2;
+                p.designs = ownedDesigns;
                 // Falls back to the default design when the renamed active design is no longer
                 // owned.
                 if (!DesignCatalog.Owned(p, p.activeDesign)) p.activeDesign = "elite_1";

@@ -46,14 +46,14 @@ namespace SeeFight3D.Net.Profiles
             if (string.IsNullOrEmpty(secret))
                 Debug.LogError("[SeeFight3D] Profile service has no server secret: map servers will be refused.");
 
-            var store2 = CreateStore(store);
-            if (store2 == null)
+            var profileStore = CreateStore(store);
+            if (profileStore == null)
             {
                 // Exit code 2 marks a failed start; CreateStore has already logged why.
                 Application.Quit(2);                       // named reason already logged
                 return;
             }
-            _svc = new ProfileService(store, port, secret, store2);
+            _svc = new ProfileService(store, port, secret, profileStore);
             try
             {
                 _svc.Start();
