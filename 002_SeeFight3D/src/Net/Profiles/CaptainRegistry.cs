@@ -255,7 +255,7 @@ namespace SeeFight3D.Net.Profiles
                 foreach (var c in _byClient.Values)
                     if (c.Profile != null && c.Profile.uid != "SF-HOST") count++;
                 // With no current map session, the heartbeat reports 7777 plus the offset.
-                int port = MapSession.Current != null ? MapSession.Current.port : 7777;
+                int port = MapSession.Current != null ? MapSession.Current.port : NetworkGameManager.DefaultPort;
                 int gamePort = port + RealmCatalog.PortOffset;
                 ProfileClient.Send(new ProfileRequest
                 {

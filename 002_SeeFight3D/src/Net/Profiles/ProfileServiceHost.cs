@@ -40,7 +40,7 @@ namespace SeeFight3D.Net.Profiles
             if (string.IsNullOrEmpty(store))
                 store = Path.GetFullPath(Path.Combine(Application.dataPath, "..", "Server", "data"));
             // A missing or unparsable port falls back to 7800.
-            var port = int.TryParse(ProfileArgs.Get("--profile-port"), out var pp) ? pp : 7800;
+            var port = int.TryParse(ProfileArgs.Get("--profile-port"), out var pp) ? pp : ProfileClient.DefaultPort;
             var secret = ProfileArgs.ReadSecret();
             // The service still starts without a secret; only map servers are turned away.
             if (string.IsNullOrEmpty(secret))
