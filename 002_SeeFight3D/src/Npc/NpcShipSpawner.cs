@@ -286,8 +286,8 @@ namespace SeeFight3D.Npc
                 _seaRules = true;
                 // The first boss waits 1800 s by default, and the first beast 1200 s. The flags
                 // shorten these for tests.
-                _bossAt = Time.time + FirstDelay("--boss-in", 1800f);
-                _beastAt = Time.time + FirstDelay("--beast-in", 1200f);
+                _bossAt = Time.time + FirstDelay("--boss-in", NpcCatalog.BossInterval);
+                _beastAt = Time.time + FirstDelay("--beast-in", NpcCatalog.BeastInterval);
                 // This subscribes once, only on the sea-1 path. OnDestroy unsubscribes only when
                 // _seaRules is set, so the two stay paired.
                 ShipHullHealth.ServerSunk += OnSunk;
@@ -662,7 +662,7 @@ namespace SeeFight3D.Npc
             // The timer is pushed forward before the alive check. A boss still afloat delays the
             // next attempt a full 1800 s instead of retrying every frame.
             if (Time.time < _bossAt) return;
-            _bossAt = Time.time + 1800f;
+            _bossAt = Time.time + NpcCatalog.BossInterval;
             if (_boss != null && !_boss.IsSunk) return;
             string zone = NpcCatalog.BossZones[Random.Range(0, NpcCatalog.BossZones.Length)];
             SeaWorld.Region z = null;
@@ -681,7 +681,7 @@ namespace SeeFight3D.Npc
         private void UpdateBeast()
         {
             if (Time.time < _beastAt) return;
-            _beastAt = Time.time + 1200f;
+            _beastAt = Time.time + NpcCatalog.BeastInterval;
             if (_beast != null && !_beast.IsSunk) return;
             SeaWorld.Region z = Region("1-1");
             if (z == null) return;
