@@ -416,12 +416,12 @@ namespace SeeFight3D.Npc
             AdmiralSink(h, t);
             if (t == null || t.id != "reef_raider") return;
             _raidersSunk++;
-            Debug.Log($"[SeeFight3D] Reef Raiders sunk: {_raidersSunk}/{10}");
+            Debug.Log($"[SeeFight3D] Reef Raiders sunk: {_raidersSunk}/{NpcCatalog.RaidersForCommodore}");
             SaveProgress();
             // While the Commodore is afloat the count stays at 10 or more. Each further raider
             // sink retries, and the summon happens on the first sink after the Commodore goes
             // down.
-            if (_raidersSunk < 10 || (_commodore != null && !_commodore.IsSunk)) return;
+            if (_raidersSunk < NpcCatalog.RaidersForCommodore || (_commodore != null && !_commodore.IsSunk)) return;
             // The count is reset and saved before spawning. A restart right after this point
             // cannot summon a second Commodore.
             _raidersSunk = 0;
@@ -440,7 +440,7 @@ namespace SeeFight3D.Npc
             yield return new WaitForSeconds(15f);
             // sink up to ten Reef Raiders outright (smoke run)
             int sunk = 0; int tries = 0;
-            while (tries < 60 && sunk < 10)
+            while (tries < 60 && sunk < NpcCatalog.RaidersForCommodore)
             {
                 ShipHullHealth live = null;
                 foreach (ShipHullHealth h in Object.FindObjectsByType<ShipHullHealth>())
@@ -582,7 +582,7 @@ namespace SeeFight3D.Npc
                 if (p.admiralTriggers != null && p.admiralCounts != null)
                     for (int i = 0; i < p.admiralTriggers.Length && i < p.admiralCounts.Length; i++)
                         _admiralCount[p.admiralTriggers[i]] = Mathf.Max(0, p.admiralCounts[i]);
-                Debug.Log($"[SeeFight3D] Reef Raiders sunk (restored): {_raidersSunk}/{10}");
+                Debug.Log($"[SeeFight3D] Reef Raiders sunk (restored): {_raidersSunk}/{NpcCatalog.RaidersForCommodore}");
                 foreach (var kv in _admiralCount)
                     Debug.Log($"[SeeFight3D] Admiral count (restored) {kv.Key}: {kv.Value}");
             }
