@@ -473,7 +473,7 @@ namespace SeeFight3D.Npc
                 }
             }
             int spawned = CountType("clawling") - clawlings0;
-            Debug.Log($"[SeeFight3D] NPC selftest: Clawmaw {(cm != null ? cm.name : "none")} at {(cm != null ? cm.Normalized : 0f):P0} called {spawned} Clawlings (expect {NpcCatalog.ClawlingAt.Length * 2})");
+            Debug.Log($"[SeeFight3D] NPC selftest: Clawmaw {(cm != null ? cm.name : "none")} at {(cm != null ? cm.Normalized : 0f):P0} called {spawned} Clawlings (expect {NpcCatalog.ClawlingAt.Length * NpcCatalog.ClawlingsPerCall})");
             yield return new WaitForSeconds(1f);
             bool commodoreAfloat = _commodore != null && !_commodore.IsSunk;
             Debug.Log($"[SeeFight3D] NPC selftest: sank {sunk} Reef Raiders, Raider Commodore afloat={commodoreAfloat}" +
@@ -719,7 +719,7 @@ namespace SeeFight3D.Npc
                 _clawmaws[m] = calls + 1;
                 SeaWorld.Region z = SeaWorld.ZoneAt(m.transform.position);
                 NpcType t = NpcCatalog.Get("clawling");
-                for (int i = 0; i < 2; i++) // two Clawlings schooling in
+                for (int i = 0; i < NpcCatalog.ClawlingsPerCall; i++) // two Clawlings schooling in
                 {
                     Vector3 local = SeaWorld.Clamp(m.transform.position + Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) *
                                     Vector3.forward * 24f);
@@ -727,7 +727,7 @@ namespace SeeFight3D.Npc
                     // position at the call.
                     SpawnOneTyped(t, local, z != null ? z.code : "2-1", m.transform.position, 90f, true);
                 }
-                Debug.Log($"[SeeFight3D] {m.name} at {f:P0} calls {2} Clawlings (call {calls + 1}/{NpcCatalog.ClawlingAt.Length})");
+                Debug.Log($"[SeeFight3D] {m.name} at {f:P0} calls {NpcCatalog.ClawlingsPerCall} Clawlings (call {calls + 1}/{NpcCatalog.ClawlingAt.Length})");
             }
         }
 
