@@ -74,7 +74,7 @@ namespace SeeFight3D.CameraFx
             Vector3 p = shipT.position;
 
             // Four targets on the ship: deck, masts, and 14 m fore and aft.
-            Span4(out var deck, out var masts, out var bow, out var stern, p, fwd);
+            RayTargets(out var deck, out var masts, out var bow, out var stern, p, fwd);
 
             // Every collider the four rays hit is collected once. Large
             // renderers block when their own collider was hit; smaller ones
@@ -148,7 +148,7 @@ namespace SeeFight3D.CameraFx
         }
 
         // Ray targets: over the deck, at mast height, and 14 m fore and aft.
-        private static void Span4(out Vector3 deck, out Vector3 masts, out Vector3 bow, out Vector3 stern,
+        private static void RayTargets(out Vector3 deck, out Vector3 masts, out Vector3 bow, out Vector3 stern,
                                   Vector3 p, Vector3 fwd)
         {
             deck = p + Vector3.up * 3f;
