@@ -528,15 +528,15 @@ namespace SeeFight3D.World
             }
             // Ids are collected first and removed afterwards, because _visuals cannot change while
             // it is being enumerated.
-            var gone2 = new List<int>();
+            var gone = new List<int>();
             foreach (var kv in _visuals)
             {
-                if (!Live.TryGetValue(kv.Key, out var s)) { gone2.Add(kv.Key); continue; }
+                if (!Live.TryGetValue(kv.Key, out var s)) { gone.Add(kv.Key); continue; }
                 float dx = s.x - me.x, dz = s.z - me.z;
-                if (cam != null && dx * dx + dz * dz > 460f * 460f) gone2.Add(kv.Key);
-                else if (!MapIsolation.InCurrentMap(new Vector3(s.x, 0f, s.z))) gone2.Add(kv.Key);
+                if (cam != null && dx * dx + dz * dz > 460f * 460f) gone.Add(kv.Key);
+                else if (!MapIsolation.InCurrentMap(new Vector3(s.x, 0f, s.z))) gone.Add(kv.Key);
             }
-            foreach (var id in gone2)
+            foreach (var id in gone)
             {
                 if (_visuals[id] != null) Destroy(_visuals[id]);
                 _visuals.Remove(id);
