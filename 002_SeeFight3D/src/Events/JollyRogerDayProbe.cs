@@ -98,7 +98,7 @@ namespace SeeFight3D.Events
             var spot0 = NearestChest(ship.transform.position);
             // Kind 5 is the Lion Chest glitter; this count covers every map the client hears, not
             // only the current one.
-            int chestsAfloat = SeaGlitters.Live.Values.Count(g => g.kind == 5);
+            int chestsAfloat = SeaGlitters.Live.Values.Count(g => g.kind == (byte)GlitterKind.LionChest);
             bool keptWithoutKey = false;
             // The no-key check only runs when the hold has no Lion Key, since a key would open the
             // chest on contact.
@@ -307,7 +307,7 @@ namespace SeeFight3D.Events
             Inbox("jolly off");
             yield return new WaitForSecondsRealtime(4f);
             bool gone = Find("jr_freedom2") == null && Find("jr_shipwreck") == null;
-            bool chestsGone = !SeaGlitters.Live.Values.Any(g => g.kind == 5);
+            bool chestsGone = !SeaGlitters.Live.Values.Any(g => g.kind == (byte)GlitterKind.LionChest);
             bool questsGone = !cp.QuestStateNow.jrOn;
             // Keys stay with the player after the day ends, so the count held before must remain.
             ok &= gone && chestsGone && questsGone && lo.Count(key) == keysHeld;  // keys are the player's items
