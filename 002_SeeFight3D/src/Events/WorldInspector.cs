@@ -72,8 +72,8 @@ namespace SeeFight3D.Events
                 if (string.IsNullOrEmpty(m.displayName)) yield return $"warn: map {m.id} has no display name";
 
                 // The map is taken as ±600 m on each axis around its own origin.
-                if (Mathf.Abs(m.playerSpawn.x) > 600f || Mathf.Abs(m.playerSpawn.z) > 600f)
-                    yield return $"error: map {m.id} player spawn {m.playerSpawn} is outside the map (±{600f:0} m)";
+                if (Mathf.Abs(m.playerSpawn.x) > MapGrid.Half || Mathf.Abs(m.playerSpawn.z) > MapGrid.Half)
+                    yield return $"error: map {m.id} player spawn {m.playerSpawn} is outside the map (±{MapGrid.Half:0} m)";
 
                 // Portals point somewhere real.
                 foreach (var g in m.gates ?? Array.Empty<SeaGateDef>())
@@ -140,7 +140,7 @@ namespace SeeFight3D.Events
                     if (s.count <= 0) yield return $"warn: {kv.Key} {s.type} count {s.count}";
                     // The edge test is per axis against 600 m. For example, a centre at x = 500
                     // with radius 150 reaches 650 and warns.
-                    if (Mathf.Abs(s.center.x) + s.radius > 600f || Mathf.Abs(s.center.z) + s.radius > 600f)
+                    if (Mathf.Abs(s.center.x) + s.radius > MapGrid.Half || Mathf.Abs(s.center.z) + s.radius > MapGrid.Half)
                         yield return $"warn: {kv.Key} {s.type} group (centre {s.center}, radius {s.radius:0}) reaches past the map edge";
                     if (ShipNavGrid.Built && ShipNavGrid.Blocked(region.offset + s.center))
                         yield return $"warn: {kv.Key} {s.type} group centre {s.center} is on land (ships spawn around it)";

@@ -340,7 +340,7 @@ namespace SeeFight3D.World.Maps
                 // Sails until within 45 m of the target, 110 s pass, or the ship is 400 m past the
                 // border (x beyond the neighbour's centre minus 200 m).
                 while (w2 < 110f && (Vector3.Distance(Flat(ship.transform.position), Flat(mid)) > 45f &&
-                       ship.transform.position.x < east.offset.x - 600f + 400f))
+                       ship.transform.position.x < east.offset.x - MapGrid.Half + 400f))
                 {
                     w2 += Time.unscaledDeltaTime;
                     if (cam != null) cam.Recenter();
@@ -362,7 +362,7 @@ namespace SeeFight3D.World.Maps
                     worstView = Mathf.Max(worstView, off);
                     yield return null;
                 }
-                bool reached = ship.transform.position.x >= east.offset.x - 600f + 400f;
+                bool reached = ship.transform.position.x >= east.offset.x - MapGrid.Half + 400f;
                 bool inView = worstView < 0.45f;
                 yield return Snap($"cross_{east.code}_centre");
 

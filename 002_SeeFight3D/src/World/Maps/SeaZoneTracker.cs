@@ -136,7 +136,7 @@ namespace SeeFight3D.World.Maps
                 // half-width. At 610 units from the centre the zone stays; from 612 on the new
                 // zone takes over.
                 var p = local.transform.position - _shown.offset;
-                if (Mathf.Max(Mathf.Abs(p.x), Mathf.Abs(p.z)) - 600f < 12f)
+                if (Mathf.Max(Mathf.Abs(p.x), Mathf.Abs(p.z)) - MapGrid.Half < 12f)
                     region = _shown;
             }
 
