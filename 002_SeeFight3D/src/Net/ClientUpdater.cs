@@ -67,7 +67,7 @@ namespace SeeFight3D.Net
         }
 
         /// <summary>Path patches install next to: one level above the data folder.</summary>
-        private static string InstallDir => _installDir ?? (_installDir = Path.GetDirectoryName(Application.dataPath));
+        private static string InstallDir => _installDir ??= Path.GetDirectoryName(Application.dataPath);
         private static string _installDir;
 
         /// <summary>True between confirming a new version and the relaunch (or a failed update).</summary>

@@ -127,7 +127,8 @@ namespace SeeFight3D.UI
 			row.plate.color = on ? new Color(0.30f, 0.21f, 0.07f, 0.75f) : UiStyle.CardFill;
 			// The outline is added once, then reused, so highlighting over and over never stacks
 			// outlines.
-			var o = row.plate.TryGetComponent<Outline>(out var found) ? found : row.plate.gameObject.AddComponent<Outline>();
+			var o = row.plate.GetComponent<Outline>();
+			if (o == null) o = row.plate.gameObject.AddComponent<Outline>();
 			o.effectColor = on ? new Color(1f, 0.80f, 0.35f, 0.9f) : new Color(0, 0, 0, 0);
 			o.effectDistance = new Vector2(3, -3);
 		}
